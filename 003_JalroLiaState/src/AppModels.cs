@@ -54,8 +54,6 @@ public sealed class ContentFeed<T>
     }
 }
 
-public sealed record PendingEditNotice(string Message, bool CanRestore);
-
 public sealed class QuickTradeCard(string symbolId, string volume)
 {
     public WatchRow Quote { get; } = new(symbolId);

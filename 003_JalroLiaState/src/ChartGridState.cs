@@ -1,14 +1,5 @@
 namespace JalroLia.State;
 
-public enum ChartGridLayout
-{
-    Single,
-    TwoColumns,
-    TwoRows,
-    TwoByTwo,
-    ThreeByTwo
-}
-
 public sealed record ChartGridCell(Guid Id, string Symbol, string Timeframe)
 {
     public ChartGridCell WithScope(string symbol, string timeframe) => this with { Symbol = symbol, Timeframe = timeframe };

@@ -33,7 +33,7 @@ public sealed class CoreClientCommander : ICoreCommander, IDisposable
         if (_disposed) return 0;
         // A second start retires the running client so each session gets a fresh one. Shutdown
         // retires after sending, so the next command opens a new client.
-        var starts = command.PayloadCase is CoreCommand.PayloadOneofCase.StartMock or CoreCommand.PayloadOneofCase.StartLive;
+        var starts = command.PayloadCase is CoreCommand.PayloadOneofCase.Login or CoreCommand.PayloadOneofCase.ConnectSession;
         if (starts && _startedSession) RetireClient();
         ulong local;
         try { local = (_client ??= OpenClient()).Send(command); }

@@ -42,7 +42,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
 
     /// Where the displayed broker choices came from during this process.
     public BrokerRegistryChanged.Types.Source RegistrySource { get; private set; } =
-        BrokerRegistryChanged.Types.Source.Cached;
+        BrokerRegistryChanged.Types.Source.Cache;
 
     public void RefreshBrokerRegistry() =>
         _commander.Send(new CoreCommand { RefreshBrokerRegistry = new RefreshBrokerRegistry() });
@@ -727,7 +727,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
         if (AnnouncesTrade(kind))
         {
             TradeAnnounced?.Invoke(new TradeAnnouncement(
-                kind, TradeAnnouncement.Noun(kind) + " not submitted", message));
+                kind, TradeAnnouncement.Noun(kind) + " not submitted", message, false, false));
         }
 
         // Uses the silent setter, so NoticeRaised does not fire for an order that was never sent.

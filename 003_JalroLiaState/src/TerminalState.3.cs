@@ -56,7 +56,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
                 if (quote.SymbolId == SelectedSymbolId) RaiseTicket();
                 ShapedQuote?.Invoke(quote);
                 return;
-            case CoreEvent.PayloadOneofCase.RawTickReceived:
+            case CoreEvent.PayloadOneofCase.QuoteUpdated:
                 // Counted whether or not events are authorized.
                 RawTickCount++;
                 Raise(nameof(RawTickCount));
@@ -142,14 +142,14 @@ public sealed partial class TerminalState : INotifyPropertyChanged
             case CoreEvent.PayloadOneofCase.NotificationsLoaded:
                 if (EventsAuthorized) ApplyNotificationsLoaded(coreEvent.CommandId, coreEvent.NotificationsLoaded);
                 return;
-            case CoreEvent.PayloadOneofCase.EaInstanceDiscovered:
-            case CoreEvent.PayloadOneofCase.AlgoDeploymentChanged:
-            case CoreEvent.PayloadOneofCase.AlgoControlResult:
-            case CoreEvent.PayloadOneofCase.AlgoJournalChanged:
-            case CoreEvent.PayloadOneofCase.BacktestRunChanged:
-            case CoreEvent.PayloadOneofCase.AlgoAccountChanged:
-            case CoreEvent.PayloadOneofCase.AlgoMagicClaimResult:
-            case CoreEvent.PayloadOneofCase.AlgoMagicReleaseResult:
+            case CoreEvent.PayloadOneofCase.AlgoCatalogLoaded:
+            case CoreEvent.PayloadOneofCase.AlgoBotLoaded:
+            case CoreEvent.PayloadOneofCase.AlgoDeploymentsLoaded:
+            case CoreEvent.PayloadOneofCase.AlgoAccessLoaded:
+            case CoreEvent.PayloadOneofCase.AlgoDeploymentResult:
+            case CoreEvent.PayloadOneofCase.AlgoKeyResult:
+            case CoreEvent.PayloadOneofCase.PineConnectorResult:
+            case CoreEvent.PayloadOneofCase.PineSignalsLoaded:
                 ApplyAlgo(coreEvent);
                 return;
             case CoreEvent.PayloadOneofCase.BasketsLoaded:
@@ -227,11 +227,11 @@ public sealed partial class TerminalState : INotifyPropertyChanged
         // SessionStatus shows Unspecified as Failed, but the switch below reads the raw status, so
         // an Unspecified change runs none of the Failed cleanup.
         SessionStatus = change.Status == SessionStatusChanged.Types.Status.Unspecified
-            ? SessionStatusChanged.Types.Status.Failed : change.Status;
+            ? SessionStatusChanged.Types.Status.AuthFailed : change.Status;
 
         switch (change.Status)
         {
-            case SessionStatusChanged.Types.Status.Active:
+            case SessionStatusChanged.Types.Status.Connected:
                 // The chosen saved account is remembered only once its session actually becomes
                 // Active.
                 if (_pendingRestore is { } pending)
@@ -241,14 +241,14 @@ public sealed partial class TerminalState : INotifyPropertyChanged
                 }
                 // Subscriptions and history reload only on the transition into Active with a
                 // scope; a repeated Active changes nothing.
-                if (ActiveScope is not null && previous != SessionStatusChanged.Types.Status.Active)
+                if (ActiveScope is not null && previous != SessionStatusChanged.Types.Status.Connected)
                 {
                     SessionCommanded = true;
                     ReplaySubscriptions();
                     LoadHistory();
                 }
                 return;
-            case SessionStatusChanged.Types.Status.Failed:
+            case SessionStatusChanged.Types.Status.AuthFailed:
                 // Computed before SessionCommanded and _pendingRestore are reset below, because
                 // both feed it. Only a commanded password sign-in that fails while Connecting
                 // reports a login failure; a saved-account restore does not.
@@ -267,10 +267,10 @@ public sealed partial class TerminalState : INotifyPropertyChanged
                 if (_basketListRequest != 0)
                     ApplyBasketList(_basketListRequest, new BasketsLoaded { ErrorCode = "UNAVAILABLE" });
                 if (_basketMutation is { } pendingMutation)
-                    ApplyBasketMutation(pendingMutation.Handle, new BasketCommandResult { ErrorCode = "UNAVAILABLE" });
+                    ApplyBasketMutation(pendingMutation.CommandId, new BasketCommandResult { ErrorCode = "UNAVAILABLE" });
                 if (rejectedLogin) LoginFailedReceived?.Invoke("UNAVAILABLE");
                 return;
-            case SessionStatusChanged.Types.Status.Signedout:
+            case SessionStatusChanged.Types.Status.Disconnected:
                 SessionCommanded = false;
                 Raise(nameof(SessionCommanded));
                 MarkAllShapedUnavailable();
@@ -320,7 +320,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
             Diagnostic?.Invoke($"trade result cmd={commandId} outcome={result.Outcome} " +
                 $"code={result.ErrorCode} message={result.ErrorMessage} reason={result.Reason}");
         if (ResolveAssistantPlacement(commandId, result)) return;
-        if (_ticketCommand is { Handle: var handle, Action: var action, Card: var card } &&
+        if (_ticketCommand is { CommandId: var handle, Action: var action, Card: var card } &&
             handle == commandId)
         {
             // Cleared before reporting, so a second result with the same id falls through to the

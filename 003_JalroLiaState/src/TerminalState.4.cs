@@ -267,7 +267,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
                 });
                 AssistantTranscriptStore.Save(_markerDir, AssistantMessages.ToList());
                 break;
-            case AssistantReplyDelivered.Types.Failure.NotAuthorized:
+            case AssistantReplyDelivered.Types.Failure.Unavailable:
                 AssistantErrorText = "The assistant is unavailable right now. Please try again later.";
                 break;
             case AssistantReplyDelivered.Types.Failure.RateLimited:
@@ -399,7 +399,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
                 // A ticket number of 0 shows no ticket.
                 SetPlacement(card, CardPlacement.Placed, "", result.TicketNumber != 0 ? $"#{result.TicketNumber}" : "");
                 break;
-            case TradeCommandResult.Types.Outcome.Refused:
+            case TradeCommandResult.Types.Outcome.Rejected:
                 SetPlacement(card, CardPlacement.Failed, TradeFailureDisplay.From(result.ErrorCode, result.Reason, result.ErrorMessage).Copy);
                 break;
             default:
@@ -425,10 +425,10 @@ public sealed partial class TerminalState : INotifyPropertyChanged
                 RefusalCode = "CORE_UNAVAILABLE",
             });
         // Only close-by row actions are turned into a refused result here.
-        if (_rowActions.Values.Any(entry => entry.CommandId == commandId && entry.Action.Kind == TradeKind.CloseBy))
+        if (_rowActions.Values.Any(entry => entry.Handle == commandId && entry.Action.Kind == TradeKind.CloseBy))
             ApplyTradeResult(commandId, new TradeCommandResult
             {
-                Outcome = TradeCommandResult.Types.Outcome.Refused,
+                Outcome = TradeCommandResult.Types.Outcome.Rejected,
                 ErrorCode = "UNAVAILABLE",
             });
         FailContentRequest(commandId);
@@ -630,7 +630,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
         _pendingEdit = null;
         // With a null result both flags are false, so it falls into the unconfirmed branches that
         // hold the order for reconciliation.
-        var refused = result?.Outcome == TradeCommandResult.Types.Outcome.Refused;
+        var refused = result?.Outcome == TradeCommandResult.Types.Outcome.Rejected;
         var accepted = result?.Outcome == TradeCommandResult.Types.Outcome.Accepted;
         var refusal = refused ? DisplayTradeOutcome(result!)?.Copy : null;
         if (edit.Stage == PendingEditStage.Cancel)

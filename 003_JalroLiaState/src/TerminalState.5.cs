@@ -262,14 +262,14 @@ public sealed partial class TerminalState : INotifyPropertyChanged
     public async Task<GenerateScriptResult> GenerateScriptAsync(GenerateScript request, CancellationToken cancellation)
     {
         if (!CanLoadContent || _scriptGenerationCommand != 0)
-            return new GenerateScriptResult { Failure = GenerateScriptResult.Types.Failure.ClientNotReady };
+            return new GenerateScriptResult { Failure = GenerateScriptResult.Types.Failure.Unavailable };
         // Continuations run asynchronously, so TrySetResult in FinishScriptGeneration never runs
         // the awaiting caller inline.
         var completion = new TaskCompletionSource<GenerateScriptResult>(TaskCreationOptions.RunContinuationsAsynchronously);
         var id = _commander.Send(new CoreCommand { GenerateScript = request });
         // The command was not sent, so the slot is left unclaimed and there is nothing to cancel.
         if (id == 0)
-            return new GenerateScriptResult { Failure = GenerateScriptResult.Types.Failure.TimedOut };
+            return new GenerateScriptResult { Failure = GenerateScriptResult.Types.Failure.Transport };
         _scriptGenerationCommand = id;
         _scriptGeneration = completion;
         try
@@ -281,7 +281,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
         catch (TimeoutException)
         {
             _commander.Cancel(id);
-            return new GenerateScriptResult { Failure = GenerateScriptResult.Types.Failure.TimedOut, Error = "Script generation timed out." };
+            return new GenerateScriptResult { Failure = GenerateScriptResult.Types.Failure.Transport, Error = "Script generation timed out." };
         }
         catch (OperationCanceledException)
         {

@@ -24,7 +24,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
     private readonly ISessionTokenStore _tokenStore;
     private readonly ICoreCommander _commander;
     private readonly string _markerDir;
-    private SavedAccounts _accounts = new([]);
+    private SavedAccounts _accounts = new([], null);
     private SavedAccount? _activeAccount;
     private SavedAccount? _pendingRestore;
     private ulong _sessionCommandId;
@@ -56,7 +56,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
     private ulong _scriptGenerationCommand;
     private TaskCompletionSource<GenerateScriptResult>? _scriptGeneration;
     private ulong _statementRequestId;
-    private (string FromDate, string ToDate) _statementBounds;
+    private (string From, string To) _statementBounds;
 
     public IReadOnlyList<AlgoBotCard> AlgoBots => _algoBots;
     public IReadOnlyList<AlgoDeploymentView> AlgoDeployments => _algoDeployments;

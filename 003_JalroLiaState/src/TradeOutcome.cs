@@ -4,25 +4,6 @@ using Sylerex.Core.Bindings;
 
 namespace JalroLia.State;
 
-/// Which terminal model must confirm the mutation.
-public enum ReconciliationAuthority
-{
-    None,
-    PositionBook,
-    PendingBook,
-}
-
-/// Which command a ticket submission or close request maps to.
-public enum TradeKind
-{
-    PlaceMarket = 0,
-    PlacePending = 1,
-    ClosePosition = 2,
-    CloseBy = 3,
-    ModifyProtection = 4,
-    CancelPending = 5,
-}
-
 /// The single representation of one trade action at accept time.
 public sealed record TradeAction(
     TradeKind Kind,

@@ -10,6 +10,8 @@ public enum TradeKind
     ModifyProtection,
     CancelPending,
     LoadHistory,
+    EditPendingOrder,
+    PartialClose,
 }
 
 /// <summary>Which open positions a bulk close applies to.</summary>
