@@ -151,7 +151,7 @@ internal sealed class BarReplayWindow : Window
         // Deleting the broker session prevents the previous owner's
         // worker from continuing independently after a restart.
         if (_replayId.Length > 0)
-            Send(BarReplayCommand.Types.Action.Delete);
+            Send(BarReplayCommand.Types.Action.Stop);
         // A fresh id makes Receive and CommandFailed ignore anything still arriving for the
         // previous replay.
         _replayId = Guid.NewGuid().ToString("N");
@@ -179,7 +179,7 @@ internal sealed class BarReplayWindow : Window
         // shows the error. Delete is excluded because Restart follows it with Start, which reports
         // its own failure.
         _waiting = _commandId != 0;
-        if (!_waiting && action != BarReplayCommand.Types.Action.Delete)
+        if (!_waiting && action != BarReplayCommand.Types.Action.Stop)
             CommandFailed(0);
         Refresh();
     }
@@ -465,7 +465,7 @@ internal sealed class BarReplayWindow : Window
         _state.SendReplay(new BarReplayCommand
         {
             ReplayId = _replayId,
-            Action = BarReplayCommand.Types.Action.Delete
+            Action = BarReplayCommand.Types.Action.Stop
         });
         _chart.Dispose();
     }

@@ -1442,9 +1442,9 @@ internal sealed class MScriptWindow : Window
                 {
                     _generationStatus.Text = result.Failure switch
                     {
-                        GenerateScriptResult.Types.Failure.SylerexAiUnavailable => "MScript generation is unavailable for this session.",
-                        GenerateScriptResult.Types.Failure.Throttled => "Too many MScript requests. Try again later.",
-                        GenerateScriptResult.Types.Failure.ModelDeclined => "Sylerex AI declined the script request. Try a different description.",
+                        GenerateScriptResult.Types.Failure.Unavailable => "MScript generation is unavailable for this session.",
+                        GenerateScriptResult.Types.Failure.RateLimited => "Too many MScript requests. Try again later.",
+                        GenerateScriptResult.Types.Failure.Refused => "Sylerex AI declined the script request. Try a different description.",
                         _ => "The MScript request could not be completed."
                     };
                     return;

@@ -15,7 +15,6 @@ using Microsoft.Windows.Storage.Pickers;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Automation;
-using CommunityToolkit.WinUI.Controls;
 using Microsoft.UI.Text;
 using Windows.UI;
 using Sylerex.Desktop.V1;

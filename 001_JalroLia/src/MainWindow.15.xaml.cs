@@ -18,7 +18,6 @@ using System.IO;
 using System.Numerics;
 using Microsoft.UI.Xaml.Hosting;
 using Microsoft.UI.Xaml.Shapes;
-using CommunityToolkit.WinUI.Controls;
 using JalroLia.State;
 using WinRT.Interop;
 using Shape = Microsoft.UI.Xaml.Shapes.Shape;
@@ -227,7 +226,7 @@ public sealed partial class MainWindow : Window
     /// Opens the sign-in dialog (not in preview) and afterwards returns to the
     /// account that was current when it opened.
     /// </summary>
-    async Task ShowSignInDialogAsync(SavedAccount besideForTests)
+    internal async Task ShowSignInDialogAsync(SavedAccount? besideForTests)
     {
         if (_signInDialog is not null || State.IsPreview) return;
         // Captured before the dialog can switch accounts, so the account current at opening is

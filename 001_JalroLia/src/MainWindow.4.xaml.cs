@@ -11,12 +11,10 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
-using JalroLia.Controls;
 using Windows.System;
 using Windows.Foundation;
 using Microsoft.Windows.Storage.Pickers;
 using Sylerex.Desktop.V1;
-using Sylerex.Desktop.V1.SmartAlertsChanged.Types;
 using JalroLia.State;
 using WinRT.Interop;
 
@@ -195,7 +193,7 @@ public sealed partial class MainWindow : Window
                         Height = 6,
                         VerticalAlignment = VerticalAlignment.Center,
                         Fill =
-                            State.SessionStatus == SessionStatusChanged.Types.Status.Authed
+                            State.SessionStatus == SessionStatusChanged.Types.Status.Connected
                                 ? Brush("MxDemoGreen")
                                 : Brush("MxTertiaryText"),
                     }

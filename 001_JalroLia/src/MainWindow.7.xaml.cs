@@ -19,12 +19,9 @@ using JalroLia.State;
 using Windows.Graphics;
 using Windows.Storage;
 using Windows.UI;
-using Windows.Win32;
-using Windows.Win32.Foundation;
 using WinRT.Interop;
 using WPoint = Windows.Foundation.Point;
 using WNotificationItem = Sylerex.Desktop.V1.NotificationItem;
-using WStudyDef = Sylerex.Desktop.V1.StudyDef;
 
 namespace JalroLia;
 
@@ -250,7 +247,7 @@ public sealed partial class MainWindow : Window
             if (options.PreviewConnected)
                 State.Apply(new CoreEvent
                 {
-                    SessionStatusChanged = new SessionStatusChanged { Status = SessionStatusChanged.Types.Status.Live },
+                    SessionStatusChanged = new SessionStatusChanged { Status = SessionStatusChanged.Types.Status.Connected },
                 });
         }
 
@@ -284,10 +281,10 @@ public sealed partial class MainWindow : Window
         // every other status is tertiary.
         StatusDot.Fill = State.SessionStatus switch
         {
-            SessionStatusChanged.Types.Status.Live => Brush("MxDemoGreen"),
+            SessionStatusChanged.Types.Status.Connected => Brush("MxDemoGreen"),
             SessionStatusChanged.Types.Status.Reconnecting or SessionStatusChanged.Types.Status.Connecting =>
                 Brush("MxPendingAmber"),
-            SessionStatusChanged.Types.Status.Failed => Brush("MxLoss"),
+            SessionStatusChanged.Types.Status.AuthFailed => Brush("MxLoss"),
             _ => Brush("MxTertiaryText"),
         };
 
@@ -303,7 +300,7 @@ public sealed partial class MainWindow : Window
         // With a trading connection, signing in adds another account.
         MenuSignIn.Text = State.IsConnectedForTrading ? "Add Account…" : "Sign In…";
         MenuDisconnect.IsEnabled = !State.IsPreview && State.SessionStatus is
-            SessionStatusChanged.Types.Status.Live or SessionStatusChanged.Types.Status.Connecting
+            SessionStatusChanged.Types.Status.Connected or SessionStatusChanged.Types.Status.Connecting
             or SessionStatusChanged.Types.Status.Reconnecting;
         // Sign-out needs either a commanded session or a displayed account, and is never enabled
         // in preview.

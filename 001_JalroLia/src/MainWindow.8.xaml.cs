@@ -84,14 +84,6 @@ public sealed partial class MainWindow : Window
     public Task ShowSignInDialogAsync()
         => ShowSignInDialogAsync(null);
 
-    internal async Task ShowSignInDialogAsync(SavedAccount? besideForTests)
-    {
-        await AccountSignInDialog.ShowBesideAsync(this, State, besideForTests,
-            dlg => _signInDialog = dlg);
-        // Cleared after the dialog finishes, so OpenSignInDialog reads null once it is dismissed.
-        _signInDialog = null;
-    }
-
     private void OnClosed(object sender, WindowEventArgs args)
     {
         _closingWindow = true;

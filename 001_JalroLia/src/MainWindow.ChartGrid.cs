@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Controls;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using UiPoint = Windows.Foundation.Point;
-using WndPt = global::Windows.Win32.Foundation.POINT;
 
 namespace JalroLia;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Runtime.InteropServices;
-using CommunityToolkit.WinUI.Controls;
 using Google.Protobuf;
 using JalroLia.State;
 using Microsoft.UI;
@@ -55,23 +54,6 @@ public sealed partial class MainWindow : Window
     private const string PaneDragFormat = "Sylerex.Chart.Pane";
 
     // ── Account content windows: News / Calendar / Notifications ─────────
-    private sealed class FeedView
-    {
-        /// <summary>
-        /// Kind and Status start empty rather than null.
-        /// </summary>
-        public string Kind = "";
-        public ObservableCollection<ContentItemVm>? Items;
-        public ContentItemVm? Selected;
-        public string Status = "";
-        public ContentControl? Host;
-        public ListView? List;
-        public ContentRenderHost? Render;
-        public ProgressRing? Busy;
-        public TextBlock? StatusText;
-        public Button? Pin;
-    }
-
     private FeedView? _newsView, _calendarView, _notificationsView;
     private ComboBox? _newsCategoryPicker;
     private ComboBox? _calendarImpactPicker;
@@ -111,10 +93,10 @@ public sealed partial class MainWindow : Window
     private ContentDialog? _newOrderDialog;
     private ChartPriceScaleDrag? _priceScaleDrag;
     /// <summary>
-    /// This is readonly and created here, so it is never null and the same instance lasts for the
+    /// This is readonly and created in the constructor, so the same instance lasts for the
     /// window's lifetime.
     /// </summary>
-    private readonly ProtectionDraftFields _pendingTicketDrafts = new();
+    private readonly ProtectionDraftFields _pendingTicketDrafts;
     private bool _syncingOneTouch;
     private bool _confirmingOneTouch;
 

@@ -24,7 +24,7 @@ namespace JalroLia;
 /// password and sends the login. "Create Account" takes email, password, name and account
 /// type, plus mobile and country for a real account. The dialog stays open on a rejection
 /// (<see cref="TerminalState.LoginFailedReceived"/>). It closes when the session reports
-/// <see cref="SessionStatusChanged.Types.Status.Authenticated"/>.
+/// <see cref="SessionStatusChanged.Types.Status.Connected"/>.
 /// </summary>
 internal static class SignInDialog
 {
@@ -529,7 +529,7 @@ internal static class SignInDialog
             if (e.PropertyName == nameof(TerminalState.SessionStatus) && progress.IsActive)
             {
                 // Hide raises Closed, which detaches these handlers.
-                if (state.SessionStatus == SessionStatusChanged.Types.Status.Authenticated)
+                if (state.SessionStatus == SessionStatusChanged.Types.Status.Connected)
                     dialog.Hide();
                 else if (state.SessionStatus == SessionStatusChanged.Types.Status.Disconnected)
                 {

@@ -121,7 +121,7 @@ sealed class StrategyTestRun : IDisposable
                 _expected = Expected.Commit;
                 Send(new BacktestCommand
                 {
-                    Action = BacktestCommand.Types.Action.Advance,
+                    Action = BacktestCommand.Types.Action.Commit,
                     Bar = bar,
                     IntentsJson = json,
                 });
@@ -135,7 +135,7 @@ sealed class StrategyTestRun : IDisposable
     void RequestWindow()
     {
         _expected = Expected.Window;
-        Send(new BacktestCommand { Action = BacktestCommand.Types.Action.RequestWindow });
+        Send(new BacktestCommand { Action = BacktestCommand.Types.Action.Window });
     }
 
     void Send(BacktestCommand command)

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using CommunityToolkit.WinUI.Controls;
 using Sylerex.Desktop.V1;
 using JalroLia.State;
 using Microsoft.UI;

@@ -57,8 +57,8 @@ internal sealed class WindowsSessionSignals : IDisposable
         // becomes Unspecified and is dropped below.
         HostLifecycleChanged.Types.State lifecycle = notifyType switch
         {
-            PbtApmSuspend => HostLifecycleChanged.Types.State.Suspended,
-            PbtApmResumeAutomatic or PbtApmResumeSuspend => HostLifecycleChanged.Types.State.Resumed,
+            PbtApmSuspend => HostLifecycleChanged.Types.State.WillSleep,
+            PbtApmResumeAutomatic or PbtApmResumeSuspend => HostLifecycleChanged.Types.State.DidWake,
             _ => HostLifecycleChanged.Types.State.Unspecified,
         };
         if (lifecycle != HostLifecycleChanged.Types.State.Unspecified)
