@@ -61,9 +61,9 @@ public sealed partial class TerminalState {
         return true;
     }
     private void ReconcileChartProtection() {
-        // Entries are dropped when the position is gone or its book shows no price on the
+        // Entries are dropped when the position is gone or its book shows the price on the
         // requested side.
         foreach (var (positionId, stopLoss) in _chartProtectionAwaitingBook.ToArray()) if (Positions.FirstOrDefault(position => position.PositionId == positionId) is not { } live ||
-            OptionalPendingPrice(stopLoss ? live.StopLoss : live.TakeProfit).Length == 0) _chartProtectionAwaitingBook.Remove(positionId);
+            OptionalPendingPrice(stopLoss ? live.StopLoss : live.TakeProfit).Length > 0) _chartProtectionAwaitingBook.Remove(positionId);
     }
 }
