@@ -52,3 +52,44 @@ public class CoreClientTests
         }
     }
 }
+
+public class CoreClientCommanderTests
+{
+    [Fact]
+    public void ASecondSessionStartRetiresTheClientWhileIdsKeepRising()
+    {
+        var events = new BlockingCollection<CoreEvent>();
+        using var commander = new JalroLia.State.CoreClientCommander(new CoreConfig(), events.Add, work => work());
+
+        var ping = commander.Send(new CoreCommand { Ping = new Ping { Nonce = "a" } });
+        var login = commander.Send(new CoreCommand { Login = new Login { AccountNumber = "1" } });
+        Assert.True(events.TryTake(out var pong, TimeSpan.FromSeconds(5)));
+        Assert.True(events.TryTake(out var refused, TimeSpan.FromSeconds(5)));
+        var connect = commander.Send(new CoreCommand { ConnectSession = new ConnectSession() });
+        var after = commander.Send(new CoreCommand { Ping = new Ping { Nonce = "b" } });
+        var replies = new[] { events.Take(new CancellationTokenSource(5000).Token), events.Take(new CancellationTokenSource(5000).Token) };
+
+        Assert.Equal([1UL, 2UL, 3UL, 4UL], [ping, login, connect, after]);
+        Assert.Equal((1UL, 2UL), (pong!.CommandId, refused!.CommandId));
+        Assert.Equal([3UL, 4UL], replies.Select(reply => reply.CommandId));
+        Assert.Equal("b", replies[1].Pong.Nonce);
+    }
+
+    [Fact]
+    public void ASignInThatNoBrokerServesEndsAsALoginFailure()
+    {
+        var events = new BlockingCollection<CoreEvent>();
+        using var commander = new JalroLia.State.CoreClientCommander(new CoreConfig(), events.Add, work => work());
+        var state = new JalroLia.State.TerminalState(false, new MemoryTokenStore(), commander);
+        string? failure = null;
+        state.LoginFailedReceived += code => failure = code;
+
+        state.Login(new BrokerDisplay { BrokerKey = "b", GrpcEndpoint = "https://b" }, "1001", "pw");
+        while (failure is null && events.TryTake(out var coreEvent, TimeSpan.FromSeconds(5)))
+            state.Apply(coreEvent);
+
+        Assert.Equal("UNAVAILABLE", failure);
+        Assert.False(state.SessionCommanded);
+        Assert.Equal("Could not start a session. Please try again.", state.Notice);
+    }
+}
