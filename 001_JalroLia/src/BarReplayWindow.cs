@@ -49,14 +49,14 @@ internal sealed class BarReplayWindow : Window
             // -1 is used when no quote is known for the symbol.
             PricePrecision = state.ChartQuote(symbol)?.PricePrecision ?? -1,
             Appearance = engine =>
-                ChartEngineInterop.elsania_engine_set_theme_dark(engine, _chartThemeDark)
+                ChartEngineInterop.mfx_engine_set_theme_dark(engine, _chartThemeDark)
         };
         _chart.CandlePicked += time =>
         {
             if (!_pickCandle)
                 return;
             _pickCandle = false;
-            _chart.SetDrawingTool(ChartDrawingTool.Pointer, false);
+            _chart.SetDrawingTool(ChartDrawingTool.Crosshair, false);
             // The chart reports seconds, and the command takes milliseconds. For example,
             // 1700000000.25 s becomes 1700000000250 ms; any fraction of a millisecond is
             // truncated.
@@ -262,7 +262,7 @@ internal sealed class BarReplayWindow : Window
     private void ToggleCandleSelection()
     {
         _pickCandle = !_pickCandle;
-        _chart.SetDrawingTool(ChartDrawingTool.Pointer, _pickCandle);
+        _chart.SetDrawingTool(ChartDrawingTool.Crosshair, _pickCandle);
         if (_pickCandle && _frame.Playing)
             Send(BarReplayCommand.Types.Action.Pause);
         Refresh();
@@ -285,7 +285,7 @@ internal sealed class BarReplayWindow : Window
         chartType.Items.Add(MenuItem("Area", () => SetChartType(2)));
         var drawing = new MenuFlyout();
         drawing.Items.Add(ChartMenu.Action("Crosshair", ChartMenu.DrawingIcon(
-            ChartDrawingTool.Pointer), () => DrawingTool(ChartDrawingTool.Pointer), true));
+            ChartDrawingTool.Crosshair), () => DrawingTool(ChartDrawingTool.Crosshair), true));
         ChartDrawingMenus.Populate(drawing.Items, DrawingTool);
         drawing.Items.Add(MenuItem("Remove drawings", _chart.ClearDrawings));
         var indicators = new MenuFlyout();
@@ -329,7 +329,7 @@ internal sealed class BarReplayWindow : Window
     }
 
     private void SetChartType(int type) =>
-        _chart.ChangeChart(engine => ChartEngineInterop.elsania_engine_set_chart_type(engine, type));
+        _chart.ChangeChart(engine => ChartEngineInterop.mfx_engine_set_chart_type(engine, type));
 
     private void DrawingTool(ChartDrawingTool tool)
     {
@@ -362,7 +362,7 @@ internal sealed class BarReplayWindow : Window
         var json = IndicatorJson(type, parameters);
         _chart.ChangeChart(engine =>
         {
-            var id = ChartEngineInterop.elsania_engine_add_indicator(engine, json);
+            var id = ChartEngineInterop.mfx_engine_add_indicator(engine, json);
             // Results are handled on the window's dispatcher queue before the UI or _scripts are
             // touched.
             DispatcherQueue.TryEnqueue(() =>
@@ -382,7 +382,7 @@ internal sealed class BarReplayWindow : Window
                 {
                     _scripts.Remove(id);
                     _chart.ChangeChart(chart =>
-                        ChartEngineInterop.elsania_engine_remove_indicator(chart, id));
+                        ChartEngineInterop.mfx_engine_remove_indicator(chart, id));
                     InspectReplayScripts();
                 });
                 remove.Click += (_, _) => _removeIndicators.Items.Remove(remove);
@@ -420,7 +420,7 @@ internal sealed class BarReplayWindow : Window
             _scripts[id] = (script.Source, key);
             var config = IndicatorJson("script", parameters);
             _chart.ChangeChart(engine =>
-                ChartEngineInterop.elsania_engine_update_indicator(engine, id, config));
+                ChartEngineInterop.mfx_engine_update_indicator(engine, id, config));
         }
     }
 

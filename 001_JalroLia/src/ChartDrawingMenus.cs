@@ -42,7 +42,7 @@ internal static class ChartDrawingMenus
             // Enum member names become test ids, for example "draw.Ray", so renaming a member
             // breaks UI tests that look up that id.
             AutomationProperties.SetAutomationId(item, "draw." + tool.Tool);
-            if (tool.Tool is ChartDrawingTool.FixedRangeVolumeProfile or ChartDrawingTool.AnchoredVolumeProfile)
+            if (tool.Tool is ChartDrawingTool.FixedVolume or ChartDrawingTool.AnchoredVolume)
             {
                 ToolTipService.SetToolTip(item, "Estimates volume at price from each candle’s high–low range. POC marks the highest-volume row.");
             }
@@ -85,7 +85,7 @@ internal static class ChartDrawingMenus
     private static IconElement GroupIcon(ChartDrawingTool first, int size) => first switch
     {
         ChartDrawingTool.TimeEvent => ToolIcon(ChartDrawingTool.TrendEvent, size),
-        ChartDrawingTool.AnchoredVwap => ToolIcon(ChartDrawingTool.FixedRangeVolumeProfile, size),
+        ChartDrawingTool.AnchoredVwap => ToolIcon(ChartDrawingTool.FixedVolume, size),
         ChartDrawingTool.PriceRange => Ink("ruler-2", size),
         _ => ToolIcon(first, size)
     };
@@ -98,8 +98,8 @@ internal static class ChartDrawingMenus
     };
 
     /// <summary>
-    /// Every catalog tool needs a case here. An unlisted tool throws while the menus are being
-    /// populated.
+    /// A catalog tool without a case of its own shows its catalog icon. Any other unlisted tool
+    /// throws while the menus are being populated.
     /// </summary>
     internal static IconElement ToolIcon(ChartDrawingTool tool, int size = 14) => tool switch
     {
@@ -114,7 +114,7 @@ internal static class ChartDrawingMenus
         ChartDrawingTool.IntradayRegime => Swing(size,
             new Point[] { new(1, 12), new(5, 4), new(10, 10), new(16, 2) }),
         // #312: chart-mining's five-point wave on the same swing grammar.
-        ChartDrawingTool.AbcdPattern => Swing(size,
+        ChartDrawingTool.Abcd => Swing(size,
             new Point[] { new(1, 15), new(4, 10), new(6, 12), new(10, 4), new(12, 7), new(16, 1) }),
         ChartDrawingTool.ThreeDrives => Swing(size,
             new Point[] { new(1, 2), new(6, 11), new(10, 6), new(16, 14) }),
@@ -123,9 +123,9 @@ internal static class ChartDrawingMenus
             new Point[] { new(1, 14), new(4, 2), new(7, 12), new(10, 5), new(13, 10), new(16, 7) }),
         ChartDrawingTool.WVPattern => Swing(size,
             new Point[] { new(1, 13), new(4, 7), new(7, 10), new(10, 4), new(13, 7), new(16, 1) }),
-        ChartDrawingTool.HeadAndShoulders => Swing(size,
+        ChartDrawingTool.HeadShoulders => Swing(size,
             new Point[] { new(1, 13), new(3, 7), new(6, 11), new(9, 2), new(11, 11), new(14, 7), new(16, 13) }),
-        ChartDrawingTool.TimeTrade => Ink("crosshair", size),
+        ChartDrawingTool.TimeTrade or ChartDrawingTool.Crosshair => Ink("crosshair", size),
         ChartDrawingTool.LineChart => Ink("line", size),
         ChartDrawingTool.SupportRole => Ink("minus", size),
         ChartDrawingTool.VerticalLine => Ink("separator-vertical", size),
@@ -133,7 +133,7 @@ internal static class ChartDrawingMenus
         ChartDrawingTool.ExtendedLine => Ink("menu-deep", size),
         ChartDrawingTool.Channel => Ink("polygon", size),
         ChartDrawingTool.Polyline => Ink("wave-saw-tool", size),
-        ChartDrawingTool.ElliottImpulse => Ink("activity-heartbeat", size),
+        ChartDrawingTool.Impulse => Ink("activity-heartbeat", size),
         ChartDrawingTool.MeasurePrice => Ink("spacing-horizontal", size),
         ChartDrawingTool.Fibonacci => Ink("chart-arcs", size),
         ChartDrawingTool.CyclicLines => Ink("wave-sine", size),
@@ -144,11 +144,11 @@ internal static class ChartDrawingMenus
         ChartDrawingTool.Harmonic12345 => Ink("chart-dots-2", size),
         ChartDrawingTool.Harmonic => Ink("chart-pie", size),
         ChartDrawingTool.AnchoredVwap => Ink("chart-infographic", size),
-        ChartDrawingTool.FixedRangeVolumeProfile => VolumeProfile(size),
-        ChartDrawingTool.AnchoredVolumeProfile => Ink("chart-bar-popular", size),
+        ChartDrawingTool.FixedVolume => VolumeProfile(size),
+        ChartDrawingTool.AnchoredVolume => Ink("chart-bar-popular", size),
         ChartDrawingTool.PriceRange => Ink("arrows-vertical", size),
-        ChartDrawingTool.TimeRange => Ink("arrows-horizontal", size),
-        ChartDrawingTool.DateAndPriceRange => Ink("dimensions", size),
+        ChartDrawingTool.DateRange => Ink("arrows-horizontal", size),
+        ChartDrawingTool.DatePriceRange => Ink("dimensions", size),
         ChartDrawingTool.Brush => Ink("brush", size),
         ChartDrawingTool.Highlighter => Ink("highlight", size),
         ChartDrawingTool.Rectangle => Ink("rectangle", size),
@@ -162,10 +162,10 @@ internal static class ChartDrawingMenus
         ChartDrawingTool.ArrowCurve => Ink("vector-bezier-2", size),
         ChartDrawingTool.ArrowMarkedCurve => Ink("vector-bezier", size),
         ChartDrawingTool.ArrowMarker => Ink("arrow-up-right", size),
-        ChartDrawingTool.ArrowMarkUp => Ink("arrow-up", size),
-        ChartDrawingTool.ArrowMarkDown => Ink("arrow-down", size),
-        ChartDrawingTool.ArrowMarkLeft => Ink("arrow-left", size),
-        ChartDrawingTool.ArrowMarkRight => Ink("arrow-right", size),
+        ChartDrawingTool.ArrowUp => Ink("arrow-up", size),
+        ChartDrawingTool.ArrowDown => Ink("arrow-down", size),
+        ChartDrawingTool.ArrowLeft => Ink("arrow-left", size),
+        ChartDrawingTool.ArrowRight => Ink("arrow-right", size),
         ChartDrawingTool.Text => Ink("text-size", size),
         ChartDrawingTool.Note => Ink("note", size),
         ChartDrawingTool.AnchoredText => Ink("report-money", size),
@@ -173,11 +173,12 @@ internal static class ChartDrawingMenus
         ChartDrawingTool.Callout => Ink("message-2", size),
         ChartDrawingTool.PriceNote => Ink("message-dots", size),
         ChartDrawingTool.PricePoint => Ink("map-pin", size),
-        ChartDrawingTool.SignPost => Ink("sign-right", size),
+        ChartDrawingTool.Signpost => Ink("sign-right", size),
         ChartDrawingTool.Table => Ink("table", size),
         ChartDrawingTool.Projection => Ink("text-resize", size),
         ChartDrawingTool.AnchoredImage => Ink("pinned", size),
-        ChartDrawingTool.FlagMark => Ink("flag", size),
+        ChartDrawingTool.Flag => Ink("flag", size),
+        _ when ChartDrawingCatalog.Find(tool) is { } info => Ink(info.Icon, size),
         _ => throw new ArgumentOutOfRangeException(nameof(tool))
     };
 

@@ -65,7 +65,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
     internal void SetTool(ChartDrawingTool tool)
     {
         // Avoids a redundant re-render when the overlay is already idle with nothing staged.
-        if (Tool == tool && tool == ChartDrawingTool.None && _draft.Count == 0) return;
+        if (Tool == tool && tool == ChartDrawingTool.Crosshair && _draft.Count == 0) return;
         Tool = tool;
         // Bumping the generation makes any pending `End` or `Refresh` callback discard its result.
         _generation++;
@@ -88,7 +88,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
         // projection arrives.
         _canvas.Children.Clear();
         // A placement in progress never carries over to a fresh symbol.
-        SetTool(ChartDrawingTool.None);
+        SetTool(ChartDrawingTool.Crosshair);
     }
 
     // Pressing in the plot area begins a point (or, with no tool, a body/handle drag).
@@ -98,7 +98,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
         // Presses over the price axis, or with no symbol or candles, return false so the chart
         // handles them.
         if (_symbol == null || point.X > PlotWidth || candles.Count == 0) return false;
-        if (Tool == ChartDrawingTool.None)
+        if (Tool == ChartDrawingTool.Crosshair)
         {
             // With no tool active, a press is only taken if it hits a drawing. Pressing empty
             // space also clears the selection.
@@ -131,7 +131,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
     {
         if (_pointerStart == null && _pointer == null) return;
         _pointer = null;
-        if (Tool != ChartDrawingTool.None) RenderLive();
+        if (Tool != ChartDrawingTool.Crosshair) RenderLive();
     }
 
     // Abandons any in-flight pointer gesture without committing anything.
@@ -146,7 +146,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
     }
 
     private bool IsLive => _pointerStart != null || _draft.Count > 0 || (_pointer != null &&
-        Tool != ChartDrawingTool.None);
+        Tool != ChartDrawingTool.Crosshair);
     /// <summary>
     /// Holding Ctrl keeps the raw pointer position instead of the straightened one.
     /// </summary>
@@ -172,7 +172,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
         // 3 px separates a click from a drag. `EditedPoints` and `Preview` use the same threshold.
         var dragged = Distance(start, point) >= 3;
         // A plain click on a drawing only selects it.
-        if (Tool == ChartDrawingTool.None && !dragged) { RenderLive(); return true; }
+        if (Tool == ChartDrawingTool.Crosshair && !dragged) { RenderLive(); return true; }
 
         // Everything the worker needs is copied into locals here. Canvas properties and overlay
         // fields belong to the UI thread.
@@ -211,7 +211,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
             // so it doesn't snap back while anchors resolve.
             if (resize != null) _held = new Held(editing.Drawing.Id, editing.Drawing.Tool, resize, _revision);
         }
-        else if (Tool != ChartDrawingTool.None)
+        else if (Tool != ChartDrawingTool.Crosshair)
         {
             // This counts anchors already placed, including the start of a drag-out.
             var existing = _draft.Count + (draggedOut ? 1 : 0);
@@ -284,7 +284,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
                         EditDrawing(editing, first0, anchor);
                     edited = true;
                 }
-                else if (editingBefore == null && Tool != ChartDrawingTool.None)
+                else if (editingBefore == null && Tool != ChartDrawingTool.Crosshair)
                 {
                     if (stroke)
                     {
@@ -349,7 +349,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
     // drawing it opens that drawing's own menu without reaching the chart's region menu.
     internal bool RightClick(Point point, FrameworkElement anchor)
     {
-        if (Tool != ChartDrawingTool.None)
+        if (Tool != ChartDrawingTool.Crosshair)
         {
             // A path needs at least 2 vertices to finish. Otherwise right-click just exits the
             // tool and drops the draft.
@@ -358,7 +358,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
                 Finish(new ChartDrawing(Guid.NewGuid(), Tool, [.. _draft]));
                 Refresh(); return true;
             }
-            SetTool(ChartDrawingTool.None);
+            SetTool(ChartDrawingTool.Crosshair);
             ToolEnded?.Invoke();
             return true;
         }
@@ -619,7 +619,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
         {
             foreach (var handle in staged) AddHandle(handle, brush);
         }
-        if (Tool != ChartDrawingTool.None && _pointer is { } pointer && pointer.X <= width && pointer.X >= 0)
+        if (Tool != ChartDrawingTool.Crosshair && _pointer is { } pointer && pointer.X <= width && pointer.X >= 0)
         {
             var info = ChartDrawingCatalog.Find(Tool);
             var hint = ChartDrawingCatalog.IsStroke(Tool) ? "Drag to draw"
@@ -639,7 +639,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
     /// </summary>
     private (Point[] Points, ChartDrawingTool Tool, int Placed)? Preview(Point[] staged, double width)
     {
-        if (Tool == ChartDrawingTool.None || _edit.HasValue || _pointer is not { } pointer || pointer.X > width)
+        if (Tool == ChartDrawingTool.Crosshair || _edit.HasValue || _pointer is not { } pointer || pointer.X > width)
             return null;
         var count = ChartDrawingCoordinates.AnchorCount(Tool);
         Point[] placed;
@@ -654,7 +654,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
             points[last] = Straight(points[partner], pointer).Point;
         // `Segments` draws nothing for a channel with fewer than 3 points, so its first two are
         // previewed as a trend line.
-        var tool = Tool == ChartDrawingTool.ParallelChannel && points.Length < 3 ? ChartDrawingTool.TrendLine : Tool;
+        var tool = Tool == ChartDrawingTool.Channel && points.Length < 3 ? ChartDrawingTool.Trendline : Tool;
         return (points, tool, placed.Length);
     }
 
@@ -663,7 +663,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
     {
         // Tools declared after `FibRetracement` are drawn as artwork, and earlier ones as
         // segments. `HitDrawing` relies on the same enum order.
-        if (tool > ChartDrawingTool.FibRetracement)
+        if (tool > ChartDrawingTool.Fibonacci)
         {
             var dashedArt = dashed && !(tool >= ChartDrawingTool.Brush && tool <= ChartDrawingTool.Highlighter);
             DrawArtwork(DrawingArtwork.Make(tool, points, width, height, drawing, data), brush, dashedArt,
@@ -723,7 +723,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
                 if ((!ChartDrawingCatalog.IsStroke(projected.Drawing.Tool) || index == 0 || index == points.Length - 1)
                     && Distance(point, points[index]) <= GrabRadius)
                     return (projected.Drawing, index);
-            if (projected.Drawing.Tool > ChartDrawingTool.FibRetracement)
+            if (projected.Drawing.Tool > ChartDrawingTool.Fibonacci)
             {
                 if (HitArtwork(projected, point)) return (projected.Drawing, -1);
                 continue;
@@ -756,19 +756,19 @@ internal sealed class ChartDrawingOverlay : IDisposable
             case ChartDrawingTool.VerticalLine:
                 yield return (new Point(first.X, 0), new Point(first.X, height), null);
                 yield break;
-            case ChartDrawingTool.TrendLine:
-            case ChartDrawingTool.ParallelChannel:
-            case ChartDrawingTool.FibRetracement:
+            case ChartDrawingTool.Trendline:
+            case ChartDrawingTool.Channel:
+            case ChartDrawingTool.Fibonacci:
                 var second = points[1];
                 yield return (first, second, null);
-                if (tool == ChartDrawingTool.ParallelChannel)
+                if (tool == ChartDrawingTool.Channel)
                 {
                     var third = points[2];
                     // The parallel edge runs through the third point, offset from the first edge
                     // by third minus first.
                     yield return (third, new Point(second.X + third.X - first.X, second.Y + third.Y - first.Y), null);
                 }
-                if (tool == ChartDrawingTool.FibRetracement)
+                if (tool == ChartDrawingTool.Fibonacci)
                 {
                     foreach (var level in Fibonacci)
                     {
@@ -847,10 +847,10 @@ internal sealed class ChartDrawingOverlay : IDisposable
         _draft.Clear();
         _stagedPoints = [];
         // A tool ends after placing one drawing.
-        Tool = ChartDrawingTool.None;
+        Tool = ChartDrawingTool.Crosshair;
         ToolEnded?.Invoke();
         // Annotations other than `DataTable` are stored only once their text is confirmed.
-        if (ChartDrawingCatalog.IsAnnotation(drawing.Tool) && drawing.Tool != ChartDrawingTool.DataTable)
+        if (ChartDrawingCatalog.IsAnnotation(drawing.Tool) && drawing.Tool != ChartDrawingTool.Table)
             _ = EditTextAsync(drawing, true);
         else StoreDrawing(drawing);
     }

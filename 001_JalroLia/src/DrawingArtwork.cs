@@ -30,15 +30,15 @@ internal sealed class DrawingArtwork {
             return result;
         }
         // The pattern itself is not one closed polygon.
-        if (info.Group == "Chart patterns" || tool is ChartDrawingTool.ElliottImpulse or ChartDrawingTool.ElliottCorrection
-            or ChartDrawingTool.ElliottTriangle or ChartDrawingTool.ElliottDoubleCombo or ChartDrawingTool.ElliottTripleCombo) {
+        if (info.Group == "Chart patterns" || tool is ChartDrawingTool.Impulse or ChartDrawingTool.Correction
+            or ChartDrawingTool.WaveTriangle or ChartDrawingTool.DoubleCombo or ChartDrawingTool.TripleCombo) {
             result.Line(p);
             if (tool == ChartDrawingTool.TrianglePattern) { result.Guide(a, c); result.Guide(b, p[3]); }
             else if (tool == ChartDrawingTool.HeadShoulders) result.Guide(c, p[4]);
             return result;
         }
         switch (tool) {
-            case ChartDrawingTool.Pen:
+            case ChartDrawingTool.Brush:
             case ChartDrawingTool.Highlighter:
                 result.Strokes.Add(new DrawingStroke(p, tool == ChartDrawingTool.Highlighter ? 12 : 2.5,
                     false, null, tool == ChartDrawingTool.Highlighter ? 0.36 : 1, false));
@@ -52,7 +52,7 @@ internal sealed class DrawingArtwork {
             case ChartDrawingTool.Rectangle:
                 result.Area(Box(a, b));
                 break;
-            case ChartDrawingTool.Parallelogram:
+            case ChartDrawingTool.RotatedRectangle:
                 // The corner is pushed along the unit normal of a→b by c's offset projected onto
                 // that normal, so c sets only the depth. For example, a=(0,0), b=(10,0) and
                 // c=(13,5) give normal (0,1), skew 5 and corners (10,5),(0,5). The .001 floor
@@ -92,19 +92,19 @@ internal sealed class DrawingArtwork {
             case ChartDrawingTool.Forecast:
                 result.Line(a, b); result.ArrowHead(a, b);
                 break;
-            case ChartDrawingTool.FlagMark:
+            case ChartDrawingTool.Flag:
                 result.Line(a, new Point(a.X, a.Y - 22));
                 result.Area(new[] { new Point(a.X, a.Y - 22), new Point(a.X + 15, a.Y - 18), new Point(a.X, a.Y - 13) });
                 break;
-            case ChartDrawingTool.ArrowMarkUp: case ChartDrawingTool.ArrowMarkDown:
-            case ChartDrawingTool.ArrowMarkLeft: case ChartDrawingTool.ArrowMarkRight:
-                var origin = tool switch { ChartDrawingTool.ArrowMarkUp => new Point(a.X, a.Y + 18),
-                    ChartDrawingTool.ArrowMarkDown => new Point(a.X, a.Y - 18),
-                    ChartDrawingTool.ArrowMarkRight => new Point(a.X + 18, a.Y), _ => new Point(a.X - 18, a.Y) };
+            case ChartDrawingTool.ArrowUp: case ChartDrawingTool.ArrowDown:
+            case ChartDrawingTool.ArrowLeft: case ChartDrawingTool.ArrowRight:
+                var origin = tool switch { ChartDrawingTool.ArrowUp => new Point(a.X, a.Y + 18),
+                    ChartDrawingTool.ArrowDown => new Point(a.X, a.Y - 18),
+                    ChartDrawingTool.ArrowRight => new Point(a.X + 18, a.Y), _ => new Point(a.X - 18, a.Y) };
                 result.Line(origin, a); result.ArrowHead(origin, a); break;
             case ChartDrawingTool.PriceRange:
             case ChartDrawingTool.DateRange:
-            case ChartDrawingTool.PriceDateRange:
+            case ChartDrawingTool.DatePriceRange:
                 if (tool == ChartDrawingTool.PriceRange)
                     result.Line(a, new Point(a.X, b.Y), b);
                 else if (tool == ChartDrawingTool.DateRange)
@@ -136,7 +136,7 @@ internal sealed class DrawingArtwork {
                 }
                 break;
             }
-            case ChartDrawingTool.ProjectionAngle:
+            case ChartDrawingTool.Sector:
                 var angle = System.Math.Atan2(c.Y - a.Y, c.X - a.X);
                 var initial = System.Math.Atan2(b.Y - a.Y, b.X - a.X);
                 // IEEERemainder folds the difference into [-π,π], so the wedge takes the shorter
@@ -166,9 +166,9 @@ internal sealed class DrawingArtwork {
                                 * (tool == ChartDrawingTool.TimeCycles ? period / 2 : a.Y - b.Y))));
                 }
                 break;
-            case ChartDrawingTool.GhostFeed: case ChartDrawingTool.BarPattern:
-            case ChartDrawingTool.AnchoredVwap: case ChartDrawingTool.FixedRangeVwap:
-            case ChartDrawingTool.AnchoredVolumeProfile:
+            case ChartDrawingTool.GhostFeed: case ChartDrawingTool.BarsPattern:
+            case ChartDrawingTool.AnchoredVwap: case ChartDrawingTool.FixedVolume:
+            case ChartDrawingTool.AnchoredVolume:
                 // Series tools show only their anchor polyline until measured artwork is supplied.
                 if (data == null) result.Line(p); break;
             default:
@@ -262,9 +262,9 @@ internal sealed class DrawingArtwork {
             cy + radius * System.Math.Sin(start + t * sweep)));
     }
     internal static bool UsesSeries(JalroLia.State.ChartDrawingTool tool) => tool is ChartDrawingTool.Forecast
-        or ChartDrawingTool.GhostFeed or ChartDrawingTool.BarPattern or ChartDrawingTool.AnchoredVwap
-        or ChartDrawingTool.FixedRangeVwap or ChartDrawingTool.AnchoredVolumeProfile
-        or ChartDrawingTool.DateRange or ChartDrawingTool.PriceDateRange;
+        or ChartDrawingTool.GhostFeed or ChartDrawingTool.BarsPattern or ChartDrawingTool.AnchoredVwap
+        or ChartDrawingTool.FixedVolume or ChartDrawingTool.AnchoredVolume
+        or ChartDrawingTool.DateRange or ChartDrawingTool.DatePriceRange;
     internal static DrawingArtwork FromSeries(JalroLia.State.ChartDrawing drawing,
         System.Collections.Generic.IReadOnlyList<JalroLia.State.SmoothedCandle> bars,
         System.Func<double,double> x, System.Func<double,double> y, double width, double spacing)
@@ -275,7 +275,7 @@ internal sealed class DrawingArtwork {
         // With a single anchor, the range runs to the last loaded bar.
         var start=indices[0]; var end=indices.Length>1?indices[1]:bars.Count-1; var range=JalroLia.State.ChartDrawingVolume.Range(bars,start,end);
         Point Point(int i)=>new(x(indices[i]),y(anchors[i].Price));
-        if(tool is ChartDrawingTool.DateRange or ChartDrawingTool.PriceDateRange)
+        if(tool is ChartDrawingTool.DateRange or ChartDrawingTool.DatePriceRange)
         {
             var duration=System.Math.Abs(anchors[1].Time-anchors[0].Time);
             // Duration is in seconds. For example, 5400 gives "1.5 h".
@@ -303,7 +303,7 @@ internal sealed class DrawingArtwork {
             }
             result.Label(new Point(Point(1).X,Point(1).Y+12),Number(anchors[1].Price)+" · "+status,true); return result;
         }
-        if(tool==ChartDrawingTool.BarPattern)
+        if(tool==ChartDrawingTool.BarsPattern)
         {
             var firstBar=System.Math.Clamp((int)System.Math.Round(start),0,bars.Count-1);
             // Uses up to 24 bars ending at the start bar as shape samples, cycled in order.

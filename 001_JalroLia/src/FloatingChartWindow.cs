@@ -130,15 +130,15 @@ internal sealed class FloatingChartWindow : Window
         ToolTipService.SetToolTip(crosshair, "Crosshair (middle-click). Scroll up to zoom in, down to zoom out.");
         // Both handlers pass the current check state, so the pane gets no drawing tool with the
         // crosshair either on or off.
-        crosshair.Checked += (_, _) => Pane.SetDrawingTool(ChartDrawingTool.None, crosshair.IsChecked.GetValueOrDefault());
-        crosshair.Unchecked += (_, _) => Pane.SetDrawingTool(ChartDrawingTool.None, crosshair.IsChecked.GetValueOrDefault());
+        crosshair.Checked += (_, _) => Pane.SetDrawingTool(ChartDrawingTool.Crosshair, crosshair.IsChecked.GetValueOrDefault());
+        crosshair.Unchecked += (_, _) => Pane.SetDrawingTool(ChartDrawingTool.Crosshair, crosshair.IsChecked.GetValueOrDefault());
         // A middle-click in the pane flips the toggle, which then goes through the Checked and
         // Unchecked handlers.
         Pane.CrosshairToggleRequested += () => crosshair.IsChecked = !crosshair.IsChecked.GetValueOrDefault();
         _bar.Children.Add(crosshair);
         var drawings = new MenuFlyout();
         drawings.Items.Add(ChartMenu.Action("Pointer / Pan", "pointer", Pane.SetPointerMode, true));
-        drawings.Items.Add(ChartMenu.Action("Crosshair", ChartMenu.DrawingIcon(ChartDrawingTool.None), SetCrosshair, true));
+        drawings.Items.Add(ChartMenu.Action("Crosshair", ChartMenu.DrawingIcon(ChartDrawingTool.Crosshair), SetCrosshair, true));
         ChartDrawingMenus.PopulateStrip(basic, SetDrawingMode);
         ChartDrawingMenus.Populate(drawings.Items, SetDrawingMode);
         _bar.Children.Add(new DropDownButton { Content = "Draw", Flyout = drawings });
@@ -196,7 +196,7 @@ internal sealed class FloatingChartWindow : Window
             var drawingTool = Pane.DrawingsOverlay;
             // Esc first cancels an active drawing tool and only then leaves full screen. If
             // neither applies, the key stays unhandled.
-            if (drawingTool is { Tool: not ChartDrawingTool.None })
+            if (drawingTool is { Tool: not ChartDrawingTool.Crosshair })
             {
                 Pane.SetPointerMode();
                 args.Handled = true;

@@ -362,7 +362,7 @@ namespace JalroLia
 	        internal void ToggleCrosshair()
             {
                 if (pane is null) {
-                    owner.SelectDrawingTool(ChartDrawingTool.None);
+                    owner.SelectDrawingTool(ChartDrawingTool.Crosshair);
                     return;
                 }
                 pane.ToggleCrosshair();

@@ -175,7 +175,7 @@ public sealed partial class MainWindow
         flyout.Items.Add(tradingMenu);
         flyout.Items.Add(new MenuFlyoutSeparator());
 
-        flyout.Items.Add(ChartMenu.Action("Pointer / Pan", "pointer", () => pane.ActivateDrawingTool(ChartDrawingTool.None), true));
+        flyout.Items.Add(ChartMenu.Action("Pointer / Pan", "pointer", () => pane.ActivateDrawingTool(ChartDrawingTool.Crosshair), true));
         flyout.Items.Add(ChartMenu.Action("Crosshair", ChartMenu.DrawingIcon(ChartDrawingTool.Crosshair),
             () => pane.ActivateDrawingTool(ChartDrawingTool.Crosshair), true));
         var drawing = ChartMenu.Group("Drawing Tools", "line");

@@ -24,7 +24,7 @@ public sealed partial class MainWindow
         pane.ActivateRequested += () => { ActivateChartCell(cell); };
         pane.CloseRequested += () => { CloseChartCell(cell.Id); };
         pane.DetachRequested += () => { DetachChartCell(cell); };
-        pane.CrosshairToggleRequested += () => { SelectDrawingTool(ChartDrawingTool.Pointer); };
+        pane.CrosshairToggleRequested += () => { SelectDrawingTool(ChartDrawingTool.Crosshair); };
         pane.ChartMenuRequested += (anchor, point) => ShowChartMenuAsync(anchor, point, pane.Host, cell.Symbol, pane);
         pane.CrosshairChanged += time => { SyncLinkedCrosshair(cell.Id, time); };
         pane.SetWorkspaceCrosshair(_showChartCrosshair, _linkedCrosshairs);

@@ -53,7 +53,7 @@ public sealed partial class MainWindow
         if (_crosshairOverlay is null) return;
         // An active drawing tool forces the crosshair visible even when the crosshair setting and
         // linked crosshairs are off.
-        var drawing = !_showChartCrosshair && !_linkedCrosshairs && _drawingOverlay is { Tool: not ChartDrawingTool.None };
+        var drawing = !_showChartCrosshair && !_linkedCrosshairs && _drawingOverlay is { Tool: not ChartDrawingTool.Crosshair };
         _crosshairOverlay.Move(point, _showChartCrosshair || _linkedCrosshairs || drawing);
     }
 
@@ -151,7 +151,7 @@ public sealed partial class MainWindow
         // without starting a gesture.
         if (point.Properties.PointerUpdateKind == Microsoft.UI.Input.PointerUpdateKind.MiddleButtonPressed)
         {
-            SelectDrawingTool(ChartDrawingTool.None);
+            SelectDrawingTool(ChartDrawingTool.Crosshair);
             _crosshairOverlay?.Move(
                 point.Position, _showChartCrosshair || _linkedCrosshairs);
             e.Handled = true;

@@ -287,9 +287,9 @@ public sealed partial class MainWindow : Window
         // so only one surface draws at a time.
         _drawingPane = pane;
         if (pane is not null)
-            _drawingOverlay?.SetTool(ChartDrawingTool.None);
+            _drawingOverlay?.SetTool(ChartDrawingTool.Crosshair);
         foreach (SecondaryChartPane other in _gridPanes.Values.Where(other => other != pane))
-            other.SetDrawingTool(ChartDrawingTool.None, false);
+            other.SetDrawingTool(ChartDrawingTool.Crosshair, false);
     }
 
     /// <summary>
@@ -310,9 +310,9 @@ public sealed partial class MainWindow : Window
         // UpdateCrosshairMode writing back the same IsChecked value.
         if (_showChartCrosshair == show)
             return;
-        _drawingOverlay?.SetTool(ChartDrawingTool.None);
+        _drawingOverlay?.SetTool(ChartDrawingTool.Crosshair);
         foreach (SecondaryChartPane pane in _gridPanes.Values)
-            pane.SetDrawingTool(ChartDrawingTool.None, false);
+            pane.SetDrawingTool(ChartDrawingTool.Crosshair, false);
         _showChartCrosshair = show;
         SyncDrawingToolButtons(null);
         UpdateCrosshairMode();
@@ -325,9 +325,9 @@ public sealed partial class MainWindow : Window
 
     private void SetPointerMode()
     {
-        _drawingOverlay?.SetTool(ChartDrawingTool.None);
+        _drawingOverlay?.SetTool(ChartDrawingTool.Crosshair);
         foreach (SecondaryChartPane pane in _gridPanes.Values)
-            pane.SetDrawingTool(ChartDrawingTool.None, false);
+            pane.SetDrawingTool(ChartDrawingTool.Crosshair, false);
         _showChartCrosshair = false;
         SyncDrawingToolButtons(null);
         UpdateCrosshairMode();
@@ -340,9 +340,9 @@ public sealed partial class MainWindow : Window
             pane.SetDrawingTool(tool, false);
         // Choosing None toggles the crosshair, and picking any real tool turns it off; Alt+C
         // relies on this toggle.
-        _showChartCrosshair = tool == ChartDrawingTool.None && !_showChartCrosshair;
+        _showChartCrosshair = tool == ChartDrawingTool.Crosshair && !_showChartCrosshair;
         UpdateCrosshairMode();
-        SyncDrawingToolButtons(tool != ChartDrawingTool.None ? tool : null);
+        SyncDrawingToolButtons(tool != ChartDrawingTool.Crosshair ? tool : null);
     }
 
     private void UpdateCrosshairMode()
@@ -419,7 +419,7 @@ public sealed partial class MainWindow : Window
         }
         else if (alt && args.Key == VirtualKey.C)
         {
-            SelectDrawingTool(ChartDrawingTool.None);
+            SelectDrawingTool(ChartDrawingTool.Crosshair);
             args.Handled = true;
         }
         else if (args.Key == VirtualKey.Delete)
@@ -435,8 +435,8 @@ public sealed partial class MainWindow : Window
         {
             // Escape is only consumed when there is a crosshair or an active tool to leave.
             if (_showChartCrosshair ||
-                _drawingOverlay is { Tool: not ChartDrawingTool.None } ||
-                _gridPanes.Values.Any(pane => pane.DrawingsOverlay is { Tool: not ChartDrawingTool.None }))
+                _drawingOverlay is { Tool: not ChartDrawingTool.Crosshair } ||
+                _gridPanes.Values.Any(pane => pane.DrawingsOverlay is { Tool: not ChartDrawingTool.Crosshair }))
             {
                 SetPointerMode();
                 args.Handled = true;

@@ -125,7 +125,7 @@ internal sealed class ScriptedRun
     /// <summary>Draws, aims, moves and abandons a trend line the way a pointer does.</summary>
     private async Task DrawingLiveChecksAsync(ChartDrawingOverlay drawings)
     {
-        drawings.SetTool(ChartDrawingTool.TrendLine);
+        drawings.SetTool(ChartDrawingTool.Trendline);
         Check(drawings.Begin(At(200, 300)), "a trendline drag starts on the chart");
         drawings.Move(At(340, 303));
         drawings.Move(At(480, 305));
@@ -162,7 +162,7 @@ internal sealed class ScriptedRun
         CaptureWindow(Path.Combine(_options.OutDir, "preview-drawing-level-1440x900.png"));
 
         // The pointer tool aims a line by one of its ends.
-        drawings.SetTool(ChartDrawingTool.Pointer);
+        drawings.SetTool(ChartDrawingTool.Crosshair);
         await Task.Delay(250);
         // (480, 300) is the stored line's right end. Dragging it to (520, 240) should leave the
         // left end at (200, 300).
@@ -238,7 +238,7 @@ internal sealed class ScriptedRun
         {
             new(0, 100), new(1, 200), new(2, 150), new(3, 225), new(4, 125)
         };
-        foreach (var tool in new[] { ChartDrawingTool.XabcdPattern, ChartDrawingTool.CypherPattern })
+        foreach (var tool in new[] { ChartDrawingTool.Xabcd, ChartDrawingTool.Cypher })
         {
             var drawing = new ChartDrawing(Guid.NewGuid(), tool, harmonicAnchors, null, null);
             var artwork = DrawingArtwork.Make(tool, harmonicPoints, 400, 300, drawing, null);
@@ -252,7 +252,7 @@ internal sealed class ScriptedRun
                   && artwork.Strokes.Count(s => !s.Dotted && !s.Filled && s.Points.SequenceEqual(harmonicPoints)) == 1,
                 $"{tool} renders four dotted guides, four solid legs and two borderless triangle fills");
 
-            string[] labels = tool == ChartDrawingTool.XabcdPattern
+            string[] labels = tool == ChartDrawingTool.Xabcd
                 ? new[] { "AB/XA 0.5", "BC/AB 1.5", "CD/BC 1.333", "AD/XA 0.75" }
                 : new[] { "AB/XA 0.5", "XC/XA 1.25", "CD/BC 1.333", "CD/XC 0.8" };
             Check(artwork.Captions.Where(c => c.Centered).Select(c => c.Text).SequenceEqual(labels),
@@ -262,9 +262,9 @@ internal sealed class ScriptedRun
         // One tool per placement style, each placed and stored the way the chart places it.
         ChartDrawingTool[] stageTools =
         {
-            ChartDrawingTool.XabcdPattern, ChartDrawingTool.CypherPattern, ChartDrawingTool.Fibonacci,
-            ChartDrawingTool.ExtendedFibonacci, ChartDrawingTool.ElliottImpulseWave, ChartDrawingTool.Triangle,
-            ChartDrawingTool.AbcdPattern, ChartDrawingTool.GartleyPattern, ChartDrawingTool.Text
+            ChartDrawingTool.Xabcd, ChartDrawingTool.Cypher, ChartDrawingTool.Fibonacci,
+            ChartDrawingTool.Fibonacci, ChartDrawingTool.Impulse, ChartDrawingTool.Triangle,
+            ChartDrawingTool.Abcd, ChartDrawingTool.Xabcd, ChartDrawingTool.Text
         };
         foreach (var tool in stageTools)
         {
@@ -701,7 +701,7 @@ internal sealed class ScriptedRun
         var workspaceDrawings = _window.WorkspaceDrawings;
         if (workspaceDrawings is not null)
         {
-            workspaceDrawings.SetTool(ChartDrawingTool.TrendLine);
+            workspaceDrawings.SetTool(ChartDrawingTool.Trendline);
             Check(workspaceDrawings.Begin(new Windows.Foundation.Point(420, 265))
                   && workspaceDrawings.End(new Windows.Foundation.Point(610, 180)),
                 "chart accepts a trendline gesture");
@@ -712,7 +712,7 @@ internal sealed class ScriptedRun
             await DrawingLiveChecksAsync(workspaceDrawings);
             // The last tool placed in the extended checks is Text. This passes only if finishing a
             // shape hands the pointer back.
-            Check(workspaceDrawings.Tool == ChartDrawingTool.Pointer, "the pointer is back in hand once a shape is finished");
+            Check(workspaceDrawings.Tool == ChartDrawingTool.Crosshair, "the pointer is back in hand once a shape is finished");
 
             Check(_window.TradeRowsTrackedForTests >= 3 && _window.TradeColumnDriftForTests() < 0.6,
                 $"every Trade row shares the header's columns ({_window.TradeRowsTrackedForTests} rows, worst drift {_window.TradeColumnDriftForTests():0.0} px)");
@@ -738,7 +738,7 @@ internal sealed class ScriptedRun
             if (_window.OpenNewOrderDialogForTests is { } ticket) DismissUsingCaption(ticket);
             await Task.Delay(400);
             Check(_window.OpenNewOrderDialogForTests is null, "the New Order caption closes the ticket");
-            workspaceDrawings.SetTool(ChartDrawingTool.Pointer);
+            workspaceDrawings.SetTool(ChartDrawingTool.Crosshair);
         }
 
         var colors = _window.BuildChartColorsDialog();

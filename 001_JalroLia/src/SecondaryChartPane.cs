@@ -226,7 +226,7 @@ internal sealed class SecondaryChartPane : Grid, IDisposable
         _drawings?.SetTool(tool);
         // For the pointer tool, an explicit value wins; otherwise the crosshair flips. Every other
         // tool turns it off.
-        _showCrosshair = tool == ChartDrawingTool.Pointer ? showCrosshair ?? !_showCrosshair : false;
+        _showCrosshair = tool == ChartDrawingTool.Crosshair ? showCrosshair ?? !_showCrosshair : false;
         _crosshair.Hide();
     }
 
@@ -234,7 +234,7 @@ internal sealed class SecondaryChartPane : Grid, IDisposable
     internal void ToggleCrosshair()
     {
         if (CrosshairToggleRequested != null) { CrosshairToggleRequested(); return; }
-        SetDrawingTool(ChartDrawingTool.Pointer);   //  standalone pane: own the crosshair mode
+        SetDrawingTool(ChartDrawingTool.Crosshair);   //  standalone pane: own the crosshair mode
     }
 
     internal void SetPointerMode()
@@ -242,7 +242,7 @@ internal sealed class SecondaryChartPane : Grid, IDisposable
         // Turning off through ToggleCrosshair lets a listening workspace update too; the forced
         // false then settles the local state.
         if (_showCrosshair) ToggleCrosshair();
-        SetDrawingTool(ChartDrawingTool.Pointer, false);
+        SetDrawingTool(ChartDrawingTool.Crosshair, false);
     }
 
     //  Workspace pushes its crosshair state here.
@@ -433,7 +433,7 @@ internal sealed class SecondaryChartPane : Grid, IDisposable
             _pointer = point;
         }
         else _crosshair.Move(point, _showCrosshair || _workspaceCrosshair || _linkedCrosshair
-            || (_drawings != null && _drawings.Tool != ChartDrawingTool.Pointer));
+            || (_drawings != null && _drawings.Tool != ChartDrawingTool.Crosshair));
     }
 
     void OnReleased(object sender, PointerRoutedEventArgs args)
