@@ -31,7 +31,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
         _canvas = canvas;
         _chart = chart;
         _candles = candles;
-        _store = store ?? new ChartDrawingStore();
+        _store = store ?? new ChartDrawingStore(null);
         _timer = canvas.DispatcherQueue.CreateTimer();
         // 66 ms gives about 15 refreshes a second, so drawings keep up with scrolling and zooming
         // while the pointer is idle.
@@ -413,6 +413,12 @@ internal sealed class ChartDrawingOverlay : IDisposable
             Refresh();
         }
     }
+    /// <summary>The id of the drawing under the point, topmost first; null over empty chart.</summary>
+    internal Guid? DrawingAt(Point point) => HitDrawing(point)?.Drawing.Id;
+
+    /// <summary>Whether a click here belongs to the overlay: a tool is active or a drawing is hit.</summary>
+    internal bool UsesPoint(Point point) => Tool != ChartDrawingTool.Crosshair || DrawingAt(point) is not null;
+
     internal bool DeleteSelected()
     {
         if (_selected is not { } id) return false;

@@ -39,7 +39,7 @@ public sealed class ChartQuickTradePanel : Canvas
                     break;
                 case nameof(TerminalState.TicketSubmissionBlocked):
                 case nameof(TerminalState.IsConnectedForTrading):
-                case nameof(TerminalState.Status):
+                case nameof(TerminalState.SessionStatus):
                     RefreshCards();
                     break;
             }

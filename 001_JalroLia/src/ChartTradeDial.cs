@@ -67,7 +67,7 @@ internal sealed class ChartTradeDial : Canvas
             var hover = Res("MxSurfaceRaised");
             // Each segment covers a quarter turn around its centre angle, trimmed by Gap degrees
             // at both ends, so neighbours sit 3.2° apart; centre 270 gives 226.6° to 313.4°.
-            var shape = new Path { Data = Segment(centre - 360.0 / 4 / 2 + Gap, centre + 360.0 / 4 / 2 - Gap), Fill = rest };
+            var shape = new Microsoft.UI.Xaml.Shapes.Path { Data = Segment(centre - 360.0 / 4 / 2 + Gap, centre + 360.0 / 4 / 2 - Gap), Fill = rest };
             ToolTipService.SetToolTip(shape, description);
             AutomationProperties.SetName(shape, description);
             shape.PointerEntered += (_, _) => shape.Fill = hover;

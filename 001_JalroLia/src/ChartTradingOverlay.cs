@@ -223,7 +223,7 @@ internal sealed class ChartTradingOverlay : IDisposable
                 lane.Live.Text = liveRow.UnrealizedPnl;
                 lane.Live.Foreground = Application.Current.Resources[liveRow.PnlTone switch
                 {
-                    PnlTone.Positive => "MxProfit", PnlTone.Negative => "MxLoss", _ => "MxSecondaryText"
+                    PnlTone.Profit => "MxProfit", PnlTone.Loss => "MxLoss", _ => "MxSecondaryText"
                 }] as Brush;
             }
             var y = ys[i];

@@ -330,7 +330,7 @@ internal sealed class DrawingArtwork {
             return result;
         }
         if(range==null || (indices.Length==1 && start>bars.Count-1)){result.Label(Point(0),"Outside loaded bars",true);return result;}
-        var first=range?.First ?? 0,last=range?.Last ?? bars.Count-1;
+        int first=range?.First ?? 0,last=range?.Last ?? bars.Count-1;
         if(tool==ChartDrawingTool.GhostFeed)
         {
             // Thins the copy so there is roughly one candle per pixel column. For example, 3000

@@ -8,7 +8,7 @@ public static class ChartDrawingVolume
     /// rounded and clamped to the bars. With 5 bars, 7.6 and -3 give (0, 4), while 10 and 12 give
     /// null.
     /// </summary>
-    public static (int Low, int High)? Range(IReadOnlyList<SmoothedCandle> bars, double first, double last)
+    public static (int First, int Last)? Range(IReadOnlyList<SmoothedCandle> bars, double first, double last)
     {
         if (bars.Count == 0 || !double.IsFinite(first) || !double.IsFinite(last)) return null;
         double low = Math.Max(0, Math.Round(Math.Min(first, last)));
@@ -21,7 +21,7 @@ public static class ChartDrawingVolume
     /// and later bars without volume repeat the running value. Typical price 9 at volume 100, then
     /// 12 at 300, yields 9, then 11.25.
     /// </summary>
-    public static IEnumerable<(int Index, double Price)> Vwap(IReadOnlyList<SmoothedCandle> bars, int start, int end)
+    public static IEnumerable<(int Bar, double Value)> Vwap(IReadOnlyList<SmoothedCandle> bars, int start, int end)
     {
         double cumulative = 0, volume = 0;
         for (int index = start; index <= end; index++)
@@ -41,7 +41,7 @@ public static class ChartDrawingVolume
     /// in each. With low 100, high 112 and 24 bins (step 0.5), a 101–102 bar of volume 60 adds 30
     /// to bins 2 and 3.
     /// </summary>
-    public static (double Low, double High, double[] Counts)? Profile(IReadOnlyList<SmoothedCandle> bars, int start, int end, int bins = 24)
+    public static (double Low, double High, double[] Bins)? Profile(IReadOnlyList<SmoothedCandle> bars, int start, int end, int bins = 24)
     {
         static bool Usable(SmoothedCandle candle) => candle.Volume > 0 && double.IsFinite(candle.Volume) &&
             double.IsFinite(candle.Low) && double.IsFinite(candle.High) && candle.High >= candle.Low;
