@@ -39,7 +39,7 @@ internal static class ChartDrawingMenus
             // foreach gives each iteration its own variable, so each item's lambda selects its own
             // tool.
             var item = ChartMenu.Action(tool.Name, ChartMenu.DrawingIcon(tool.Tool), () => select(tool.Tool), true);
-            // Enum member names become test ids, for example "draw.Ray", so renaming a member
+            // Enum member names become test ids, for example "draw.Trendline", so renaming a member
             // breaks UI tests that look up that id.
             AutomationProperties.SetAutomationId(item, "draw." + tool.Tool);
             if (tool.Tool is ChartDrawingTool.FixedVolume or ChartDrawingTool.AnchoredVolume)
@@ -74,7 +74,7 @@ internal static class ChartDrawingMenus
             };
             ToolTipService.SetToolTip(button, group.Key);
             AutomationProperties.SetName(button, group.Key);
-            // Keyed on the first member, for example "drawing.group.TimeEvent". Moving a different
+            // Keyed on the first member, for example "drawing.group.LongPosition". Moving a different
             // tool to the front of a family changes this id.
             AutomationProperties.SetAutomationId(button, "drawing.group." + group.First().Tool);
             strip.Children.Add(button);

@@ -667,7 +667,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
     private void DrawShape(ChartDrawingTool tool, Point[] points, Brush brush, bool selected, bool dashed,
         double width, double height, ChartDrawing? drawing = null, DrawingArtwork? data = null)
     {
-        // Tools declared after `FibRetracement` are drawn as artwork, and earlier ones as
+        // Tools declared after `Fibonacci` are drawn as artwork, and earlier ones as
         // segments. `HitDrawing` relies on the same enum order.
         if (tool > ChartDrawingTool.Fibonacci)
         {
@@ -855,7 +855,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
         // A tool ends after placing one drawing.
         Tool = ChartDrawingTool.Crosshair;
         ToolEnded?.Invoke();
-        // Annotations other than `DataTable` are stored only once their text is confirmed.
+        // Annotations other than `Table` are stored only once their text is confirmed.
         if (ChartDrawingCatalog.IsAnnotation(drawing.Tool) && drawing.Tool != ChartDrawingTool.Table)
             _ = EditTextAsync(drawing, true);
         else StoreDrawing(drawing);
