@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using Microsoft.UI.Windowing;
+using JalroLia.State;
 using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Media;
 using Windows.ApplicationModel;
 
@@ -39,6 +41,24 @@ public partial class App : Application
         }
         Window.Activate();
     }
+}
+
+/// <summary>
+/// The App resource "PnlToneBrush": the brush for a row's PnlTone in bindings, as the chart's trade
+/// lanes colour it — profit, loss, else secondary text.
+/// </summary>
+public sealed class PnlToneBrushConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, string language) =>
+        Application.Current.Resources[value switch
+        {
+            PnlTone.Profit => "MxProfit",
+            PnlTone.Loss => "MxLoss",
+            _ => "MxSecondaryText",
+        }];
+
+    public object ConvertBack(object value, Type targetType, object parameter, string language) =>
+        throw new NotSupportedException();
 }
 
 public sealed class LaunchOptions

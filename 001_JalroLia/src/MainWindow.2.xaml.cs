@@ -10,6 +10,7 @@ using Microsoft.UI.Input;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Sylerex.Desktop.V1;
 using Microsoft.UI.Xaml.Media;
@@ -58,10 +59,9 @@ public sealed partial class MainWindow : Window
         SecondaryChartPane? pane)
     {
         var flyout = new MenuFlyout();
-        flyout.Items.Add(ChartMenu.Section(symbol));
-        // A secondary pane supplies its own timeframe list; otherwise the host chart's list is
-        // used.
-        string[] timeframes = pane?.Timeframes() ?? host.GetTimeframes();
+        flyout.Items.Add(new MenuFlyoutItem { Text = symbol, IsEnabled = false });
+        // For a secondary pane the host is that pane's own chart, so it supplies the list.
+        string[] timeframes = host.GetTimeframes();
         // Also counts as pane-front when the host's front region is the pane and the click landed
         // in that region.
         var isPaneFront = pane is not null ||
@@ -91,8 +91,8 @@ public sealed partial class MainWindow : Window
                     State.SelectedSymbolId != symbol)
                     return;
             }
-            else if (!ReferenceEquals(pane, _secondaryPane) ||
-                     pane.Symbol != symbol)
+            else if (!ReferenceEquals(pane, LivePane(pane)) ||
+                     pane.Cell.Symbol != symbol)
                 return;
             SetChartInterval(chosen, host);
             // Only a secondary pane needs the chart control resynced after its interval changes.
@@ -102,7 +102,7 @@ public sealed partial class MainWindow : Window
         bool loading = (pane?.Host ?? host)?.TimeframesLoading == true;
         foreach (string timeframe in loading ? ["Loading"] : timeframes)
         {
-            var item = ChartMenu.Item(timeframe);
+            var item = new ToggleMenuFlyoutItem { Text = timeframe };
             item.DataContext = timeframe;
             item.Click += selectTimeframe;
             // Ordinal match against the host's current interval, so only an exact string gets the
@@ -138,9 +138,8 @@ public sealed partial class MainWindow : Window
                 () => _drawingOverlay.AdjustHitBox(clicked, -2)));
             flyout.Items.Add(ChartMenu.Action(
                 "Delete Overlapped Drawing",
-                "x",
-                () => _drawingOverlay.DeleteDrawing(clicked),
-                danger: true));
+                ChartMenu.Icon("x", "coral"),
+                () => _drawingOverlay.DeleteDrawing(clicked)));
         }
         // During primary/secondary drag-drop, keep the menu available with
         // reorder-only actions even if chart data could not query a timeframe.
@@ -148,7 +147,7 @@ public sealed partial class MainWindow : Window
         if (timeframes.Length == 0 && pane is null)
             return;
         flyout.Items.Add(new MenuFlyoutSeparator());
-        flyout.Items.Add(ChartMenu.Header("Drawing tools"));
+        flyout.Items.Add(new MenuFlyoutItem { Text = "Drawing tools", IsEnabled = false });
         // Each entry is (kind, icon, title). The kind is the string the host uses as its tool id.
         // Two kinds come from nameof, so they follow the DrawingKind member names.
         var tools = new[]
@@ -174,8 +173,8 @@ public sealed partial class MainWindow : Window
                     State.SelectedSymbolId != symbol)
                     return;
             }
-            else if (!ReferenceEquals(pane, _secondaryPane) ||
-                     pane.Symbol != symbol)
+            else if (!ReferenceEquals(pane, LivePane(pane)) ||
+                     pane.Cell.Symbol != symbol)
                 return;
             SetDrawingTool(tool, host);
             if (pane is not null) SyncChartControl();
@@ -185,29 +184,78 @@ public sealed partial class MainWindow : Window
             var isSelected = string.Equals(selected, kind, StringComparison.Ordinal);
             // A tab separates the title from the marker; unselected tools get a space instead of
             // "Selected".
-            var item = ChartMenu.Item($"{title}\t{(isSelected ? "Selected" : " ")}");
+            var item = new MenuFlyoutItem { Text = $"{title}\t{(isSelected ? "Selected" : " ")}" };
             item.Icon = ChartMenu.Icon(icon, "primary");
             item.DataContext = kind;
             item.Click += selectTool;
             flyout.Items.Add(item);
         }
         var remove = ChartMenu.Action(
-            "Remove Chart Lines", "slash",
+            "Remove Chart Lines", ChartMenu.Icon("slash", "coral"),
             // The flyout can remain alive across symbol switches. Clear
             // only for the exact symbol being acted on, never whichever
             // symbol a button happens to remember after that switch.
             () => (pane?.Host ?? host)
                 .ClearDrawingsForSymbol(symbol,
-                    pane is null ? null : DrawingPaneKey(pane)),
-            danger: true);
+                    pane is null ? null : DrawingPaneKey(pane)));
         ((MenuFlyoutItem)remove).DataContext = pane is null
             ? null
             : DrawingPaneKey(pane);
         flyout.Items.Add(remove);
-        await flyout.ShowAtAsync(
+        flyout.ShowAt(
             anchor,
             new FlyoutShowOptions { Position = point });
     }
+
+    /// <summary>
+    /// The pane installed for the cell now, in the grid or a chart window. A menu opened on a pane
+    /// that has since been rebuilt or removed no longer matches it.
+    /// </summary>
+    private SecondaryChartPane? LivePane(SecondaryChartPane pane) =>
+        _gridPanes.GetValueOrDefault(pane.Cell.Id) ?? _chartWindows.GetValueOrDefault(pane.Cell.Id)?.Pane;
+
+    /// <summary>The chart menu's swap: a grid pane becomes the primary chart, a chart window docks back into the grid.</summary>
+    private void SwapPane(SecondaryChartPane pane)
+    {
+        if (_gridPanes.ContainsKey(pane.Cell.Id)) ActivateChartCell(pane.Cell);
+        else if (_chartWindows.GetValueOrDefault(pane.Cell.Id) is { } window) DockChartWindow(window);
+    }
+
+    /// <summary>
+    /// The chart menu's timeframe: the primary chart switches the selected timeframe, a grid pane's
+    /// cell takes the new scope (SyncChartControl then rebuilds its pane).
+    /// </summary>
+    private void SetChartInterval(string timeframe, ChartHost host)
+    {
+        if (ReferenceEquals(host, _chart))
+        {
+            OnTimeframeButton(timeframe);
+            return;
+        }
+        var index = _chartCells.FindIndex(cell => ReferenceEquals(_gridPanes.GetValueOrDefault(cell.Id)?.Host, host));
+        if (index >= 0) _chartCells[index] = _chartCells[index].WithScope(_chartCells[index].Symbol, timeframe);
+    }
+
+    private void SyncChartControl() => UpdateChartGrid();
+
+    /// <summary>
+    /// The chart menu's drawing tool on the chart the menu belongs to. A kind that names a
+    /// ChartDrawingTool (case and dashes aside, so "trend-line" is Trendline) selects that tool;
+    /// any other kind returns the chart to the pointer.
+    /// </summary>
+    private void SetDrawingTool(string tool, ChartHost host)
+    {
+        var known = Enum.TryParse(tool.Replace("-", ""), true, out ChartDrawingTool drawing);
+        var pane = _gridPanes.Values.Concat(_chartWindows.Values.Select(window => window.Pane))
+            .FirstOrDefault(candidate => ReferenceEquals(candidate.Host, host));
+        if (pane is not null && known) pane.SetDrawingTool(drawing);
+        else if (pane is not null) pane.SetPointerMode();
+        else if (known) SelectDrawingTool(drawing);
+        else SetPointerMode();
+    }
+
+    /// <summary>The key a pane's drawings are kept under: its cell's id.</summary>
+    private static string DrawingPaneKey(SecondaryChartPane pane) => pane.Cell.Id.ToString();
 
     private void OnPositionRightTapped(object sender, RightTappedRoutedEventArgs args)
     {
@@ -219,7 +267,7 @@ public sealed partial class MainWindow : Window
         // separately on the trading connection and the quick-trade symbol list.
         var tradable = CanOpenRowDialog(row.PositionId);
         flyout.Items.Add(ChartMenu.Action(
-            "New Order…", "plus", () => ShowTicketForSymbol(row.Symbol),
+            "New Order…", "plus", () => OpenMarketTicketForSymbol(row.Symbol),
             State.IsConnectedForTrading &&
             State.QuickTradeSymbols.Contains(row.Symbol)));
         var modify = new MenuFlyoutItem
@@ -238,7 +286,7 @@ public sealed partial class MainWindow : Window
             DataContext = row,
             IsEnabled = tradable,
         };
-        close.Click += (_, _) => ShowCloseConfirmation(row.PositionId);
+        close.Click += new PositionRowActions { owner = this, row = row }.OnClose;
         flyout.Items.Add(close);
         // The position is taken relative to the tapped row, so the menu opens at the cursor.
         flyout.ShowAt(sender as FrameworkElement, new FlyoutShowOptions
@@ -253,7 +301,7 @@ public sealed partial class MainWindow : Window
         if (!State.IsConnectedForTrading ||
             !State.QuickTradeSymbols.Contains(symbol))
             return;
-        OpenChartSymbol(symbol, activateChart: true);
+        OpenChartSymbol(symbol, true);
         // If the chart did not end up on this symbol, no ticket opens, so it never targets a
         // different symbol.
         if (State.SelectedSymbolId != symbol)
@@ -472,7 +520,7 @@ public sealed partial class MainWindow : Window
         });
         var noticeText = new StackPanel { Spacing = 2 };
         noticeText.Children.Add(ClassicUi.Text(
-            "Save these now. They are shown once.", 13, emphasis: true));
+            "Save these now. They are shown once.", 13, bold: true));
         noticeText.Children.Add(ClassicUi.Body(
             "Sylerex does not keep the secret. Closing this window "
                 + "clears it; if it is lost, rotate or create a new key."));
@@ -662,7 +710,7 @@ public sealed partial class MainWindow : Window
             entry.Manage.Content = basket is null ? "Create…" : "Manage…";
             // Close is enabled only when this symbol has positions to close.
             entry.Close.IsEnabled = State.PositionsToClose(
-                PositionCloseFilter.Symbol, symbol).Any();
+                PositionCloseFilter.All, symbol).Any();
         }
     }
 }

@@ -46,7 +46,7 @@ namespace JalroLia
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 Padding = new Thickness(5d, 3d, 5d, 3d),
             };
-            closeAll.Click += async (_, _) => await ConfirmSymbolClose(symbol);
+            closeAll.Click += async (_, _) => await ConfirmClosePositionsAsync(symbol);
             actions.Children.Add(manage);
             actions.Children.Add(closeAll);
             return new BasketCardEntry(new BasketSummaryCard(symbol, actions), manage, closeAll);
@@ -90,25 +90,13 @@ namespace JalroLia
         /// </summary>
         internal ContentDialog BuildChartColorsDialog()
         {
-            // The theme is fixed when the dialog is built. Every Get and Set in this dialog
-            // targets that theme's store, even if the app theme changes.
+            // The theme is fixed when the dialog is built. Every read and write in this dialog
+            // targets that theme's colours, even if the app theme changes.
             var dark = DialogTheme == ElementTheme.Dark;
             ComboBox? fieldPicker = null;
             ComboBox? style = null;
             ComboBox? priceLine = null;
             ColorPicker? color = null;
-            var refreshing = false;
-            void Refresh()
-            {
-                // Set while the picker is filled from the store, so ColorChanged does not write
-                // that value back. The finally block clears it even if Get throws.
-                refreshing = true;
-                // SelectedIndex is -1 with no selection, so it is clamped into the field table.
-                ChartColors.Field field = ChartColors.Fields[fieldPicker is null ? 0 : Math.Clamp(fieldPicker.SelectedIndex, 0, ChartColors.Fields.Length - 1)];
-                color!.IsEnabled = true;
-                try { color.Color = _chartColors.Get(dark, field); }
-                finally { refreshing = false; }
-            }
             fieldPicker = new ComboBox
             {
                 Header = "Chart element",
@@ -156,74 +144,24 @@ namespace JalroLia
                 CloseButtonText = "Done",
                 Content = body,
             };
+            // The controls and the dialog's theme go to one ChartColorsDialog, whose handlers
+            // read and write the colours, apply them to the charts and save them on close.
+            var colors = new ChartColorsDialog { owner = this, dark = dark, fieldPicker = fieldPicker, style = style, priceLine = priceLine, color = color };
             // The first field is loaded before SelectionChanged is subscribed, so the initial
             // selection does not refresh twice.
             fieldPicker.SelectedIndex = 0;
-            Refresh();
-            fieldPicker.SelectionChanged += (_, _) => Refresh();
-            style.SelectionChanged += (_, _) =>
-            {
-                if (refreshing)
-                    return;
-                var value = ((string)style.SelectedItem) switch
-                {
-                    "Dashed" => ChartGridStyle.Dashed,
-                    "Dotted" => ChartGridStyle.Dotted,
-                    _ => ChartGridStyle.Solid,
-                };
-                _chartColors.Set(dark, ChartColors.Field.GridStyle, color!.Color, value);
-                // The chart is re-rendered in the app's current theme, which may differ from the
-                // theme being edited.
-                ApplyChartColors(State.IsDark);
-            };
-            color.ColorChanged += (_, args) =>
-            {
-                if (refreshing || fieldPicker.SelectedIndex is < 0 or >= 9)
-                    return;
-                ChartColors.Field field = ChartColors.Fields[fieldPicker.SelectedIndex];
-                // The grid style is written only by the style picker, so colour changes are
-                // ignored for that field.
-                if (field == ChartColors.Field.GridStyle)
-                    return;
-                _chartColors.Set(dark, field, args.NewColor);
-                ApplyChartColors(State.IsDark);
-            };
-            priceLine.SelectionChanged += (_, _) =>
-            {
-                if (refreshing)
-                    return;
-                _chartColors.Set(dark, ChartColors.Field.PriceLines, color!.Color, PriceLineDisplay: (string)priceLine.SelectedItem == "Bid and ask");
-                ApplyChartColors(State.IsDark);
-            };
-            sylerexColors.Click += (_, _) =>
-            {
-                // The dialog theme is reset to defaults, then Ask and Bid are set to their default
-                // colours.
-                _chartColors.Reset(dark);
-                _chartColors.Set(dark, ChartColors.Field.Ask, ChartColors.Defaults(dark, ChartColors.Field.Ask));
-                _chartColors.Set(dark, ChartColors.Field.Bid, ChartColors.Defaults(dark, ChartColors.Field.Bid));
-                SaveChartColors();
-                ApplyChartColors(State.IsDark);
-                Refresh();
-            };
-            classicColors.Click += (_, _) =>
-            {
-                _chartColors.Set(dark, ChartColors.Field.Ask, ChartColors.Green);
-                _chartColors.Set(dark, ChartColors.Field.Bid, ChartColors.Red);
-                SaveChartColors();
-                ApplyChartColors(State.IsDark);
-                Refresh();
-            };
-            dialog.SecondaryButtonClick += (_, _) =>
-            {
-                _chartColors.Reset(dark);
-                SaveChartColors();
-                ApplyChartColors(State.IsDark);
-                Refresh();
-            };
+            colors.Refresh();
+            fieldPicker.SelectionChanged += colors.OnFieldChanged;
+            style.SelectionChanged += colors.OnGridStyleChanged;
+            color.ColorChanged += colors.OnColorChanged;
+            priceLine.SelectionChanged += colors.OnPriceLineChanged;
+            // The Sylerex palette is the defaults, so it resets the dialog's colours.
+            sylerexColors.Click += colors.OnReset;
+            classicColors.Click += colors.OnClassicColors;
+            dialog.SecondaryButtonClick += colors.OnResetButton;
             // Colour and style edits are not saved as they happen, so closing the dialog persists
             // them.
-            dialog.Closed += (_, _) => SaveChartColors();
+            dialog.Closed += colors.OnClosed;
             return dialog;
         }
 

@@ -147,16 +147,16 @@ namespace JalroLia
             } catch (Exception error) when (error is IOException || error is UnauthorizedAccessException) { RunLog.Line("MScript ledger could not be saved"); }
         }
         void InitializeStatement() {
-            AddChoice(StatementPeriodPicker, "Broker default", JalroLia.State.StatementPeriod.Default);
+            AddChoice(StatementPeriodPicker, "Broker default", JalroLia.State.StatementPeriod.BrokerDefault);
             AddChoice(StatementPeriodPicker, "Today", JalroLia.State.StatementPeriod.Today);
             AddChoice(StatementPeriodPicker, "Last 7 days", JalroLia.State.StatementPeriod.Last7Days);
             AddChoice(StatementPeriodPicker, "Last 30 days", JalroLia.State.StatementPeriod.Last30Days);
             AddChoice(StatementPeriodPicker, "This month", JalroLia.State.StatementPeriod.ThisMonth);
             AddChoice(StatementPeriodPicker, "Last month", JalroLia.State.StatementPeriod.LastMonth);
             AddChoice(StatementFilterPicker, "All entries", JalroLia.State.StatementEntryFilter.All);
-            AddChoice(StatementFilterPicker, "Trades", JalroLia.State.StatementEntryFilter.TradeActivity);
-            AddChoice(StatementFilterPicker, "Deposits & withdrawals", JalroLia.State.StatementEntryFilter.DepositWithdrawal);
-            AddChoice(StatementFilterPicker, "Credit & bonus", JalroLia.State.StatementEntryFilter.CreditBonus);
+            AddChoice(StatementFilterPicker, "Trades", JalroLia.State.StatementEntryFilter.Trades);
+            AddChoice(StatementFilterPicker, "Deposits & withdrawals", JalroLia.State.StatementEntryFilter.Funding);
+            AddChoice(StatementFilterPicker, "Credit & bonus", JalroLia.State.StatementEntryFilter.CreditAndBonus);
             AddChoice(StatementFilterPicker, "Financial", JalroLia.State.StatementEntryFilter.Financial);
             // Index 0 is "Broker default" in one picker and "All entries" in the other, matching
             // the order added above.
@@ -228,8 +228,10 @@ namespace JalroLia
                 var text = ChartScripts.ReadString(JalroLiaInterop.mfx_statement_document(octopus, Path.GetExtension(file.Path).ToLowerInvariant() == ".pdf" ? (byte)1 : (byte)0));
                 if (text == null) throw new InvalidOperationException("the native statement formatter failed");
                 File.WriteAllText(file.Path, text);
-                ShowAlert("Statement", $"Saved {State.StatementRows.Count} entries.", InfoBarSeverity.Success);
+                ShowAlert("Statement", $"Saved {State.StatementRows.Count()} entries.", InfoBarSeverity.Success);
             } catch (Exception error) when (IsLocalIo(error)) { ShowAlert("Statement", $"Could not save: {error.Message}", InfoBarSeverity.Error); }
         }
+        /// <summary>The errors a local file write can meet: I/O and access.</summary>
+        static bool IsLocalIo(Exception error) => error is IOException || error is UnauthorizedAccessException;
     }
 }

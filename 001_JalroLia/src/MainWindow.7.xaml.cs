@@ -102,14 +102,14 @@ public sealed partial class MainWindow : Window
             var cacheDir = System.IO.Path.Combine(stateDir, "CoreCache");
             Directory.CreateDirectory(cacheDir);
             _commander = new CoreClientCommander(
-                coreConfig: new CoreConfig
+                config: new CoreConfig
                 {
                     Platform = "windows",
                     AppVersion = App.ProductVersion,
                     RecordedTapeMode = false,
                     CacheDir = cacheDir,
                 },
-                deliver: ApplyCoreEvent,
+                receive: ApplyCoreEvent,
                 marshal: work => DispatcherQueue.TryEnqueue(() =>
                 {
                     // Events that arrive after the window starts closing are dropped here instead
@@ -224,7 +224,7 @@ public sealed partial class MainWindow : Window
             // Native platform backend — the shell owns these (Core has no lid/resume/wakeup API);
             // it reports state only, Core decides recovery policy.
             _signals = new WindowsSessionSignals(State,
-                apply: action => DispatcherQueue.TryEnqueue(() => action()));
+                marshal: action => DispatcherQueue.TryEnqueue(() => action()));
             // Broker registry before restore.
             State.RefreshBrokerRegistry();
             // Restore the remembered session first (see `State.RestoreFromMarker`).

@@ -190,7 +190,7 @@ public sealed partial class MainWindow
     {
         var haveSymbol = State.SelectedSymbolId != null;
         var canOpen = _chartWindows.Count < 6;
-        MenuAddChart.IsEnabled = State.QuickTradeSymbols.Any() && _chartCells.Count < ChartGridLayouts.Capacity(ChartGridLayout.Abcd);
+        MenuAddChart.IsEnabled = State.QuickTradeSymbols.Any() && _chartCells.Count < ChartGridLayouts.Capacity(ChartGridLayout.TwoByTwo);
         MenuCloseChart.IsEnabled = _chartCells.Count > 1;
         NewChartWindowButton.IsEnabled = MenuNewChartWindow.IsEnabled = State.QuickTradeSymbols.Any() && canOpen;
         // This stays enabled at the window limit when a window for the selected symbol and
@@ -228,7 +228,7 @@ public sealed partial class MainWindow
         var scope = (window.Cell.Symbol, window.Cell.Timeframe);
         // Docking is refused only when the grid is full and no cell already shows this symbol and
         // timeframe. The window stays open in that case.
-        if (_chartCells.Count >= ChartGridLayouts.Capacity(ChartGridLayout.Abcd)
+        if (_chartCells.Count >= ChartGridLayouts.Capacity(ChartGridLayout.TwoByTwo)
             && !_chartCells.Any(cell => (cell.Symbol, cell.Timeframe) == scope))
         {
             new ContentDialog
@@ -282,7 +282,7 @@ public sealed partial class MainWindow
     {
         foreach (var item in ChartLayoutFlyout.Items.Concat(MenuChartLayout.Items).OfType<ToggleMenuFlyoutItem>())
             item.IsChecked = item.Tag is ChartGridLayout layout && layout == _gridLayout;
-        var description = "Chart layout · " + ChartLayouts.FirstOrDefault(choice => choice.Layout == _gridLayout).Label;
+        var description = "Chart layout · " + ChartLayouts.FirstOrDefault(choice => choice.Value == _gridLayout).Label;
         ToolTipService.SetToolTip(ChartLayoutPicker, description);
         AutomationProperties.SetHelpText(ChartLayoutPicker, description);
     }
@@ -332,13 +332,7 @@ public sealed partial class MainWindow
             : null;
     }
 
-    private async Task ChooseChartAsync(bool inWindow)
-    {
-        var symbol = await OpenSymbolPickerAsync();
-        if (symbol == null) return;
-        if (inWindow) OpenChartWindow(new ChartGridCell(Guid.NewGuid(), symbol, State.TimeframeWire), _chart?.Viewport);
-        else AddChartCell(symbol);
-    }
+    private Task ChooseChartAsync(bool inWindow) => PromptNewChartAsync(inWindow);
 
     private void OnCloseActiveChart(object sender, Microsoft.UI.Xaml.RoutedEventArgs args) => CloseChartCell(_activeChartCell);
 
@@ -383,7 +377,7 @@ public sealed partial class MainWindow
         // chart is the source.
         if (source == _activeChartCell) return;
         var bars = _smoother.Candles;
-        var scale = PanelPixelSize().scale;
+        var scale = PanelPixelSize().sx;
         // Width in physical pixels, clamped at zero. The bars and width are captured here on the
         // UI thread before the engine callback runs.
         var viewportWidth = Math.Max(0, ChartPanel.ActualWidth - 64) * scale;

@@ -10,6 +10,7 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Windows.Foundation;
 using Sylerex.Desktop.V1;
+using WinRT;
 
 namespace JalroLia;
 

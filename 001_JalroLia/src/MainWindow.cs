@@ -217,13 +217,13 @@ public sealed partial class MainWindow : Window
             _ => "MxSecondaryText"
         };
 
-        AddCalendarCell(row, when, "MxSecondaryText", new GridLength(145));
-        AddCalendarCell(row, item.Currency, "MxPrimaryText", new GridLength(40));
-        AddCalendarCell(row, item.Impact, impactColor, new GridLength(65));
-        AddCalendarCell(row, item.Title, "MxPrimaryText", new GridLength(1, GridUnitType.Star));
-        AddCalendarCell(row, "Actual " + AsAvailable(item.Actual), "MxSecondaryText", new GridLength(94));
-        AddCalendarCell(row, "Forecast " + AsAvailable(item.Forecast), "MxSecondaryText", new GridLength(94));
-        AddCalendarCell(row, "Previous " + AsAvailable(item.Previous), "MxSecondaryText", new GridLength(94));
+        AddFeedColumn(when, "MxSecondaryText", new GridLength(145), row);
+        AddFeedColumn(item.Currency, "MxPrimaryText", new GridLength(40), row);
+        AddFeedColumn(item.Impact, impactColor, new GridLength(65), row);
+        AddFeedColumn(item.Title, "MxPrimaryText", new GridLength(1, GridUnitType.Star), row);
+        AddFeedColumn("Actual " + AsAvailable(item.Actual), "MxSecondaryText", new GridLength(94), row);
+        AddFeedColumn("Forecast " + AsAvailable(item.Forecast), "MxSecondaryText", new GridLength(94), row);
+        AddFeedColumn("Previous " + AsAvailable(item.Previous), "MxSecondaryText", new GridLength(94), row);
 
         return new ListViewItem
         {
@@ -357,7 +357,7 @@ public sealed partial class MainWindow : Window
 
     private async void OnChartObjects(object sender, RoutedEventArgs args)
     {
-        await ShowChartObjectsAsync();
+        await ShowChartObjectManager();
     }
 
     private async void OnChartKeyboard(object sender, KeyRoutedEventArgs args)
@@ -399,7 +399,7 @@ public sealed partial class MainWindow : Window
             // at its first await, so setting it afterwards would come too late to stop the key
             // from routing on.
             args.Handled = true;
-            await ShowChartObjectsAsync();
+            await ShowChartObjectManager();
         }
         else if (control && shift && args.Key == VirtualKey.I)
         {
