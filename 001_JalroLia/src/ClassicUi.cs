@@ -112,13 +112,13 @@ namespace JalroLia
             return tabs;
         }
 
-        internal static TextBlock Text(string value, double size = 12, bool bold = false, string brush = "MxPrimaryText", bool wrap = false)
+        internal static TextBlock Text(string value, double size = 12, bool primary = false, string tone = "MxPrimaryText", bool wrap = false)
             => new TextBlock
             {
                 Text = value,
                 FontSize = size,
-                FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
-                Foreground = Brush(brush),
+                FontWeight = primary ? FontWeights.SemiBold : FontWeights.Normal,
+                Foreground = Brush(tone),
                 TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
                 TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -211,12 +211,12 @@ namespace JalroLia
         }
 
         /// <summary>Primary dialog action, in the accent button style.</summary>
-        internal static Button AccentButton(string label, Action action = null, string glyph = "")
+        internal static Button AccentButton(string label, Action action = null, string icon = "")
         {
             var button = new Button
             {
                 Style = (Style)Application.Current.Resources["AccentButtonStyle"],
-                Content = IconLabel(glyph, label, tinted: false),
+                Content = IconLabel(icon, label, tinted: false),
                 Height = 26,
                 MinWidth = 64,
                 Padding = new Thickness(12, 0, 12, 0),
@@ -233,11 +233,11 @@ namespace JalroLia
         }
 
         /// <summary>Untinted default button whose content can carry an icon beside a legend.</summary>
-        internal static Button PlainButton(string label, Action action = null, string glyph = "")
+        internal static Button PlainButton(string label, Action action = null, string icon = "")
         {
             var button = new Button
             {
-                Content = IconLabel(glyph, label),
+                Content = IconLabel(icon, label),
                 Height = 26,
                 Padding = new Thickness(10, 0, 10, 0),
                 CornerRadius = new CornerRadius(4),
@@ -523,12 +523,12 @@ namespace JalroLia
         /// Empty-state with a next action: a list that says "empty" with no way forward
         /// strands the operator mid-flow, so every surface that can be empty offers its remedy inline.
         /// </summary>
-        internal static FrameworkElement EmptyState(string title, string body, FrameworkElement action = null, string glyph = "")
+        internal static FrameworkElement EmptyState(string title, string body, FrameworkElement action = null, string icon = "")
         {
             var stack = new StackPanel { Spacing = 6, MaxWidth = 380, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(24) };
-            if (glyph.Length > 0)
+            if (icon.Length > 0)
             {
-                stack.Children.Add(new Ico { Kind = glyph, FontSize = 28, Tone = "muted", Margin = new Thickness(0, 0, 0, 4) });
+                stack.Children.Add(new Ico { Kind = icon, FontSize = 28, Tone = "muted", Margin = new Thickness(0, 0, 0, 4) });
             }
             TextBlock heading = Text(title, 13, true);
             heading.HorizontalAlignment = HorizontalAlignment.Center;

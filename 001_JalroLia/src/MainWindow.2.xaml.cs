@@ -472,7 +472,7 @@ public sealed partial class MainWindow : Window
         });
         var noticeText = new StackPanel { Spacing = 2 };
         noticeText.Children.Add(ClassicUi.Text(
-            "Save these now. They are shown once.", 13, emphasis: true));
+            "Save these now. They are shown once.", 13, primary: true));
         noticeText.Children.Add(ClassicUi.Body(
             "Sylerex does not keep the secret. Closing this window "
                 + "clears it; if it is lost, rotate or create a new key."));

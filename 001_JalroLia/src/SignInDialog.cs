@@ -74,7 +74,7 @@ internal static class SignInDialog
             }
 
             var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 1 };
-            var name = ClassicUi.Text(broker.BrokerName, 13, bold: true);
+            var name = ClassicUi.Text(broker.BrokerName, 13, primary: true);
             if (compact)
             {
                 name.TextWrapping = TextWrapping.Wrap;
@@ -92,7 +92,7 @@ internal static class SignInDialog
             else
                 text.Children.Add(name);
             if (Caption.Length > 0)
-                text.Children.Add(ClassicUi.Text(Caption, 11, foreground: "MxSuccessText"));
+                text.Children.Add(ClassicUi.Text(Caption, 11, tone: "MxSuccessText"));
 
             _check = new Border
             {
@@ -622,7 +622,7 @@ internal static class SignInDialog
                 return;
             }
             // Every click cancels the close. The dialog only closes through Hide once the session
-            // reports Authenticated.
+            // reports Connected.
             args.Cancel = true; // stay open until the session settles
             errorBar.IsOpen = false;
             // progress.IsActive doubles as the "login in flight" flag that the SelectionChanged
@@ -644,7 +644,7 @@ internal static class SignInDialog
         var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3 };
         if (glyph is not null)
             content.Children.Add(new Ico { Kind = glyph, FontSize = 10, VerticalAlignment = VerticalAlignment.Center });
-        content.Children.Add(ClassicUi.Text(label, 10, bold: true, foreground: brush));
+        content.Children.Add(ClassicUi.Text(label, 10, primary: true, tone: brush));
         return new Border
         {
             BorderBrush = ClassicUi.Brush(brush),
@@ -662,7 +662,7 @@ internal static class SignInDialog
     private static (Button Row, BrokerLogo Logo) ResultRow(BrokerDisplay broker, bool chosen, Action choose)
     {
         var logo = new BrokerLogo(broker, 20);
-        var name = ClassicUi.Text(broker.BrokerName, 12, bold: chosen, foreground: "MxPrimaryText");
+        var name = ClassicUi.Text(broker.BrokerName, 12, primary: chosen, tone: "MxPrimaryText");
         var content = new Grid { ColumnSpacing = 8 };
         content.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         content.ColumnDefinitions.Add(new ColumnDefinition());
