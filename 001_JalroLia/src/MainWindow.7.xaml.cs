@@ -130,7 +130,7 @@ public sealed partial class MainWindow : Window
         _pendingTicketDrafts = new ProtectionDraftFields(
             TicketStopLoss,
             TicketTakeProfit,
-            () => (TicketSymbol.Text, TicketTrigger.Text));
+            PendingProtectionSuggestion);
         // A new pending type or trigger resets the protection drafts.
         TicketPendingType.SelectionChanged += (_, _) => _pendingTicketDrafts.Refresh(reset: true);
         TicketTrigger.TextChanged += (_, _) => _pendingTicketDrafts.Refresh(reset: true);

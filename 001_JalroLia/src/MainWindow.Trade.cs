@@ -324,7 +324,7 @@ public sealed partial class MainWindow
         // Switching between pending/market clears trigger prefill so a stale
         // pending price does not silently turn into a market-style price.
         if (pending) _pendingTicketDrafts?.Request(TradeDialAction.Modify);
-        else _pendingTicketDrafts?.Refresh(clear: true);
+        else _pendingTicketDrafts?.Refresh(reset: true);
         RefreshTicketActions();
     }
 

@@ -349,12 +349,12 @@ internal static class TradeDialogs
         dialog.Opened += (_, _) =>
         {
             // Drafts are requested only once the dialog is open. The stop field is focused and
-            // selected for Modify, the take field for ModifyTake, so typing replaces the current
-            // level. Other actions leave focus alone.
+            // selected for Modify and StopLoss, the take field for TakeProfit, so typing replaces
+            // the current level. Other actions leave focus alone.
             drafts.Request(action);
-            if (action is TradeDialAction.Modify or TradeDialAction.ModifyTake)
+            if (action is TradeDialAction.Modify or TradeDialAction.StopLoss or TradeDialAction.TakeProfit)
             {
-                var field = action == TradeDialAction.Modify ? stopBox : takeBox;
+                var field = action == TradeDialAction.TakeProfit ? takeBox : stopBox;
                 field.Focus(FocusState.Programmatic);
                 field.SelectAll();
             }
@@ -458,7 +458,7 @@ internal static class TradeDialogs
         {
             // Refreshed levels are drafts only until the user explicitly submits.
             if (quote.SymbolId != row.Symbol || !state.Positions.Contains(row)) return;
-            drafts.Refresh(refreshMinimum: false);
+            drafts.Refresh(reset: false);
             foreach (var refreshDistance in refreshDistances) refreshDistance();
         }
 
@@ -680,10 +680,10 @@ internal static class TradeDialogs
                     PendingTicketTypes.Wire(
                         ((pendingType.SelectedItem as ComboBoxItem)?.Content as string ?? ""))?.Item1)
                 : null);
-        // Trigger, type and mode changes refresh drafts including minimum distances, unlike the
+        // Trigger, type and mode changes reset drafts that lose their suggestion, unlike the
         // quote path in the position dialog.
-        trigger.TextChanged += (_, _) => drafts.Refresh(refreshMinimum: true);
-        pendingType.SelectionChanged += (_, _) => drafts.Refresh(refreshMinimum: true);
+        trigger.TextChanged += (_, _) => drafts.Refresh(reset: true);
+        pendingType.SelectionChanged += (_, _) => drafts.Refresh(reset: true);
         mode.SelectionChanged += (_, _) =>
         {
             var pending = mode.SelectedIndex == 1;
@@ -694,7 +694,7 @@ internal static class TradeDialogs
             // handler is attached before that assignment so the pending fields are made visible
             // for a dialog opened in pending mode.
             if (pending && mode.IsLoaded) drafts.Request(TradeDialAction.Modify);
-            else drafts.Refresh(refreshMinimum: true);
+            else drafts.Refresh(reset: true);
         };
         if (openPending)
         {
