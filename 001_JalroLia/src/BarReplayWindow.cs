@@ -49,7 +49,7 @@ internal sealed class BarReplayWindow : Window
             // -1 is used when no quote is known for the symbol.
             PricePrecision = state.ChartQuote(symbol)?.PricePrecision ?? -1,
             Appearance = engine =>
-                ChartEngineInterop.elsania_engine_set_theme_dark(engine, _chartThemeDark)
+                ChartEngineInterop.mfx_engine_set_theme_dark(engine, _chartThemeDark)
         };
         _chart.CandlePicked += time =>
         {
@@ -114,12 +114,12 @@ internal sealed class BarReplayWindow : Window
         // handledEventsToo is true because the Slider handles pointer input itself. While
         // scrubbing, the clock is stopped and Refresh leaves Value alone, so playback does not
         // move the thumb under the pointer.
-        _timeline.AddHandler(PointerPressedEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(
+        _timeline.AddHandler(UIElement.PointerPressedEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(
             (_, _) => { _scrubbing = true; _clock.Stop(); }), true);
-        _timeline.AddHandler(PointerReleasedEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(
+        _timeline.AddHandler(UIElement.PointerReleasedEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(
             (_, _) => SeekTimeline()), true);
         // Keyboard moves seek on key release, and only for these keys.
-        _timeline.AddHandler(KeyUpEvent, new Microsoft.UI.Xaml.Input.KeyEventHandler(
+        _timeline.AddHandler(UIElement.KeyUpEvent, new Microsoft.UI.Xaml.Input.KeyEventHandler(
             (_, key) =>
             {
                 if (key.Key is Windows.System.VirtualKey.Left or Windows.System.VirtualKey.Right
@@ -329,7 +329,7 @@ internal sealed class BarReplayWindow : Window
     }
 
     private void SetChartType(int type) =>
-        _chart.ChangeChart(engine => ChartEngineInterop.elsania_engine_set_chart_type(engine, type));
+        _chart.ChangeChart(engine => ChartEngineInterop.mfx_engine_set_chart_type(engine, type));
 
     private void DrawingTool(ChartDrawingTool tool)
     {
@@ -362,7 +362,7 @@ internal sealed class BarReplayWindow : Window
         var json = IndicatorJson(type, parameters);
         _chart.ChangeChart(engine =>
         {
-            var id = ChartEngineInterop.elsania_engine_add_indicator(engine, json);
+            var id = ChartEngineInterop.mfx_engine_add_indicator(engine, json);
             // Results are handled on the window's dispatcher queue before the UI or _scripts are
             // touched.
             DispatcherQueue.TryEnqueue(() =>
@@ -382,7 +382,7 @@ internal sealed class BarReplayWindow : Window
                 {
                     _scripts.Remove(id);
                     _chart.ChangeChart(chart =>
-                        ChartEngineInterop.elsania_engine_remove_indicator(chart, id));
+                        ChartEngineInterop.mfx_engine_remove_indicator(chart, id));
                     InspectReplayScripts();
                 });
                 remove.Click += (_, _) => _removeIndicators.Items.Remove(remove);
@@ -420,7 +420,7 @@ internal sealed class BarReplayWindow : Window
             _scripts[id] = (script.Source, key);
             var config = IndicatorJson("script", parameters);
             _chart.ChangeChart(engine =>
-                ChartEngineInterop.elsania_engine_update_indicator(engine, id, config));
+                ChartEngineInterop.mfx_engine_update_indicator(engine, id, config));
         }
     }
 

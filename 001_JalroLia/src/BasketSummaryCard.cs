@@ -146,8 +146,8 @@ internal sealed class BasketSummaryCard
         Set(_pnl, pnl);
         _pnl.Foreground = Brush(tone switch
         {
-            PnlTone.Positive => "MxProfit",
-            PnlTone.Negative => "MxLoss",
+            PnlTone.Profit => "MxProfit",
+            PnlTone.Loss => "MxLoss",
             PnlTone.Neutral => "MxSecondaryText",
             _ => "MxPrimaryText",
         });

@@ -155,7 +155,7 @@ internal sealed class BasketWindow : Window
 
             int? digits = _state.BasketPricePrecision(item.Symbol);
             // The summary is refreshed on every render, unlike the details below.
-            card.Summary.Update(item.Basket, item.Exposure, digits, _state.AccountCurrency, compact: true);
+            card.Summary.Update(item.Basket, item.Exposure, digits, _state.AccountCurrency, preferBasketValuation: true);
             bool canChange = _state.CanChangeBaskets;
             // A new CardEntry starts with CanChange null, so this check always fails for it and
             // its details are built once. After that the details are rebuilt only when the basket,
@@ -234,7 +234,7 @@ internal sealed class BasketWindow : Window
         BasketState basket = item.Basket;
         if (basket.LastError.Length > 0)
             card.Children.Add(new Border { Padding = new(9, 5, 9, 6), CornerRadius = new(4), Background = ClassicUi.Tint("MxLoss", 28), Child = ClassicUi.Text(basket.LastError, 12, false, "MxPrimaryText", true) });
-        (string Name, string Value, string Display)[] levels = new[]
+        (string Name, string Value, string Display)[] levels = new (string Name, string Value, string Display)[]
         {
             ("Close above", rule.CloseAbovePrice, BasketDisplay.Price(rule.CloseAbovePrice, digits)),
             ("Close below", rule.CloseBelowPrice, BasketDisplay.Price(rule.CloseBelowPrice, digits)),

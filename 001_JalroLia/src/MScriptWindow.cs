@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Sylerex.Desktop.V1;
+using JalroLia.State;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
@@ -18,6 +19,7 @@ using Windows.Graphics;
 using Windows.Storage.Pickers;
 using Windows.System;
 using WinRT.Interop;
+using Path = System.IO.Path;
 
 namespace JalroLia;
 
@@ -498,7 +500,7 @@ internal sealed class MScriptWindow : Window
         // non-zero EngineId.
         _apply.IsEnabled = !_compiling && !_applying && !_closed && ChartReady && !string.IsNullOrWhiteSpace(source) &&
             (!fresh || _report!.CanAdd) && (_editing is null || _editing.EngineId != 0);
-        _apply.Content = ClassicUi.IconLabel("player-play", _editing is null ? "Add to chart" : "Update on chart", toneOnAccent: false);
+        _apply.Content = ClassicUi.IconLabel("player-play", _editing is null ? "Add to chart" : "Update on chart", tinted: false);
         // Inputs exist only for a current report.
         _inputs.IsEnabled = !_compiling && !_applying && fresh && _report!.Inputs.Length > 0;
         _fixAll.IsEnabled = !_compiling && !_applying && fresh && _report!.Unsupported.Any(item => !string.IsNullOrEmpty(item.Suggestion));
@@ -604,7 +606,7 @@ internal sealed class MScriptWindow : Window
             }
         }
         // When no timeframe entry matches, the wire value itself is shown.
-        _targetLabel.Text = TargetSymbol is null ? "No chart open" : $"{TargetSymbol} · {MainWindow.Timeframes.FirstOrDefault(frame => frame.wire == TargetTimeframe).label ?? TargetTimeframe}";
+        _targetLabel.Text = TargetSymbol is null ? "No chart open" : $"{TargetSymbol} · {MainWindow.Timeframes.FirstOrDefault(frame => frame.Wire == TargetTimeframe).Label ?? TargetTimeframe}";
         ToolTipService.SetToolTip(_targetLabel, TargetSymbol is null ? "Open a chart to apply a script" : "Scripts apply to this chart");
         if (manager is null)
         {

@@ -525,7 +525,7 @@ internal sealed class ScriptedRun
         await Task.Delay(400);
 
         // Multi-chart grid.
-        _window.SetChartGridLayout(ChartGridLayout.Grid2x2);
+        _window.SetChartGridLayout(ChartGridLayout.TwoByTwo);
         var layoutButton = FindElement<DropDownButton>(_window.Content, button =>
             AutomationProperties.GetAutomationId(button) == "chart.layout");
         var layouts = layoutButton?.Flyout as MenuFlyout;
@@ -726,7 +726,7 @@ internal sealed class ScriptedRun
             // One accepted, one rejected and one unknown outcome map to success, error and warning
             // alerts. They are checked in the order they were announced, each dismissal uncovering
             // the next.
-            var action = new TradeAction(TradeKind.Market, "", "");
+            var action = new TradeAction(TradeKind.PlaceMarket, "", "");
             var accepted = TradeAnnouncement.For(action, TradeOutcomeDisplay.ForAccepted(42, "", "", ""), "");
             var rejected = TradeAnnouncement.For(action, TradeOutcomeDisplay.ForRejected("MARKET_CLOSED", "", ""), "");
             var unknown = TradeAnnouncement.For(action, (TradeOutcomeDisplay?)null, "");

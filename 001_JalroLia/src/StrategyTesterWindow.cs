@@ -19,6 +19,7 @@ using Windows.Graphics;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
+using Path = System.IO.Path;
 
 namespace JalroLia;
 
@@ -310,6 +311,51 @@ internal sealed partial class StrategyTesterWindow : Window {
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) {
             SetStatus("The script file could not be read.");
+        }
+    }
+
+    /// <summary>
+    /// Fills the settings from the script's strategy() declaration as the headless engine reports
+    /// it. Names match in snake or camel case; properties the declaration leaves out keep their
+    /// current values.
+    /// </summary>
+    private void ApplyScriptDefaults() {
+        if (string.IsNullOrWhiteSpace(_source.Text)) return;
+        try {
+            using BacktestEngineSession session = new(_source.Text, Host(), _inputsJson);
+            using JsonDocument report = session.Report();
+            if (!report.RootElement.TryGetProperty("strategy", out JsonElement strategy)
+                || strategy.ValueKind != JsonValueKind.Object) {
+                SetStatus("Choose a script with a strategy() declaration."); return;
+            }
+            Dictionary<string, string> declared = [];
+            foreach (JsonProperty property in strategy.EnumerateObject()) {
+                declared[property.Name.Replace("_", "").ToLowerInvariant()] = property.Value.ValueKind == JsonValueKind.String
+                    ? property.Value.GetString() ?? "" : property.Value.GetRawText();
+            }
+            void Text(TextBox box, string name) { if (declared.TryGetValue(name, out string? value)) box.Text = value; }
+            // Pine spells choices as constants: strategy.commission.cash_per_order is
+            // CASH_PER_ORDER, and its "fixed" quantity is a number of contracts.
+            static string Constant(string value) {
+                string name = value[(value.LastIndexOf('.') + 1)..].ToUpperInvariant();
+                return name == "FIXED" ? "CONTRACTS" : name;
+            }
+            void Pick(ComboBox box, string name) { if (declared.TryGetValue(name, out string? value)) Select(box, Constant(value)); }
+            Text(_capital, "initialcapital");
+            Text(_quantity, "defaultqtyvalue");
+            Text(_pyramiding, "pyramiding");
+            Text(_commission, "commissionvalue");
+            Text(_slippage, "slippage");
+            Text(_fillLimits, "backtestfilllimitsassumption");
+            if (declared.TryGetValue("currency", out string? currency)) _currency.Text = Constant(currency) is "NONE" ? "" : Constant(currency);
+            Pick(_quantityType, "defaultqtytype");
+            Pick(_commissionType, "commissiontype");
+            Pick(_closeRule, "closeentriesrule");
+            if (declared.TryGetValue("processordersonclose", out string? onClose)) _closeOnBar.IsChecked = onClose == "true";
+            SetStatus("Settings loaded from the strategy() declaration.");
+        }
+        catch (Exception error) when (error is InvalidOperationException or JsonException) {
+            SetStatus(error.Message);
         }
     }
 

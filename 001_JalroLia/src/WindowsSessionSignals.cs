@@ -33,10 +33,10 @@ internal sealed class WindowsSessionSignals : IDisposable
     [DllImport("powrprof", EntryPoint = "PowerUnregisterSuspendResumeNotification", SetLastError = true)]
     private static extern uint PowerUnregisterSuspendResumeNotification(IntPtr registrationHandle);
 
-    internal WindowsSessionSignals(TerminalState state, Action<Action> marshal)
+    internal WindowsSessionSignals(TerminalState state, Action<Action> apply)
     {
         _state = state;
-        _marshal = marshal;
+        _marshal = apply;
 
         // Network changes arrive on a WinRT thread; marshal to the dispatcher.
         _networkHandler = _ => _marshal(DispatchNetworkChange);
