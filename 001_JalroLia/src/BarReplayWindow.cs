@@ -114,12 +114,12 @@ internal sealed class BarReplayWindow : Window
         // handledEventsToo is true because the Slider handles pointer input itself. While
         // scrubbing, the clock is stopped and Refresh leaves Value alone, so playback does not
         // move the thumb under the pointer.
-        _timeline.AddHandler(PointerPressedEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(
+        _timeline.AddHandler(UIElement.PointerPressedEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(
             (_, _) => { _scrubbing = true; _clock.Stop(); }), true);
-        _timeline.AddHandler(PointerReleasedEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(
+        _timeline.AddHandler(UIElement.PointerReleasedEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(
             (_, _) => SeekTimeline()), true);
         // Keyboard moves seek on key release, and only for these keys.
-        _timeline.AddHandler(KeyUpEvent, new Microsoft.UI.Xaml.Input.KeyEventHandler(
+        _timeline.AddHandler(UIElement.KeyUpEvent, new Microsoft.UI.Xaml.Input.KeyEventHandler(
             (_, key) =>
             {
                 if (key.Key is Windows.System.VirtualKey.Left or Windows.System.VirtualKey.Right
