@@ -20,7 +20,7 @@ public sealed partial class DialogHeading : IComponentConnector
     {
         if (_contentLoaded) return;
         _contentLoaded = true;
-        Application.LoadComponent(this, new System.Uri("ms-appx:///src/DialogHeading.xaml"), ComponentResourceLocation.Application);
+        Application.LoadComponent(this, new System.Uri("ms-appx:///DialogHeading.xaml"), ComponentResourceLocation.Application);
     }
 
     // Each id matches the x:ConnectionId the markup gives the element.

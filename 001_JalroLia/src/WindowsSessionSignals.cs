@@ -33,10 +33,10 @@ internal sealed class WindowsSessionSignals : IDisposable
     [DllImport("powrprof", EntryPoint = "PowerUnregisterSuspendResumeNotification", SetLastError = true)]
     private static extern uint PowerUnregisterSuspendResumeNotification(IntPtr registrationHandle);
 
-    internal WindowsSessionSignals(TerminalState state, Action<Action> apply)
+    internal WindowsSessionSignals(TerminalState state, Action<Action> marshal)
     {
         _state = state;
-        _marshal = apply;
+        _marshal = marshal;
 
         // Network changes arrive on a WinRT thread; marshal to the dispatcher.
         _networkHandler = _ => _marshal(DispatchNetworkChange);
