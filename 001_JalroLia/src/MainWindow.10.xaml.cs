@@ -17,7 +17,7 @@ public sealed partial class MainWindow : Window
 {
     private static readonly (ChartGridLayout Value, string Label)[] ChartLayouts =
     [
-        (ChartGridLayout.Single, "Single chart"), (ChartGridLayout.SideBySide, "2 side by side"), (ChartGridLayout.Stacked, "2 stacked"), (ChartGridLayout.Quad, "2 × 2"), (ChartGridLayout.Hex, "3 × 2"),
+        (ChartGridLayout.Single, "Single chart"), (ChartGridLayout.TwoColumns, "2 side by side"), (ChartGridLayout.TwoRows, "2 stacked"), (ChartGridLayout.TwoByTwo, "2 × 2"), (ChartGridLayout.ThreeByTwo, "3 × 2"),
     ];
 
     private static readonly (string Label, string Category)[] NewsCategories =

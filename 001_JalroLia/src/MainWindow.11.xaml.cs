@@ -32,6 +32,15 @@ namespace JalroLia
     {
         private sealed partial class cl
         {
+            public MainWindow apb;
+            public ulong generation;
+            public Microsoft.UI.Xaml.Controls.ComboBox filter;
+            public Microsoft.UI.Xaml.Controls.ContentDialog dialog;
+            public TextBlock summary;
+            public StackPanel outcomes;
+            public bool started;
+            public Dictionary<string, (string, TextBlock)> submitted = new();
+
 	        /// <summary>
 	        /// SelectedIndex is -1 when nothing is chosen, and Math.Max maps that to the first
 	        /// filter value (0), so a filter is always passed on.
@@ -118,12 +127,13 @@ namespace JalroLia
             public ChartDrawingOverlay overlay;
             public Microsoft.UI.Xaml.Controls.TextBlock empty;
             public Microsoft.UI.Xaml.Controls.ContentDialog dialog;
+            public int precision;
 
 	        internal void Refresh()
             {
                 // Each item carries the drawing Id in Tag for OnDelete and is labelled with its
                 // tool and the price of its first anchor.
-                list.ItemsSource = overlay.Drawings.Select(drawing => new ListViewItem { Tag = drawing.Id, Content = DrawingLabel(drawing.Tool) + " · " + ChartSeriesMapping.FormatPrice(drawing.Anchors[0].Price) }).ToArray();
+                list.ItemsSource = overlay.Drawings.Select(drawing => new ListViewItem { Tag = drawing.Id, Content = DrawingLabel(drawing.Tool) + " · " + ChartSeriesMapping.FormatPrice(drawing.Anchors[0].Price, precision) }).ToArray();
                 empty.Visibility = overlay.Drawings.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
                 // Rebuilding ItemsSource drops the selection, so delete stays off until the user
                 // picks an item again.
@@ -442,7 +452,7 @@ namespace JalroLia
                     owner.ActivateChartCell(cell);
                 }
                 else if (owner.State.SelectedSymbolId != symbol) {
-                    owner.OpenChartSymbol(symbol, routeWorkstation: true);
+                    owner.OpenChartSymbol(symbol, replaceActive: true);
                 }
                 owner.Activate();
                 return owner.State.SelectedSymbolId == symbol;

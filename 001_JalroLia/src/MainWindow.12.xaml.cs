@@ -45,7 +45,7 @@ namespace JalroLia
                 var docked = _chartCells.FirstOrDefault(item => item.Symbol == cell.Symbol && item.Timeframe == cell.Timeframe);
                 // A new grid cell is added only when no cell has the same symbol and timeframe and
                 // the grid is below the four-cell cap; otherwise a matching cell is reused.
-                if (docked is null && _chartCells.Count < ChartGridLayouts.Capacity(ChartGridLayout.Four))
+                if (docked is null && _chartCells.Count < ChartGridLayouts.Capacity(ChartGridLayout.TwoByTwo))
                 {
                     docked = cell;
                     _chartCells.Add(docked);
@@ -86,7 +86,7 @@ namespace JalroLia
         /// </summary>
         private async Task PromptNewChartAsync(bool inWindow = false)
         {
-            if (inWindow ? _chartWindows.Count >= 6 : _chartCells.Count >= ChartGridLayouts.Capacity(ChartGridLayout.Four)) return;
+            if (inWindow ? _chartWindows.Count >= 6 : _chartCells.Count >= ChartGridLayouts.Capacity(ChartGridLayout.TwoByTwo)) return;
             var symbols = State.QuickTradeSymbols.ToArray();
             if (symbols.Length == 0) return;
             var picker = new ComboBox { Header = "Symbol", ItemsSource = symbols,

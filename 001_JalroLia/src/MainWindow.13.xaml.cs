@@ -139,13 +139,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        FeedView feedView = new FeedView(() =>
-        {
-            State.RequestNotifications(false);
-        }, () =>
-        {
-            State.RequestNotifications(true);
-        }, Array.Empty<FrameworkElement>());
+        FeedView feedView = new FeedView(RefreshNotifications, LoadMoreNotifications, Array.Empty<FrameworkElement>());
         feedView.Root.MinWidth = 360.0;
         feedView.Root.Height = 320.0;
         _notificationsView = feedView;
@@ -237,22 +231,20 @@ public sealed partial class MainWindow : Window
 
     private async void CloseBy_Click(object sender, RoutedEventArgs e)
     {
-        cj closeBy = new cj();
-        closeBy.aot = this;
         object dataContext = (sender as FrameworkElement)?.DataContext;
-        closeBy.row = dataContext as JalroLia.State.PositionRow;
+        JalroLia.State.PositionRow row = dataContext as JalroLia.State.PositionRow;
         // With no candidates the dialog is never built.
-        if (closeBy.row == null || State.CloseByCandidates(closeBy.row.PositionId).Count == 0)
+        if (row == null || State.CloseByCandidates(row.PositionId).Count == 0)
         {
             return;
         }
 
-        closeBy.opposite = new ComboBox
+        ComboBox opposite = new ComboBox
         {
             Header = "Opposite position"
         };
-        closeBy.opposite.HorizontalAlignment = HorizontalAlignment.Stretch;
-        closeBy.match = new TextBlock
+        opposite.HorizontalAlignment = HorizontalAlignment.Stretch;
+        TextBlock match = new TextBlock
         {
             TextWrapping = TextWrapping.Wrap
         };
@@ -262,19 +254,19 @@ public sealed partial class MainWindow : Window
         };
         stackPanel.Children.Add(new TextBlock
         {
-            Text = "Selected position · " + CloseByLabel(closeBy.row),
+            Text = "Selected position · " + CloseByLabel(row),
             TextWrapping = TextWrapping.Wrap
         });
-        stackPanel.Children.Add(closeBy.opposite);
-        stackPanel.Children.Add(closeBy.match);
+        stackPanel.Children.Add(opposite);
+        stackPanel.Children.Add(match);
         stackPanel.Children.Add(new TextBlock
         {
             Text = "The broker settles the matched positions. The result appears in History.",
             TextWrapping = TextWrapping.Wrap
         });
-        closeBy.dialog = new ContentDialog
+        ContentDialog dialog = new ContentDialog
         {
-            Title = "Close By · " + closeBy.row.Symbol,
+            Title = "Close By · " + row.Symbol,
             Content = stackPanel,
             XamlRoot = Content.XamlRoot,
             RequestedTheme = DialogTheme,
@@ -282,22 +274,22 @@ public sealed partial class MainWindow : Window
             CloseButtonText = "Cancel",
             IsPrimaryButtonEnabled = false
         };
-        closeBy.pair = null;
-        closeBy.availableIds = Array.Empty<string>();
+        // The helper starts with no pair and no listed candidates.
+        CloseByDialog closeBy = new CloseByDialog(row, State, dialog, match, opposite);
         // Handlers are attached before the dialog shows, so selection and state changes during it
         // reach them.
-        closeBy.opposite.SelectionChanged += closeBy.aoy;
-        closeBy.dialog.PrimaryButtonClick += closeBy.aoz;
-        State.PropertyChanged += closeBy.aox;
+        opposite.SelectionChanged += closeBy.OnSelectionChanged;
+        dialog.PrimaryButtonClick += closeBy.OnPrimaryButtonClick;
+        State.PropertyChanged += closeBy.Observe;
 
         try
         {
-            closeBy.aow();
-            await closeBy.dialog.ShowAsync();
+            closeBy.RefreshCandidates();
+            await dialog.ShowAsync();
         }
         finally
         {
-            State.PropertyChanged -= closeBy.aox;
+            State.PropertyChanged -= closeBy.Observe;
             State.ClearCloseByPreview();
         }
     }

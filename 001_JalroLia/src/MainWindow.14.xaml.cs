@@ -86,7 +86,7 @@ public sealed partial class MainWindow
         string? symbol, Point point, ChartHost host)
     {
         // Capture lifecycle and selected symbol before yielding.
-        int session = State.ChartSessionGeneration, view = _chartViewGeneration;
+        ulong session = State.ChartSessionGeneration, view = _chartViewGeneration;
         var cell = pane?.Cell;
         // Falls back to 5 digits when there is no symbol or no quote.
         int digits = symbol is null ? 5 : State.ChartQuote(symbol)?.PricePrecision ?? 5;
@@ -97,14 +97,18 @@ public sealed partial class MainWindow
                         point.X < anchor.ActualWidth - 64
             ? await ReadChartLevelAsync(host, point.Y, (float)anchor.ActualHeight, digits)
             : null;
+        // The menu's actions run through ChartContextMenu, which checks again on each click that
+        // the menu is still current and activates its symbol first.
+        var menu = new ChartContextMenu
+        {
+            owner = this, pane = pane, manager = pane?.Indicators ?? _indicators, anchor = anchor,
+            session = session, cell = cell, view = view, symbol = symbol, level = level, target = level,
+        };
         // The await above can outlast a session change, a view rebuild or a symbol switch on this
         // cell. Any mismatch against the captured generations drops the menu so no order targets a
         // stale symbol or price.
         if (State.ChartSessionGeneration != session || _chartViewGeneration != view ||
-            pane.Session != session || pane.ViewGeneration != view ||
-            pane.CurrentCellGeneration != cell?.SymbolChangeGeneration ||
-            symbol is null || pane.CurrentCellGeneration is null ||
-            cell is not { IsInstalled: true } || cell.SymbolText != symbol) return;
+            !menu.IsCurrent() || symbol is null || cell is null || cell.Symbol != symbol) return;
         var flyout = new MenuFlyout();
         // Trading needs a connection and a symbol in the quick-trade set.
         bool canTrade = State.IsConnectedForTrading && symbol is not null &&
@@ -120,12 +124,8 @@ public sealed partial class MainWindow
                 DecimalStringOrder.Compare(quote.Ask, "0") is > 0)
             {
                 MenuFlyoutItem PendingAction((string id, string label, string icon) option) =>
-                    ChartMenu.Action(option.label, option.icon, () =>
-                    {
-                        if (ChartPendingOrderPlacement.TryCreateDraft(symbol!, target, option.id,
-                                quote.Bid, quote.Ask, digits, out var draft))
-                            State.TryBeginChartPendingOrder(symbol!, draft);
-                    }, true);
+                    ChartMenu.Action(option.label, option.icon,
+                        new PendingDraftMenuEntry { menu = menu, action = (option.label, option.label, option.icon) }.ShowDraft, true);
 
                 var options = ChartPendingOrderPlacement.Options(target, quote.Bid, quote.Ask)
                     .Select(type =>
@@ -133,9 +133,9 @@ public sealed partial class MainWindow
                         // Any type other than the three listed maps to sell-stop.
                         string id = type switch
                         {
-                            "PendingBuyLimit" => "buy-limit",
-                            "PendingBuyStop" => "buy-stop",
-                            "PendingSellLimit" => "sell-limit",
+                            "Buy Limit" => "buy-limit",
+                            "Buy Stop" => "buy-stop",
+                            "Sell Limit" => "sell-limit",
                             _ => "sell-stop",
                         };
                         string icon = id.StartsWith("buy-", StringComparison.Ordinal)
@@ -160,26 +160,26 @@ public sealed partial class MainWindow
         }
         var newOrderItem = ChartMenu.Action("New Order…", "plus", () =>
         {
-            _ = ShowChartEntrySelectorAsync(pane, anchor, level, point);
+            menu.OpenMarketOrder();
         }, canTrade);
         newOrderItem.KeyboardAcceleratorTextOverride = "F9";
         tradingMenu.Items.Add(newOrderItem);
         tradingMenu.Items.Add(ChartMenu.Action("Pending Order…", "clock", () =>
-            _ = ShowChartEntrySelectorAsync(pane, anchor, level, point, preferredAction: "pending"),
+            menu.OpenPendingOrder(),
             canTrade));
         tradingMenu.Items.Add(new MenuFlyoutSeparator());
         tradingMenu.Items.Add(ChartMenu.Action(State.ShowsQuickTrade ? "Hide Quick Trade Cards" : "Show Quick Trade Cards",
-            "eye", () => State.ToggleQuickTradeVisibility(), commandEnabled: true));
+            "eye", () => menu.ToggleQuickTrade(), enabled: true));
         tradingMenu.Items.Add(ChartMenu.Action("Add Quick Trade Card…", "square-plus",
-            () => ShowQuickTradeCardSelector(symbol), commandEnabled: symbol is not null));
+            () => menu.AddQuickTrade(), enabled: symbol is not null));
         flyout.Items.Add(tradingMenu);
         flyout.Items.Add(new MenuFlyoutSeparator());
 
-        flyout.Items.Add(ChartMenu.Action("Pointer / Pan", "pointer", () => pane.ActivateDrawingTool(ChartDrawingTool.None), true));
+        flyout.Items.Add(ChartMenu.Action("Pointer / Pan", "pointer", () => menu.SetPointerMode(), true));
         flyout.Items.Add(ChartMenu.Action("Crosshair", ChartMenu.DrawingIcon(ChartDrawingTool.Crosshair),
-            () => pane.ActivateDrawingTool(ChartDrawingTool.Crosshair), true));
+            () => menu.SelectTool(ChartDrawingTool.Crosshair), true));
         var drawing = ChartMenu.Group("Drawing Tools", "line");
-        ChartDrawingMenus.Populate(drawing.Items, tool => pane.ActivateDrawingTool(tool));
+        ChartDrawingMenus.Populate(drawing.Items, menu.SelectTool);
         flyout.Items.Add(drawing);
 
         // Indicators from the pane take precedence over the window-level manager.
@@ -194,7 +194,7 @@ public sealed partial class MainWindow
             {
                 string scriptName = indicatorManager.Label(scriptInstance);
                 var remove = ChartMenu.Action(scriptMenu is null ? $"Remove {scriptName}" : scriptName,
-                    "trash", () => indicatorManager.Remove(scriptInstance.Id), commandEnabled: true);
+                    "trash", new IndicatorMenuEntry { instance = scriptInstance, menu = menu }.RemoveIndicator, enabled: true);
                 if (scriptMenu is null) flyout.Items.Add(remove);
                 else scriptMenu.Items.Add(remove);
             }
@@ -217,19 +217,19 @@ public sealed partial class MainWindow
                     5 or 6 => "chart-area-line",
                     _ => "chart-line",
                 };
-                chartTypes.Items.Add(ChartMenu.Action(text, icon, () => SetChartType(type), commandEnabled: true));
+                chartTypes.Items.Add(ChartMenu.Action(text, icon, new ChartTypeMenuEntry { type = type, menu = menu }.SelectChartType, enabled: true));
             }
         }
         flyout.Items.Add(chartTypes);
         flyout.Items.Add(ChartMenu.Action("Indicators", "math-function",
-            () => pane.ShowIndicatorSelector(), symbol is not null));
+            () => menu.OpenIndicators(), symbol is not null));
         flyout.Items.Add(ChartMenu.Action("Chart templates…", "template",
-            () => pane.ShowTemplateSelector(), symbol is not null));
+            () => menu.OpenTemplates(), symbol is not null));
         flyout.Items.Add(new MenuFlyoutSeparator());
         flyout.Items.Add(ChartMenu.Action(State.ChartShowsGrid ? "Hide Grid" : "Show Grid",
-            "grid-4x4", () => State.ToggleChartGrid(), commandEnabled: true));
+            "grid-4x4", () => menu.ToggleGrid(), enabled: true));
         flyout.Items.Add(ChartMenu.Action(State.ChartShowsVolume ? "Hide Volume" : "Show Volume",
-            ChartMenu.VolumeIcon(), () => State.ToggleChartVolume(), commandEnabled: true));
+            ChartMenu.VolumeIcon(), () => menu.ToggleVolume(), enabled: true));
         flyout.ShowAt(anchor, new FlyoutShowOptions { Position = point });
     }
 
@@ -252,40 +252,16 @@ public sealed partial class MainWindow
             IsPrimaryButtonEnabled = false,
             Content = content
         };
-        void Refresh(int? selectIndex = null)
+        // The list helper labels each drawing with its tool and first anchor price, and deletes the
+        // selected one while keeping the dialog open.
+        var drawings = new DrawingListDialog
         {
-            var objects = overlay.Objects;
-            list.ItemsSource = objects.Select(o => new { o.Index, Title = o.ToString() }).ToArray();
-            empty.Visibility = objects.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
-            dialog.PrimaryButtonText = objects.Length > 1 ? "Delete Selected" : "Delete";
-            // After every rebuild the delete button stays disabled until a row is selected again.
-            dialog.IsPrimaryButtonEnabled = false;
-            if (selectIndex is { } index && index >= 0 && index < list.Items.Count)
-                list.SelectedIndex = index;
-        }
-        Refresh();
-        list.SelectionChanged += (_, _) => dialog.IsPrimaryButtonEnabled = list.SelectedIndex >= 0;
-        dialog.PrimaryButtonClick += (sender, args) =>
-        {
-            if (list.SelectedItem is null) { args.Cancel = true; return; }
-            // The list items are anonymous objects, so the overlay index is read back by
-            // reflection.
-            var item = list.SelectedItem.GetType().GetProperty("Index")?.GetValue(list.SelectedItem);
-            if (item is not int index) { args.Cancel = true; return; }
-            int before = overlay.Objects.Length;
-            ConfirmDeleteDrawings(() =>
-            {
-                overlay.RemoveObject(index);
-                // This keeps a selection near the deleted row. With 3 objects, deleting index 2
-                // leaves 2 and selects min(2, 1) = 1. An emptied list gives -1, which Refresh
-                // ignores.
-                Refresh(Math.Min(index, overlay.Objects.Length - 1));
-            });
-            // If the drawing count is unchanged right after the call, closing is cancelled so the
-            // dialog stays open. This covers a declined confirmation and a deletion that has not
-            // yet run.
-            if (overlay.Objects.Length == before) args.Cancel = true;
+            list = list, overlay = overlay, empty = empty, dialog = dialog,
+            precision = State.ChartQuote(State.SelectedSymbolId ?? "")?.PricePrecision ?? 5,
         };
+        drawings.Refresh();
+        list.SelectionChanged += drawings.OnSelectionChanged;
+        dialog.PrimaryButtonClick += drawings.OnDelete;
         await dialog.ShowAsync();
     }
 }

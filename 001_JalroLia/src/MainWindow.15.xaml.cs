@@ -40,7 +40,7 @@ public sealed partial class MainWindow : Window
         Func<T, string> name, Func<string, T?> capture, Action<T> apply)
         where T : class
     {
-        var path = Path.Combine(_stateDir, filename);
+        var path = System.IO.Path.Combine(_stateDir, filename);
         var presets = new List<T>();
         var status = new TextBlock { FontSize = 11, TextWrapping = TextWrapping.Wrap };
 
@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window
 
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
                 // Write-then-rename: a crash or a full disk mid-write must not
                 // truncate the library.
                 var temp = path + $".{Environment.ProcessId}.tmp";
@@ -182,14 +182,14 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Opens the modify dialog for a position, unless a dialog for it can't be opened now.</summary>
-    async void ShowModifyPositionDialog(PositionRow row, string draftStop, string draftTake, TradeDialAction action)
+    async void ShowModifyPositionDialog(PositionRow row, string? draftStop, string? draftTake, TradeDialAction action)
     {
         if (!CanOpenRowDialog(row.PositionId)) return;
         await TradeDialogs.BuildModify(this, row, draftStop, draftTake, action).ShowAsync();
     }
 
     /// <summary>Opens the new-order dialog; only one can be open at a time.</summary>
-    async void ShowNewOrderDialog(bool pending, string pendingType, string triggerLevel)
+    async void ShowNewOrderDialog(bool pending, string? pendingType, string? triggerLevel)
     {
         if (_newOrderDialog is not null) return;
         var dialog = TradeDialogs.BuildNewOrder(this, pending, pendingType, triggerLevel);

@@ -39,7 +39,7 @@ public sealed partial class MainWindow : Window
         // occurrence wins both times. If the layout holds 4 cells and the snapshot has 6 valid
         // ones, only the first 4 are kept.
         _chartCells.AddRange((snapshot.Cells ?? [])
-            .Where(cell => allowed.Contains(cell.Symbol) && Timeframes.Any(frame => frame.Value == cell.Timeframe))
+            .Where(cell => allowed.Contains(cell.Symbol) && Timeframes.Any(frame => frame.Wire == cell.Timeframe))
             .DistinctBy(cell => cell.Id)
             .DistinctBy(cell => (cell.Symbol, cell.Timeframe))
             .Take(ChartGridLayouts.Capacity(_gridLayout)));
@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window
     {
         // Writes to a sibling .tmp file and then moves it over the real file with overwrite. An
         // interrupted write leaves the previous chart-grid.json intact instead of a truncated one.
-        string path = Path.Combine(_stateDir, "chart-grid.json");
+        string path = System.IO.Path.Combine(_stateDir, "chart-grid.json");
         try
         {
             File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(CaptureChartGrid()));
@@ -75,11 +75,11 @@ public sealed partial class MainWindow : Window
     {
         NavigatorPanel.Attach(State, new NavigatorPane.Actions(
             () => SetIndicatorLibrary(true),
-            OpenAlgoHub,
+            () => OpenAlgoHub(),
             () => OpenMScript(),
-            key => AttachNavigatorScriptAsync(key),
+            key => _ = AttachNavigatorScriptAsync(key, null),
             DropNavigatorScript,
-            () => OpenBaskets(),
+            () => OpenBaskets(null),
             () => OnChartTemplates(this, new RoutedEventArgs()),
             () => OnWorkspaceProfiles(this, new RoutedEventArgs()),
             OnNavigatorAddAccount,
@@ -236,7 +236,7 @@ public sealed partial class MainWindow : Window
             AccountChip.Content = row;
             StatusAccountText.Text =
                 account == null ? "" : $"{State.DisplayBrokerName} · {account}";
-            NavigatorPanel.Refresh(refreshSymbols: false);
+            NavigatorPanel.Refresh();
         }
     }
 
@@ -357,7 +357,7 @@ public sealed partial class MainWindow : Window
         sender.Text = "";
         sender.ItemsSource = null;
         SymbolSearchFlyout.Hide();
-        OpenChartSymbol(match, activate: true);
+        OpenChartSymbol(match, replaceActive: true);
     }
 
     private void OnWatchRowRightTapped(object sender, RightTappedRoutedEventArgs e)
@@ -370,7 +370,7 @@ public sealed partial class MainWindow : Window
             Text = $"Open {row.SymbolId} chart",
             Icon = ChartMenu.Icon("chart-candle"),
         };
-        open.Click += (_, _) => OpenChartSymbol(row.SymbolId, activate: true);
+        open.Click += (_, _) => OpenChartSymbol(row.SymbolId, replaceActive: true);
         var newWindow = new MenuFlyoutItem
         {
             Text = "New chart window",
@@ -514,9 +514,9 @@ public sealed partial class MainWindow : Window
     {
         if (sender is not Button { Tag: PositionRow row })
             return;
-        // Returns when the row does not resolve to a long and short ticket pair. No dialog is
-        // shown in that case.
-        if (PositionRow.CloseByShape(row, State.Positions) is not (var longTicket, var shortTicket))
+        // Returns when the row has no eligible opposite position. No dialog is shown in that case.
+        if (State.CloseByCandidates(row.PositionId).FirstOrDefault() is not { } opposite
+            || State.SelectCloseByPair(row.PositionId, opposite.PositionId) is not { } pair)
             return;
         var picker = new ContentDialog
         {
@@ -533,8 +533,8 @@ public sealed partial class MainWindow : Window
                     new TextBlock
                     {
                         Text =
-                            $"Close {CloseByLabel(PositionRow.FromPosition(longTicket))} against "
-                            + $"{CloseByLabel(PositionRow.FromPosition(shortTicket))}?",
+                            $"Close {CloseByLabel(row)} against "
+                            + $"{CloseByLabel(opposite)}?",
                         TextWrapping = TextWrapping.Wrap,
                     },
                     State.IsDemoAccount
@@ -554,22 +554,13 @@ public sealed partial class MainWindow : Window
                 },
             },
         };
+        // The broker's matched-volume preview is requested while the dialog shows; the close-by is
+        // sent only once that preview is available.
+        State.RequestCloseByPreview(pair);
         var result = await picker.ShowAsync();
         await Task.Delay(120);
-        if (result == ContentDialogResult.Primary)
-            await SendOrderCommand(
-                new OrderCommand
-                {
-                    CloseBy = new OrderCommand.Types.CloseBy
-                    {
-                        LongTicket = longTicket,
-                        ShortTicket = shortTicket,
-                    },
-                },
-                "close by",
-                GeneratePositionUpdates: false,
-                refreshAfter: true
-            );
+        if (result != ContentDialogResult.Primary || !State.SubmitCloseBy(pair))
+            State.ClearCloseByPreview();
     }
 
     private static string CloseByLabel(PositionRow row) =>
@@ -582,28 +573,54 @@ public sealed partial class MainWindow : Window
         if (!State.IsConnectedForTrading || State.Positions.Count == 0)
             return;
 
-        var noun = State.Positions.Count == 1 ? "position" : "positions";
+        // The bulk close dialog (cl): a filter over the open positions, the matching count, and one
+        // status line per submitted close. Its generation ties it to the current chart session.
+        var close = new cl
+        {
+            apb = this,
+            generation = State.ChartSessionGeneration,
+            filter = new ComboBox { Header = "Positions", ItemsSource = Enum.GetNames<PositionCloseFilter>(), SelectedIndex = 0 },
+            summary = new TextBlock { TextWrapping = TextWrapping.Wrap },
+            outcomes = new StackPanel { Spacing = 4 },
+        };
         var dialog = new ContentDialog
         {
             XamlRoot = Content.XamlRoot,
-            Title = $"Close {State.Positions.Count} {noun}?",
+            RequestedTheme = DialogTheme,
+            Title = "Close Positions",
             PrimaryButtonText = "Close all",
             CloseButtonText = "Cancel",
             DefaultButton = ContentDialogButton.Close,
-            Content = new TextBlock
+            Content = new StackPanel
             {
-                Text = "This sends an order to your broker to close every open position. This cannot be undone.",
-                TextWrapping = TextWrapping.Wrap,
+                Spacing = 12,
+                Children =
+                {
+                    close.filter,
+                    close.summary,
+                    new TextBlock
+                    {
+                        Text = "This sends an order to your broker to close every matching position. This cannot be undone.",
+                        TextWrapping = TextWrapping.Wrap,
+                    },
+                    close.outcomes,
+                },
             },
         };
-        var result = await dialog.ShowAsync();
-        await Task.Delay(120);
-        if (result == ContentDialogResult.Primary)
-            _ = ConfirmAndSendAsync(
-                new OrderCommand { CloseAllPositions = new Empty() },
-                $"Close {State.Positions.Count} {noun}?",
-                $"This sends an order to your broker to close every open position. This cannot be undone.",
-                "Close all"
-            );
+        close.dialog = dialog;
+        close.filter.SelectionChanged += close.OnFilterChanged;
+        dialog.PrimaryButtonClick += close.OnSubmit;
+        State.PropertyChanged += close.OnStateChanged;
+        State.RowTradeCompleted += close.OnTradeOutcome;
+        try
+        {
+            close.RefreshSummary();
+            await dialog.ShowAsync();
+        }
+        finally
+        {
+            State.PropertyChanged -= close.OnStateChanged;
+            State.RowTradeCompleted -= close.OnTradeOutcome;
+        }
     }
 }

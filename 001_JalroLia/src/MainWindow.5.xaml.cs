@@ -161,7 +161,7 @@ public sealed partial class MainWindow : Window
         {
             if (profile.Symbol is { } symbol && State.QuickTradeSymbols.Contains(symbol))
                 OpenChartSymbol(symbol, true);
-            if (Timeframes.Any(timeframe => timeframe.WireValue == profile.Timeframe))
+            if (Timeframes.Any(timeframe => timeframe.Wire == profile.Timeframe))
                 OnTimeframeButton(profile.Timeframe);
         }
         if (BottomTabs.Items.Any(tab => tab.Text == profile.BottomTab)) SelectBottomTab(profile.BottomTab);
@@ -311,7 +311,7 @@ public sealed partial class MainWindow : Window
 
     private async void OnEditPendingOrder(object sender, RoutedEventArgs args)
     {
-        if (sender is not FrameworkElement { Tag: PendingRow { CanEdit: true } row }) return;
+        if (sender is not FrameworkElement { Tag: PendingRow row } || !State.CanEditPendingOrder(row)) return;
         var field = new TextBox
         {
             Header = "Replacement volume",
@@ -345,7 +345,8 @@ public sealed partial class MainWindow : Window
         };
         dialog.PrimaryButtonClick += (_, args) =>
         {
-            var failure = State.EditPendingVolume(row, field.Text);
+            // Only the volume changes; the trigger and the protection levels are sent as they stand.
+            var failure = State.EditPendingOrder(row, field.Text, row.TriggerPrice, Level(row.StopLoss), Level(row.TakeProfit));
             // A failure message keeps the dialog open and shows the reason. Success closes it and
             // reveals the Pending Orders tab.
             args.Cancel = failure != null;
@@ -353,29 +354,25 @@ public sealed partial class MainWindow : Window
             if (failure == null) { State.ShowsToolboxPanel = true; SelectBottomTab("Pending Orders"); }
         };
         await dialog.ShowAsync();
+
+        // The dash placeholder and a zero level both mean no level.
+        static string Level(string value) => value == "—" || DecimalStringOrder.Compare(value, "0") == 0 ? "" : value;
     }
 
-    private async void OnPositionRowDoubleTapped(object sender, DoubleTappedRoutedEventArgs args)
+    private void OnPositionRowDoubleTapped(object sender, DoubleTappedRoutedEventArgs args)
     {
-        // A double-tap that lands on a button inside the row is ignored. Otherwise the position is
-        // refreshed first, and the dialog opens only when the refresh succeeds and the position
-        // still exists, using the refreshed values.
-        if (sender is not Panel { Tag: OpenPositionRow row } || OnRowButton(args.OriginalSource, sender) ||
-            !await State.RefreshOpenPositionAsync(row.PositionId) ||
-            State.OpenPositions.FirstOrDefault(value => value.PositionId == row.PositionId) is not { } refreshed)
+        // A double-tap that lands on a button inside the row is ignored. Otherwise the dialog opens
+        // only when the position still exists, using the live row.
+        if (sender is not Panel { Tag: PositionRow row } || OnRowButton(args.OriginalSource, sender) ||
+            State.Positions.FirstOrDefault(value => value.PositionId == row.PositionId) is not { } refreshed)
             return;
-        OpenTradeAction(new TradeDialRequest(
-            "Close position", $"Close {refreshed.Side} {refreshed.Volume} {row.Symbol}?",
-            Action: TradeDialActionKind.ClosePosition, Destructive: true,
-            SymbolId: refreshed.SymbolId, PositionId: refreshed.PositionId, Side: refreshed.Side,
-            Volume: refreshed.Volume, ProfitText: refreshed.ProfitText, ExpectedProfitText: refreshed.ProfitText));
+        ShowCloseDialogForRow(refreshed);
     }
 
-    private async void OnPendingRowDoubleTapped(object sender, DoubleTappedRoutedEventArgs args)
+    private void OnPendingRowDoubleTapped(object sender, DoubleTappedRoutedEventArgs args)
     {
         if (sender is not Panel { Tag: PendingRow fallback } || OnRowButton(args.OriginalSource, sender) ||
-            !await State.RefreshPendingOrderAsync(fallback.PendingOrderId) ||
-            State.PendingOrders.FirstOrDefault(value => value.PendingOrderId == fallback.PendingOrderId) is not { } row)
+            State.Pending.FirstOrDefault(value => value.PendingOrderId == fallback.PendingOrderId) is not { } row)
             return;
         ShowPendingEditFromChart(row, TradeDialAction.Modify);
     }
@@ -390,26 +387,20 @@ public sealed partial class MainWindow : Window
         return false;
     }
 
-    internal async void ShowPendingEditFromChart(PendingRow row, TradeDialAction action)
+    internal void ShowPendingEditFromChart(PendingRow row, TradeDialAction action)
     {
-        // Refreshes all pending orders before editing. A non-null LastError is reported as a
-        // refresh failure; otherwise a missing order is treated as no longer active.
-        await State.RefreshPendingOrdersAsync();
-        if (State.PendingOrders.FirstOrDefault(value => value.PendingOrderId == row.PendingOrderId) is { } refreshed)
+        // The live pending list is read before editing; a missing order is treated as no longer
+        // active.
+        if (State.Pending.FirstOrDefault(value => value.PendingOrderId == row.PendingOrderId) is { } refreshed)
         {
             row = refreshed;
-        }
-        else if (State.LastError != null)
-        {
-            RunLog.Line($"Pending edit cancelled: refresh unavailable · {row.PendingOrderId} · {State.LastError}");
-            return;
         }
         else
         {
             RunLog.Line($"Pending edit cancelled: order no longer active · {row.PendingOrderId}");
             return;
         }
-        await ShowTradeDialogAsync(BuildPendingEditDialog(row, action));
+        ShowPendingEditDialog(row, action);
     }
 
     internal ContentDialog BuildPendingEditDialog(
@@ -460,9 +451,9 @@ public sealed partial class MainWindow : Window
             drafts.Request(action);
             // Focus moves only for stop-loss or take-profit requests. Other actions leave default
             // focus.
-            if (action is TradeDialAction.EditStopLoss or TradeDialAction.EditTakeProfit)
+            if (action is TradeDialAction.StopLoss or TradeDialAction.TakeProfit)
             {
-                var focused = action == TradeDialAction.EditStopLoss ? stop : take;
+                var focused = action == TradeDialAction.StopLoss ? stop : take;
                 focused.Focus(FocusState.Programmatic);
                 focused.SelectAll();
             }
@@ -489,11 +480,10 @@ public sealed partial class MainWindow : Window
         PendingEditDismissButton.IsEnabled = !State.PendingOrderEditInFlight;
     }
 
-    private async void OnRestorePendingOrder(object sender, RoutedEventArgs args)
+    private void OnRestorePendingOrder(object sender, RoutedEventArgs args)
     {
-        // An exception escaping an async void handler reaches no caller, so it is logged here
-        // instead.
-        try { await State.RestorePendingOrderAsync(); }
+        // An exception escaping the click handler reaches no caller, so it is logged here instead.
+        try { State.RestoreOriginalPendingOrder(); }
         catch (Exception failure) { RunLog.Line($"Pending restore failed unexpectedly: {failure}"); }
     }
 
@@ -537,7 +527,7 @@ public sealed partial class MainWindow : Window
         // match and is ignored.
         var hit = GetAncestor(WindowFromPoint(screen), 2);
         var window = _chartWindows.Values.FirstOrDefault(candidate =>
-            candidate.AppWindow != null && GetAncestor(candidate.GetWindowHandle(), 2) == hit);
+            candidate.AppWindow != null && GetAncestor(WindowNative.GetWindowHandle(candidate), 2) == hit);
         if (window is null && WindowNative.GetWindowHandle(this) != hit) return;
         // The screen point is converted into the local coordinates of whichever window was hit.
         // Contains then tests pane bounds in that same space.

@@ -74,11 +74,9 @@ public sealed partial class MainWindow : Window
         SelectBottomTab((sender as MenuFlyoutItem)?.Tag as string ?? "Positions");
     }
 
-    private async void OnMenuAbout(object sender, RoutedEventArgs e)
+    private void OnMenuAbout(object sender, RoutedEventArgs e)
     {
-        await ShowTerminalDialogAsync("About Sylerex", this,
-            content: $"Native UI build {TerminalAppInfo.Version}.",
-            primaryButtonText: "OK");
+        About_Click(sender, e);
     }
 
     public Task ShowSignInDialogAsync()

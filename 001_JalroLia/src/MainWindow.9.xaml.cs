@@ -103,7 +103,7 @@ namespace JalroLia
                     break;
                 case 29:
                     StatementExport = (Button)target;
-                    StatementExport.Click += OnExportStatement;
+                    StatementExport.Click += ExportStatement_Click;
                     break;
                 case 30:
                     MetricMarginUsed = (MetricLine)target;
@@ -194,7 +194,7 @@ namespace JalroLia
                     break;
                 case 55:
                     PendingRestoreButton = (Button)target;
-                    PendingRestoreButton.Click += OnRestorePendingOrder;
+                    PendingRestoreButton.Click += PlaceOriginalPending_Click;
                     break;
                 case 56:
                     PendingEditDismissButton = (Button)target;
@@ -207,11 +207,11 @@ namespace JalroLia
                         // again, because += does not skip a handler already attached.
                         var pendingRow = (Grid)target;
                         pendingRow.Loaded += OnTradeRowLoaded;
-                        pendingRow.DoubleTapped += OnPendingRowDoubleTapped;
+                        pendingRow.DoubleTapped += PendingRow_DoubleTapped;
                         break;
                     }
                 case 58:
-                    ((Button)target).Click += OnEditPendingOrder;
+                    ((Button)target).Click += EditPendingOrder_Click;
                     break;
                 case 59:
                     ((Button)target).Click += OnRowCancelPending;
@@ -248,14 +248,14 @@ namespace JalroLia
                         var positionRow = (Grid)target;
                         positionRow.Loaded += OnTradeRowLoaded;
                         positionRow.RightTapped += OnPositionRightTapped;
-                        positionRow.DoubleTapped += OnPositionRowDoubleTapped;
+                        positionRow.DoubleTapped += PositionRow_DoubleTapped;
                         break;
                     }
                 case 69:
                     ((Button)target).Click += OnRowModifyProtection;
                     break;
                 case 70:
-                    ((Button)target).Click += OnRowCloseBy;
+                    ((Button)target).Click += CloseBy_Click;
                     break;
                 case 71:
                     ((Button)target).Click += OnRowClosePosition;
@@ -363,7 +363,7 @@ namespace JalroLia
                     // Toggled fires for IsOn changes made in code as well as by the user. This
                     // switch and the toolbar switch share the handler, so code that copies one
                     // switch's state onto the other re-enters it.
-                    TicketOneTouchSwitch.Toggled += OnToggleOneTouch;
+                    TicketOneTouchSwitch.Toggled += OnOneTouchChanged;
                     break;
                 case 103:
                     TicketPendingType = (ComboBox)target;
@@ -414,7 +414,7 @@ namespace JalroLia
                     // Drop is raised only if a DragOver handler has set an accepted operation
                     // other than None, so these two handlers only work as a pair.
                     ChartPanel.DragOver += OnIndicatorDragOver;
-                    ChartPanel.Drop += OnIndicatorDrop;
+                    ChartPanel.Drop += Chart_Drop;
                     ChartPanel.SizeChanged += OnChartSizeChanged;
                     ChartPanel.CompositionScaleChanged += OnChartScaleChanged;
                     ChartPanel.PointerMoved += OnChartPointerMoved;
@@ -627,7 +627,7 @@ namespace JalroLia
                     ToolbarOneTouchSwitch = (ToggleSwitch)target;
                     // Shares its handler with the ticket's one-touch switch, so the same re-entry
                     // rule applies.
-                    ToolbarOneTouchSwitch.Toggled += OnToggleOneTouch;
+                    ToolbarOneTouchSwitch.Toggled += OnOneTouchChanged;
                     break;
                 case 171:
                     ((Button)target).Click += OnOpenAlgoHub;
@@ -669,7 +669,7 @@ namespace JalroLia
                     MenuStrategyTester.Click += OnStrategyTester;
                     break;
                 case 182:
-                    ((MenuFlyoutItem)target).Click += OnNotifications;
+                    ((MenuFlyoutItem)target).Click += Notifications_Click;
                     break;
                 case 183:
                     ((MenuFlyoutItem)target).Click += OnOpenAlgoHub;
@@ -809,7 +809,7 @@ namespace JalroLia
                     break;
                 case 219:
                     NotificationsButton = (Button)target;
-                    NotificationsButton.Click += OnNotifications;
+                    NotificationsButton.Click += Notifications_Click;
                     break;
                 case 220:
                     AccountsMenu = (MenuFlyout)target;

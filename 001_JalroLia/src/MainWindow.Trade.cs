@@ -114,34 +114,15 @@ public sealed partial class MainWindow
     private void ShowChartPendingDraft(string type, string level) =>
         ShowNewOrderPopup(false, type, level);
 
-    internal ContentDialog OpenNewOrderDialogForTests => _newOrderDialog;
+    internal ContentDialog? OpenNewOrderDialogForTests => _newOrderDialog;
 
-    internal async void ShowNewOrderPopup(bool pending = false, string? pendingType = null,
-        string? triggerLevel = null)
-    {
-        var dialog = _newOrderDialog;
-        // The field is non-null only while a dialog is in flight. A second request with the trade
-        // panel flag set closes the panel instead of opening another dialog.
-        if (_newOrderDialog is null)
-        {
-            dialog = NewOrderDialogControl.Template(State);
-            _newOrderDialog = dialog;
-        }
-        else if (_showTradePanel)
-        {
-            _showTradePanel = false;
-            SelectTool(0);
-            return;
-        }
-        // In WinUI 3 desktop, XamlRoot must be set before ShowAsync.
-        dialog.XamlRoot = ((FrameworkElement)Content).XamlRoot;
-        dialog.ShowForSide(false, pending, pendingType, triggerLevel);
-        // ShowAsync throws InvalidOperationException when another ContentDialog is already open;
-        // that case is swallowed.
-        try { await dialog.ShowAsync(); }
-        catch (InvalidOperationException) { }
-        finally { if (ReferenceEquals(_newOrderDialog, dialog)) _newOrderDialog = null; }
-    }
+    /// <summary>
+    /// The New Order dialog (TradeDialogs.BuildNewOrder); a request while one is in flight is
+    /// dropped.
+    /// </summary>
+    internal void ShowNewOrderPopup(bool pending = false, string? pendingType = null,
+        string? triggerLevel = null) =>
+        ShowNewOrderDialog(pending, pendingType, triggerLevel);
 
     private void OnChartPointerPressed(object sender, PointerRoutedEventArgs e)
     {
@@ -337,18 +318,14 @@ public sealed partial class MainWindow
         _syncingOneTouch = false;
     }
 
-    // Central switch wiring for OneTouch.
-    private async void OnToggleOneTouch(object sender, RoutedEventArgs e)
+    // Central switch wiring for OneTouch, without the confirmation OnOneTouchChanged asks for.
+    private void OnToggleOneTouch(object sender, RoutedEventArgs e)
     {
         if (_syncingOneTouch) return;
         var requested = sender is ToggleSwitch { IsOn: true };
-        // If the request is refused, both switches are put back to the state's current value.
-        if (!await State.SetOneTouchTradingEnabledRequested(requested))
-        {
-            SyncOneTouchSwitches();
-            return;
-        }
-        foreach (var window in _algoAppWindows.Where(window => !window.IsClosed)) window.RefreshLive();
+        State.SetOneTouchTrading(requested);
+        // Both switches are put back to the state's current value.
+        SyncOneTouchSwitches();
     }
 
     private void OnBuy(object sender, RoutedEventArgs e) => SubmitMarket("BUY");
@@ -370,28 +347,18 @@ public sealed partial class MainWindow
         if ((sender as FrameworkElement)?.DataContext is PositionRow row) ShowCloseDialogForRow(row);
     }
 
-    private async void OnRowModifyProtection(object sender, RoutedEventArgs e)
+    private void OnRowModifyProtection(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement element || element.DataContext is not PositionRow row) return;
-        // The signature is taken before the await, so a row that changes while protection loads is
-        // detected.
-        var signature = State.MaterialRowSignature(row);
-        if (row.Position is not null && row.Position.VolumeLots != row.Position.InitialVolumeLots)
-        {
-            State.StatusMessage = "Protection requests for partially reduced positions are disabled in this build.";
-            return;
-        }
-        var (stop, take) = await State.LoadProtection(row);
-        // With neither a stop nor a take loaded, no dialog opens.
-        if (stop is null && take is null) return;
+        // The dialog starts from the row's own levels; its suggestions come from
+        // SuggestedProtection.
         _ = DispatcherQueue.TryEnqueue(delegate
         {
-            // The row is checked again on the dispatcher: unchanged signature, still present, and
-            // no action in flight or reconciling.
-            if (State.MaterialRowSignature(row) != signature
-                || !State.TryGetPositionRow(row.RowId, out var current)
-                || !CanOpenRowDialog(current.RowId)) return;
-            ShowModifyDialogWithDraft(current, stop, take, TradeDialAction.BreakevenTrailing);
+            // The row is checked again on the dispatcher: still present, and no action in flight
+            // or reconciling.
+            if (!State.Positions.Contains(row)
+                || !CanOpenRowDialog(row.PositionId)) return;
+            ShowModifyDialogWithDraft(row, null, null, TradeDialAction.BreakevenTrailing);
         });
     }
 
@@ -400,17 +367,8 @@ public sealed partial class MainWindow
         if (sender is FrameworkElement { DataContext: PendingRow row }) ShowCancelPendingForRow(row);
     }
 
-    internal async void ShowCancelPendingForRow(PendingRow row)
-    {
-        var pendingName = PendingTicketTypes.BaseName(row.Type);
-        var symbolPrefix = row.Symbol is not null ? row.Symbol + " " : "";
-        var directionDisplay = symbolPrefix + pendingName;
-        var priceDisplay = ChartSeriesMapping.DisplayOrDash(row.Price);
-        // The dash means no price, so the " @ price" suffix is left off.
-        if (priceDisplay != "—") directionDisplay += " @ " + priceDisplay;
-        var result = await new ConfirmationDialog(this, CancelPendingTitle, directionDisplay, row.Volume, priceDisplay) { PrimaryText = "Cancel order" }.ShowAsync();
-        if (result == ContentDialogResult.Primary) State.CancelPendingOrder(row.Ticket);
-    }
+    /// <summary>The cancel dialog (TradeDialogs.BuildCancel), or with One-Touch on the cancel itself.</summary>
+    internal void ShowCancelPendingForRow(PendingRow row) => OnPendingClicked(row);
 
     private bool CanOpenRowDialog(string rowId)
     {
@@ -419,80 +377,13 @@ public sealed partial class MainWindow
         return true;
     }
 
-    internal async void ShowCloseDialogForRow(PositionRow row)
-    {
-        if (row.Position is not { } position) return;
-        var symbol = position.Symbol ?? "";
-        var side = position.DealType == "SELL" ? "SELL" : "BUY";
-        // The close price starts from the side that closes the position: ask for a SELL, bid for a
-        // BUY.
-        var initialClose = side == "SELL" ? State.TicketAsk : State.TicketBid;
-        var signature = State.MaterialRowSignature(row);
-        var dialog = new ClosePositionDialog(
-            this, position, StateForClose(symbol)) { XamlRoot = Content.XamlRoot };
-        var stateBeforeMutation = _latestMutation;
-        var result = await dialog.ShowAsync();
-        // A change of reference in _latestMutation means a mutation happened while the dialog was
-        // open.
-        var stateChanged = !ReferenceEquals(stateBeforeMutation, _latestMutation);
-        if (result != ContentDialogResult.Primary)
-        {
-            // On dismissal, a deferred position reload is flushed only when that mutation has
-            // reached a terminal state.
-            if (stateChanged && TransactionLedger.IsTerminal(_latestMutation?.State))
-                FlushDeferredPositionReload();
-            return;
-        }
-        _ = DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.High, delegate
-        {
-            // The close uses the latest position from the row, not the one the dialog showed, and
-            // only if the row is unchanged.
-            if (State.MaterialRowSignature(row) != signature
-                || !State.TryGetPositionRow(row.RowId, out var current)
-                || current.Position is not { } latest) return;
-            State.RequestMarketClose(latest, latest.CloseLots(ClosePositionDialog.CloseFraction),
-                initialClose);
-        });
-    }
+    /// <summary>The close dialog (TradeDialogs.BuildClose), or with One-Touch the full close itself.</summary>
+    internal void ShowCloseDialogForRow(PositionRow row) => OnPositionClicked(row);
 
-    internal async void ShowModifyDialogWithDraft(PositionRow row, string? draftStop, string? draftTake,
-        TradeDialAction action = TradeDialAction.Modify)
-    {
-        if (row.Position is not { } position) return;
-        var symbol = position.Symbol ?? "";
-        var volume = TicketFit.FormattedNumber(position.VolumeLots);
-        var dialog = new ModifyPositionDialog(this, position, State.ChartQuote(symbol)?.PricePrecision)
-        {
-            XamlRoot = Content.XamlRoot,
-        };
-        var signature = State.MaterialRowSignature(row);
-        var stateBeforeMutation = _latestMutation;
-        // BreakevenTrailing starts from a fresh draft. The draft stop and take are used only for
-        // other actions.
-        if (action == TradeDialAction.BreakevenTrailing) BeginFreshProtectionDraft(dialog);
-        else dialog.Prefill(draftStop, draftTake);
-        var result = await dialog.ShowAsync();
-        var stateChanged = !ReferenceEquals(stateBeforeMutation, _latestMutation);
-        var fresh = State.MaterialRowSignature(row) == signature
-            && State.TryGetPositionRow(row.RowId, out var current)
-            && current.Position is { } latest;
-        if (result != ContentDialogResult.Primary)
-        {
-            if (stateChanged && TransactionLedger.IsTerminal(_latestMutation?.State))
-                FlushDeferredPositionReload();
-            return;
-        }
-        // A row that changed while the dialog was open is dropped. It is checked again in the
-        // delegate, since it can change before that runs.
-        if (!fresh) return;
-        _ = DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.High, delegate
-        {
-            if (State.MaterialRowSignature(row) != signature
-                || !State.TryGetPositionRow(row.RowId, out current)
-                || current.Position is not { } latest) return;
-            State.ModifyPositionProtection(latest, dialog.Stop, dialog.Take, action);
-        });
-    }
+    /// <summary>The modify dialog (TradeDialogs.BuildModify), with the given drafts and action.</summary>
+    internal void ShowModifyDialogWithDraft(PositionRow row, string? draftStop, string? draftTake,
+        TradeDialAction action = TradeDialAction.Modify) =>
+        ShowModifyPositionDialog(row, draftStop, draftTake, action);
 
     // ── Menus ──────────────────────────────────────────────────
 
@@ -655,10 +546,5 @@ public sealed partial class MainWindow
     private void OnToggleQuickTrade(object sender, RoutedEventArgs e) =>
         State.SetQuickTradeVisible(MenuViewQuickTrade.IsChecked);
 
-    private async void OnAddQuickTrade(object sender, RoutedEventArgs e)
-    {
-        var message = await State.AddQuickTradeAsync();
-        // A null message leaves the status text unchanged.
-        if (message is not null) StatusText.Text = message;
-    }
+    private void OnAddQuickTrade(object sender, RoutedEventArgs e) => PromptAddQuickTradeCardAsync();
 }
