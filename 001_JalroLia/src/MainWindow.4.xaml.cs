@@ -236,7 +236,7 @@ public sealed partial class MainWindow : Window
             AccountChip.Content = row;
             StatusAccountText.Text =
                 account == null ? "" : $"{State.DisplayBrokerName} · {account}";
-            NavigatorPanel.Refresh();
+            NavigatorPanel.Refresh(force: false);
         }
     }
 
