@@ -60,13 +60,10 @@ public sealed partial class MainWindow : Window
     {
         var flyout = new MenuFlyout();
         flyout.Items.Add(new MenuFlyoutItem { Text = symbol, IsEnabled = false });
-        // For a secondary pane the host is that pane's own chart, so it supplies the list.
-        string[] timeframes = host.GetTimeframes();
-        // Also counts as pane-front when the host's front region is the pane and the click landed
-        // in that region.
-        var isPaneFront = pane is not null ||
-            (host.FrontRegion == UplotViewport.FRONT_PANE &&
-             host.RegionAt(point) == host.FrontRegion);
+        // Every chart offers the terminal's timeframe strip, by wire name.
+        string[] timeframes = Timeframes.Select(frame => frame.Wire).ToArray();
+        // A secondary pane is the front of its own chart.
+        var isPaneFront = pane is not null;
         // The swap action appears only when the menu belongs to a host other than the primary
         // chart.
         if (_chart is not null && !ReferenceEquals(host, _chart))
@@ -98,9 +95,7 @@ public sealed partial class MainWindow : Window
             // Only a secondary pane needs the chart control resynced after its interval changes.
             if (pane is not null) SyncChartControl();
         }
-        // While timeframes are loading, a single "Loading" item replaces the whole list.
-        bool loading = (pane?.Host ?? host)?.TimeframesLoading == true;
-        foreach (string timeframe in loading ? ["Loading"] : timeframes)
+        foreach (string timeframe in timeframes)
         {
             var item = new ToggleMenuFlyoutItem { Text = timeframe };
             item.DataContext = timeframe;
@@ -108,7 +103,7 @@ public sealed partial class MainWindow : Window
             // Ordinal match against the host's current interval, so only an exact string gets the
             // check mark.
             item.IsChecked = string.Equals(
-                host.GetChartInterval(),
+                pane?.Cell.Timeframe ?? State.TimeframeWire,
                 timeframe,
                 StringComparison.Ordinal);
             flyout.Items.Add(item);
@@ -129,14 +124,6 @@ public sealed partial class MainWindow : Window
             // under the cursor when one is clicked.
             flyout.Items.Add(new MenuFlyoutSeparator());
             flyout.Items.Add(ChartMenu.Action(
-                "Increase Death Ray Hit",
-                "chevron-up",
-                () => _drawingOverlay.AdjustHitBox(clicked, 2)));
-            flyout.Items.Add(ChartMenu.Action(
-                "Decrease Death Ray Hit",
-                "chevron-down",
-                () => _drawingOverlay.AdjustHitBox(clicked, -2)));
-            flyout.Items.Add(ChartMenu.Action(
                 "Delete Overlapped Drawing",
                 ChartMenu.Icon("x", "coral"),
                 () => _drawingOverlay.DeleteDrawing(clicked)));
@@ -148,19 +135,18 @@ public sealed partial class MainWindow : Window
             return;
         flyout.Items.Add(new MenuFlyoutSeparator());
         flyout.Items.Add(new MenuFlyoutItem { Text = "Drawing tools", IsEnabled = false });
-        // Each entry is (kind, icon, title). The kind is the string the host uses as its tool id.
-        // Two kinds come from nameof, so they follow the DrawingKind member names.
+        // Each entry is (kind, icon, title). The kind names the ChartDrawingTool that
+        // SetDrawingTool selects (case and dashes aside); two come from nameof.
         var tools = new[]
         {
-            ("trend", "move", "Crosshair"),
-            (nameof(DrawingKind.HorizontalRay), "minus", "Arrow"),
+            ("crosshair", "move", "Crosshair"),
+            (nameof(ChartDrawingTool.HorizontalRay), "minus", "Arrow"),
             ("trend-line", "trending-up", "Line"),
             ("rectangle", "square", "Rectangle"),
-            (nameof(DrawingKind.Table), "grid", "Table"),
-            (nameof(DrawingKind.DeathRay), "crosshair", "Death Ray"),
+            (nameof(ChartDrawingTool.Table), "grid", "Table"),
         };
         // The selected tool is read once, so the marker reflects the state when the menu opened.
-        string selected = host.DrawingTool();
+        var selected = (pane is null ? _drawingOverlay : pane.DrawingsOverlay)?.Tool;
         void selectTool(object sender, Microsoft.UI.Xaml.RoutedEventArgs args)
         {
             if (sender is not MenuFlyoutItem { DataContext: string tool })
@@ -181,7 +167,7 @@ public sealed partial class MainWindow : Window
         }
         foreach (var (kind, icon, title) in tools)
         {
-            var isSelected = string.Equals(selected, kind, StringComparison.Ordinal);
+            var isSelected = Enum.TryParse(kind.Replace("-", ""), true, out ChartDrawingTool tool) && tool == selected;
             // A tab separates the title from the marker; unselected tools get a space instead of
             // "Selected".
             var item = new MenuFlyoutItem { Text = $"{title}\t{(isSelected ? "Selected" : " ")}" };
@@ -195,9 +181,13 @@ public sealed partial class MainWindow : Window
             // The flyout can remain alive across symbol switches. Clear
             // only for the exact symbol being acted on, never whichever
             // symbol a button happens to remember after that switch.
-            () => (pane?.Host ?? host)
-                .ClearDrawingsForSymbol(symbol,
-                    pane is null ? null : DrawingPaneKey(pane)));
+            () =>
+            {
+                if (pane is not null && ReferenceEquals(pane, LivePane(pane)) && pane.Cell.Symbol == symbol)
+                    pane.ClearDrawings();
+                else if (pane is null && State.SelectedSymbolId == symbol && _drawingOverlay is { } overlay)
+                    foreach (var drawing in overlay.Drawings.ToArray()) overlay.DeleteDrawing(drawing.Id);
+            });
         ((MenuFlyoutItem)remove).DataContext = pane is null
             ? null
             : DrawingPaneKey(pane);
