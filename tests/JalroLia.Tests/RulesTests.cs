@@ -141,4 +141,25 @@ public class RulesTests
         Assert.Equal(("1.10225", "1.09785"), ProtectionSuggestion.Make("1.10000", "1.10010", 5, isBuy: false));
         Assert.Null(ProtectionSuggestion.Make("1.2", "1.1", 5, isBuy: true));
     }
+
+    [Theory]
+    [InlineData(ChartDrawingTool.Trendline, 2, true)]
+    [InlineData(ChartDrawingTool.Trendline, 3, false)]
+    [InlineData(ChartDrawingTool.HeadShoulders, 7, true)]
+    [InlineData(ChartDrawingTool.Brush, 1, false)]
+    [InlineData(ChartDrawingTool.Polyline, 2048, true)]
+    [InlineData(ChartDrawingTool.Highlighter, 2049, false)]
+    [InlineData(ChartDrawingTool.Crosshair, 1, false)]
+    public void ADrawingTakesItsToolsAnchorCountAndFreehandToolsTwoTo2048Points(ChartDrawingTool tool, int anchors, bool accepted) =>
+        Assert.Equal(accepted, ChartDrawingCatalog.Accepts(tool, anchors));
+
+    [Fact]
+    public void LabelledDrawingToolsNameEachAnchorAndTextAndNotesAreAnnotations()
+    {
+        Assert.All(ChartDrawingCatalog.Tools.Where(info => info.Labels is not null),
+            info => Assert.Equal(info.Anchors, info.Labels!.Split(' ').Length));
+        Assert.True(ChartDrawingCatalog.IsAnnotation(ChartDrawingTool.Pin));
+        Assert.False(ChartDrawingCatalog.IsAnnotation(ChartDrawingTool.Flag));
+        Assert.False(ChartDrawingCatalog.IsAnnotation(ChartDrawingTool.Crosshair));
+    }
 }
