@@ -432,6 +432,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
                 ErrorCode = "UNAVAILABLE",
             });
         FailContentRequest(commandId);
+        ApplyRegisterResult(commandId, new RegisterResultDelivered { ErrorCode = "UNAVAILABLE", ErrorMessage = "Registration couldn't be completed. Please try again." });
         FailAlgoRequest(commandId);
         FinishScriptGeneration(commandId, new GenerateScriptResult
         {

@@ -144,6 +144,20 @@ public class SessionTests
     }
 
     [Fact]
+    public void ARegistrationTheCoreCannotRunFailsAndCanBeSentAgain()
+    {
+        var t = new Terminal();
+        t.State.RegisterAccount(Terminal.Broker, "a@b.c", "pw", "Ann", "Lee", "", "US", true);
+        t.Apply(t.Core.Last(CoreCommand.PayloadOneofCase.RegisterAccount).Id,
+            e => e.CommandFailed = new CommandFailed { Reason = CommandFailed.Types.Reason.Unavailable });
+
+        Assert.False(t.State.RegisterState!.InFlight);
+        Assert.Equal("Registration couldn't be completed. Please try again.", t.State.RegisterState.FailureCopy);
+        t.State.RegisterAccount(Terminal.Broker, "a@b.c", "pw", "Ann", "Lee", "", "US", true);
+        Assert.Equal(2, t.Core.Count(CoreCommand.PayloadOneofCase.RegisterAccount));
+    }
+
+    [Fact]
     public void TheBrokerRegistryIsAppliedAndFeaturedBrokersComeFirst()
     {
         var t = new Terminal();
