@@ -140,7 +140,7 @@ public sealed partial class MainWindow : Window
         var tools = new[]
         {
             ("crosshair", "move", "Crosshair"),
-            (nameof(ChartDrawingTool.HorizontalRay), "minus", "Arrow"),
+            (nameof(ChartDrawingTool.Arrow), "minus", "Arrow"),
             ("trend-line", "trending-up", "Line"),
             ("rectangle", "square", "Rectangle"),
             (nameof(ChartDrawingTool.Table), "grid", "Table"),
@@ -213,7 +213,7 @@ public sealed partial class MainWindow : Window
 
     /// <summary>
     /// The chart menu's timeframe: the primary chart switches the selected timeframe, a grid pane's
-    /// cell takes the new scope (SyncChartControl then rebuilds its pane).
+    /// cell takes the new scope (SyncChartControl then rebuilds its pane), a chart window reopens.
     /// </summary>
     private void SetChartInterval(string timeframe, ChartHost host)
     {
@@ -223,7 +223,22 @@ public sealed partial class MainWindow : Window
             return;
         }
         var index = _chartCells.FindIndex(cell => ReferenceEquals(_gridPanes.GetValueOrDefault(cell.Id)?.Host, host));
-        if (index >= 0) _chartCells[index] = _chartCells[index].WithScope(_chartCells[index].Symbol, timeframe);
+        if (index >= 0)
+        {
+            _chartCells[index] = _chartCells[index].WithScope(_chartCells[index].Symbol, timeframe);
+            return;
+        }
+        // A chart window closes without docking and opens again on the new timeframe, keeping its
+        // viewport, docking, full screen and its place as the detached lone chart.
+        if (_chartWindows.Values.FirstOrDefault(window => ReferenceEquals(window.Pane.Host, host)) is not { } floating) return;
+        var (cell, dock, single) = (floating.Cell, floating.DockOnClose, ReferenceEquals(_singleDetached, floating));
+        var full = floating.AppWindow.Presenter.Kind == Microsoft.UI.Windowing.AppWindowPresenterKind.FullScreen;
+        floating.DockOnClose = false;
+        floating.Close();
+        var reopened = OpenChartWindow(cell.WithScope(cell.Symbol, timeframe), floating.ClosingViewport, dock);
+        if (single) _singleDetached = reopened;
+        if (full) reopened.SetChartFullScreen(true);
+        UpdateChartGrid();
     }
 
     private void SyncChartControl() => UpdateChartGrid();

@@ -166,12 +166,7 @@ public sealed partial class MainWindow
             ?? (State.SelectedSymbolId == cell.Symbol && State.TimeframeWire == cell.Timeframe ? _indicators : null);
         if (saved != null) RestorePaneIndicators(window.Pane, saved.StoredJson());
         ThemeManager.Apply(State.ThemeMode, window);
-        window.Closed += (_, _) =>
-        {
-            _chartWindows.Remove(cell.Id);
-            if (window.DockOnClose) DockChartWindow(window);
-            else UpdateChartGrid();
-        };
+        window.Closed += (_, _) => OnChartWindowClosed(window, cell);
         window.Activate();
         // Callers that dock on close update the grid themselves after removing the cell.
         if (!dockOnClose) UpdateChartGrid();
