@@ -40,6 +40,8 @@ public sealed class ChartQuickTradePanel : Canvas
                 case nameof(TerminalState.TicketSubmissionBlocked):
                 case nameof(TerminalState.IsConnectedForTrading):
                 case nameof(TerminalState.SessionStatus):
+                // A card's own status line (SetQuickTradeStatus raises "Status").
+                case nameof(QuickTradeCard.Status):
                     RefreshCards();
                     break;
             }

@@ -88,6 +88,10 @@ public sealed partial class MainWindow : Window
                 _showNavigator = false;
                 SyncPanels();
             }));
+        // The pane's own signature check skips a rebuild when accounts, deployments and baskets are
+        // unchanged, so it is refreshed on every change that may touch them.
+        State.AlgoChanged += () => NavigatorPanel.Refresh();
+        State.BasketsChanged += () => NavigatorPanel.Refresh();
         State.TradeAnnounced += OnTradeAnnounced;
         State.NoticeRaised += message => ShowAlert("JalroLia", message, InfoBarSeverity.Warning);
     }
@@ -236,8 +240,8 @@ public sealed partial class MainWindow : Window
             AccountChip.Content = row;
             StatusAccountText.Text =
                 account == null ? "" : $"{State.DisplayBrokerName} · {account}";
-            NavigatorPanel.Refresh(force: false);
         }
+        NavigatorPanel.Refresh(force: false);
     }
 
     private void UpdateAccountLine()

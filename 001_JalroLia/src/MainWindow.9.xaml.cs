@@ -103,7 +103,7 @@ namespace JalroLia
                     break;
                 case 29:
                     StatementExport = (Button)target;
-                    StatementExport.Click += ExportStatement_Click;
+                    StatementExport.Click += OnExportStatement;
                     break;
                 case 30:
                     MetricMarginUsed = (MetricLine)target;
