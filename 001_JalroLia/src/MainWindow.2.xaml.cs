@@ -238,7 +238,6 @@ public sealed partial class MainWindow : Window
         var reopened = OpenChartWindow(cell.WithScope(cell.Symbol, timeframe), floating.ClosingViewport, dock);
         if (single) _singleDetached = reopened;
         if (full) reopened.SetChartFullScreen(true);
-        UpdateChartGrid();
     }
 
     private void SyncChartControl() => UpdateChartGrid();
