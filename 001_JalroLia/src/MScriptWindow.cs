@@ -960,7 +960,13 @@ internal sealed class MScriptWindow : Window
             {
                 // The file is read again so the delete acts on its current contents. Every entry
                 // with exactly this name is removed, then the page is rebuilt.
-                WriteLibrary(ReadLibrary().Where(entry => entry.Name != item.Name).ToArray());
+                var unreadable = false;
+                var remaining = ReadLibrary(_libraryPath, message => { _status.Text = message; unreadable = true; })
+                    .Where(entry => entry.Name != item.Name).ToArray();
+                if (!unreadable)
+                {
+                    WriteLibrary(remaining);
+                }
                 ShowPage();
             }, "MxLoss"));
             list.Children.Add(ClassicUi.TableRow(grid, [ClassicUi.Text(item.Name, 12, primary: true), actions]));
@@ -1038,7 +1044,13 @@ internal sealed class MScriptWindow : Window
             return;
         }
         // A save replaces any entry whose name matches ignoring case; the new entry goes last.
-        var library = ReadLibrary().Where(item => !item.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList();
+        var unreadable = false;
+        var library = ReadLibrary(_libraryPath, message => { _status.Text = message; unreadable = true; })
+            .Where(item => !item.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList();
+        if (unreadable)
+        {
+            return;
+        }
         library.Add(new SavedScript(name, source, (JsonObject)_values.DeepClone()));
         WriteLibrary(library);
     }
