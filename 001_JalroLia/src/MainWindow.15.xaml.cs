@@ -153,7 +153,8 @@ public sealed partial class MainWindow : Window
         {
             args.Cancel = true;
             var label = newName.Text.Trim();
-            var value = capture(label)!;
+            var value = capture(label);
+            if (value is null) return;
             // A name that differs only in case replaces the existing entry in place and keeps its
             // position, so "scalp" overwrites "Scalp".
             var same = presets.FindIndex(p => string.Equals(
