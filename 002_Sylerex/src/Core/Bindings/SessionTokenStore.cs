@@ -80,7 +80,7 @@ public sealed class CredentialManagerTokenStore : ISessionTokenStore
             json = builder.ToString();
         }
 
-        return JsonSerializer.Deserialize<SessionTokens>(json) ?? throw Corrupt();
+        return Deserialize<SessionTokens>(Encoding.UTF8.GetBytes(json));
     }
 
     public void Replace(SessionTokens tokens, SessionScope scope)
