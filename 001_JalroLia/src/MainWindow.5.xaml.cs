@@ -175,10 +175,11 @@ public sealed partial class MainWindow : Window
         var path = Path.Combine(_stateDir, filename);
         Directory.CreateDirectory(_stateDir);
         List<T> entries;
-        // A missing, unreadable or malformed file, or JSON null, yields an empty list. The next
-        // save overwrites the whole file.
+        // A missing, unreadable or malformed file, or JSON null, yields an empty list. A file that
+        // exists but can't be read is never written over, so its entries are not lost.
+        var unreadable = false;
         try { entries = JsonSerializer.Deserialize<List<T>>(File.ReadAllText(path)) ?? []; }
-        catch { entries = []; }
+        catch { entries = []; unreadable = File.Exists(path); }
         var field = new TextBox
         {
             Header = "Name",
@@ -257,6 +258,11 @@ public sealed partial class MainWindow : Window
                 // The title is lower-cased at the first letter and trailing 's' characters are
                 // trimmed, e.g. "Chart Templates" gives "Name this chart template."
                 status.Text = $"Name this {title[..1].ToLowerInvariant()}{title[1..].TrimEnd('s')}.";
+                return;
+            }
+            if (unreadable)
+            {
+                status.Text = $"The saved {title.ToLowerInvariant()} could not be read.";
                 return;
             }
             var entry = capture(label);
