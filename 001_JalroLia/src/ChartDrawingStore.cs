@@ -10,6 +10,8 @@ namespace JalroLia;
 internal sealed class ChartDrawingStore
 {
     private readonly string? _path;
+    // Set when the file exists but can't be read; Save then leaves it as it is.
+    private bool _unreadable;
 
     internal Dictionary<string, List<ChartDrawing>> BySymbol { get; }
 
@@ -41,6 +43,7 @@ internal sealed class ChartDrawingStore
         catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
         {
             RunLog.Line("chart drawings could not be read");
+            _unreadable = true;
         }
 
         // A missing, unreadable or malformed file starts from an empty map instead of failing
@@ -50,7 +53,7 @@ internal sealed class ChartDrawingStore
 
     internal void Save()
     {
-        if (_path is null)
+        if (_path is null || _unreadable)
             return;
         try
         {

@@ -95,11 +95,15 @@ public class ChartPersistenceTests
     }
 
     [Fact]
-    public void AnUnreadableDrawingFileStartsEmptyAndAStoreWithoutAFolderWritesNothing()
+    public void AnUnreadableDrawingFileStartsEmptyIsNeverWrittenOverAndAStoreWithoutAFolderWritesNothing()
     {
         using var dir = new TempDir();
         File.WriteAllText(Path.Combine(dir.Path, "chart-drawings.json"), "{ \"EURUSD\": [");
-        Assert.Empty(new ChartDrawingStore(dir.Path).BySymbol);
+        var store = new ChartDrawingStore(dir.Path);
+        Assert.Empty(store.BySymbol);
+        store.BySymbol["GBPUSD"] = [new(Guid.NewGuid(), ChartDrawingTool.Text, [new(60, 1.2)])];
+        store.Save();
+        Assert.Equal("{ \"EURUSD\": [", File.ReadAllText(Path.Combine(dir.Path, "chart-drawings.json")));
 
         var memory = new ChartDrawingStore(null);
         memory.BySymbol["EURUSD"] = [new(Guid.NewGuid(), ChartDrawingTool.Text, [new(60, 1.1)])];
