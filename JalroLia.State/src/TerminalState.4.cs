@@ -7,7 +7,7 @@ namespace JalroLia.State;
 
 public sealed partial class TerminalState : INotifyPropertyChanged
 {
-    // ---- Watchlist management (§3.2.4.2 / §7.2.5 UL-108) ----
+    // ---- Watchlist management ----
     public bool AddWatchlistSymbol(string symbolId)
     {
         // Adding is refused when CanAddWatchlistSymbol is false, and only symbols listed in
@@ -104,7 +104,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
     /// </summary>
     private static string Dash(string value) => string.IsNullOrEmpty(value) ? "—" : value;
 
-    // ---- Open an account wizard (v0.2.1 UL-110) ----
+    // ---- Open an account wizard ----
     public RegisterOutcome? RegisterState
     {
         get => _registerOutcome;
@@ -123,8 +123,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Submit a guided new-account registration for the picked broker (ADR-0025) — a command only
-    /// (§7.2.1). The outcome comes back as <c>RegisterResultDelivered</c>. A second submit while one
+    /// Submit a guided new-account registration for the picked broker — a command only. The outcome comes back as <c>RegisterResultDelivered</c>. A second submit while one
     /// is in flight is ignored.
     /// </summary>
     public void RegisterAccount(BrokerDisplay broker, string email, string password, string firstName, string lastName, string mobile, string country, bool isDemo)
@@ -181,7 +180,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
             };
     }
 
-    // ---- Sylerex AI chat (v0.2.2 UL-9 / ADR-0026) ----
+    // ---- Sylerex AI chat ----
     public ObservableCollection<AssistantChatMessage> AssistantMessages { get; }
 
     public bool AssistantThinking
@@ -204,8 +203,8 @@ public sealed partial class TerminalState : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Submit one user turn: the whole transcript (the service is stateless — terminal-local only
-    /// per the ADR-0002 gate) as an <c>AssistantChat</c> command; the reply lands as
+    /// Submit one user turn: the whole transcript (the service is stateless; the transcript is kept
+    /// only in the terminal) as an <c>AssistantChat</c> command; the reply lands as
     /// <see cref="AssistantMessages"/> via <c>AssistantReplyDelivered</c>. A no-op while a turn is
     /// in flight or without a connected session (the service needs the session's tier token).
     /// </summary>
@@ -280,7 +279,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
         }
     }
 
-    // -- Assistant order cards (ADR-0028) --
+    // -- Assistant order cards --
 
     public void AssistantPlaceCard(Guid messageId)
     {
@@ -391,7 +390,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
             "cancel_draft" => TradeKind.CancelPending,
             _ => card.IsMarket ? TradeKind.PlaceMarket : TradeKind.PlacePending,
         };
-        // Announce + reconcile exactly like staff-ticket management verbs (ADR-0024).
+        // Announce + reconcile exactly like staff-ticket management verbs.
         AnnounceTrade(new TradeAction(kind, "", ""), DisplayTradeOutcome(result), card.Symbol);
         switch (result.Outcome)
         {

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace Sylerex.Core.Bindings;
 
-/// <summary>Raw P/Invoke surface over the versioned native ABI (PROJ-22).</summary>
+/// <summary>Raw P/Invoke surface over the versioned native ABI.</summary>
 internal static class NativeMethods
 {
     internal const string Dll = "sylerex_abi";

@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace Sylerex.Core.Bindings;
 
-/// <summary>Store failure that must never be mistaken for "no session" (PROJ-44).</summary>
+/// <summary>Store failure that must never be mistaken for "no session".</summary>
 public sealed partial class SessionTokenStoreException : Exception
 {
     /// <summary>
@@ -22,7 +22,7 @@ public interface ISessionTokenStore
     SessionTokens? Load(SessionScope scope);
 
     /// <summary>
-    /// Whole-bundle replacement (PROJ-46): bundles are chunked, and the manifest
+    /// Whole-bundle replacement: bundles are chunked, and the manifest
     /// is written last, after every chunk.
     /// </summary>
     void Replace(SessionTokens tokens, SessionScope scope);
@@ -106,14 +106,14 @@ public sealed class CredentialManagerTokenStore : ISessionTokenStore
                 WriteBlob(ChunkTarget(scope, index), slice.ToArray());
             }
 
-            // The manifest is written last, after every chunk (PROJ-46).
+            // The manifest is written last, after every chunk.
             WriteBlob(Target(scope), Serialize(new Envelope(chunks, null)));
         }
 
         // Prune stale chunks from a wider previous login only AFTER the commit
         // point, never before: pruning first would let an interleaved Load in
         // this window see the old manifest with a now-deleted chunk and treat
-        // a valid bundle as corrupt (PROJ-46). New manifest readers never read
+        // a valid bundle as corrupt. New manifest readers never read
         // them. Contiguous by construction, so stop at the first missing index.
         for (var stale = ChunkCountCeiling(bytes.Length); stale < MaxChunks; stale++)
         {
@@ -132,7 +132,7 @@ public sealed class CredentialManagerTokenStore : ISessionTokenStore
     /// </summary>
     public void Clear(SessionScope scope)
     {
-        // Logout deletes every chunk too — never a hardcoded integer (PROJ-46).
+        // Logout deletes every chunk too — never a hardcoded integer.
         // NOT_FOUND is allowed (real CredDelete returns it for a missing target).
         Delete(Target(scope));
         // MaxChunks bounds the sweep: 64 chunks of 2000 bytes cover 128000 bytes.
