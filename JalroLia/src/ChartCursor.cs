@@ -6,7 +6,7 @@ using Microsoft.UI.Xaml;
 namespace JalroLia;
 
 /// <summary>
-/// Owns the price-axis cursor affordance (#216): the arrow everywhere, the
+/// Owns the price-axis cursor affordance: the arrow everywhere, the
 /// double-arrow only while the pointer is over the axis lane — vertical resize is the
 /// one direction this application actually honours.
 /// </summary>

@@ -81,7 +81,7 @@ internal static class ChartDrawingMenus
         }
     }
 
-    // #360: a few families show a member's glyph or a glyph of their own on the button.
+    // A few families show a member's glyph or a glyph of their own on the button.
     private static IconElement GroupIcon(ChartDrawingTool first, int size) => first switch
     {
         ChartDrawingTool.TimeEvent => ToolIcon(ChartDrawingTool.TrendEvent, size),
@@ -103,7 +103,7 @@ internal static class ChartDrawingMenus
     /// </summary>
     internal static IconElement ToolIcon(ChartDrawingTool tool, int size = 14) => tool switch
     {
-        // #308/#360: the intraday record pair shares the exact pivot rhythm of the
+        // The intraday record pair shares the exact pivot rhythm of the
         // chart's main-menu lightning button (MxChartView.ManualRegimeButton), so
         // the drawing-tool entries and that button read as the same two actions
         // wherever they surface.
@@ -113,12 +113,12 @@ internal static class ChartDrawingMenus
             new Point[] { new(1, 14), new(5, 5), new(9, 10), new(12, 2), new(16, 11) }, true),
         ChartDrawingTool.IntradayRegime => Swing(size,
             new Point[] { new(1, 12), new(5, 4), new(10, 10), new(16, 2) }),
-        // #312: chart-mining's five-point wave on the same swing grammar.
+        // Chart-mining's five-point wave on the same swing grammar.
         ChartDrawingTool.Abcd => Swing(size,
             new Point[] { new(1, 15), new(4, 10), new(6, 12), new(10, 4), new(12, 7), new(16, 1) }),
         ChartDrawingTool.ThreeDrives => Swing(size,
             new Point[] { new(1, 2), new(6, 11), new(10, 6), new(16, 14) }),
-        // #313: chart-mining's structure points — N/M then W/V, the W/V taller.
+        // Chart-mining's structure points — N/M then W/V, the W/V taller.
         ChartDrawingTool.NMPattern => Swing(size,
             new Point[] { new(1, 14), new(4, 2), new(7, 12), new(10, 5), new(13, 10), new(16, 7) }),
         ChartDrawingTool.WVPattern => Swing(size,
@@ -201,7 +201,7 @@ internal static class ChartDrawingMenus
         return InkPath(ink, size);
     }
 
-    // #308: a zigzag of round pivots at explicit points. WinUI's current face
+    // A zigzag of round pivots at explicit points. WinUI's current face
     // has no trade-up/trade-down glyph, so the pair is drawn as ink rather than
     // swapped to a wrong substitute within one menu.
     private static PathIcon Swing(int size, Point[] pivots, bool triangles = false)

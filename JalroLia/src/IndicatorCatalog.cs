@@ -8,8 +8,7 @@ namespace JalroLia;
 internal sealed record IndicatorSchema(string Id, string Name, string Category, JsonObject DefaultParams);
 
 /// <summary>
-/// The engine's indicator catalogue — ingested, never hardcoded (CHARTING_WORKPLAN.md
-/// F4). The tree and the configuration sheet render from this.
+/// The engine's indicator catalogue — ingested, never hardcoded. The tree and the configuration sheet render from this.
 /// </summary>
 internal sealed class IndicatorCatalog
 {
