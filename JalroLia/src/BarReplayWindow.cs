@@ -102,9 +102,9 @@ internal sealed class BarReplayWindow : Window
         // There are five rows, and only row 3, the chart, takes the remaining height.
         for (var i = 0; i < 5; i++)
             root.RowDefinitions.Add(new RowDefinition { Height = i == 3 ? new(1, GridUnitType.Star) : GridLength.Auto });
-        var top = Row(AlgoHubWindow.Text(symbol, 16, true), _timeframe, _date, _time,
-            AlgoHubWindow.ButtonFor("Go", () => Restart(SelectedDate())), AlgoHubWindow.ButtonFor("Return to live", Close));
-        AddRow(root, top, 0);
+        AddRow(root, Row(AlgoHubWindow.Text(symbol, 16, true), _timeframe, _date, _time,
+            AlgoHubWindow.ButtonFor("Go", () => Restart(SelectedDate())), AlgoHubWindow.ButtonFor("Return to live", Close)), 0);
+
         AddRow(root, Row(_play, _step, _speed, _pick, _startPoints), 1);
         AddRow(root, BuildChartTools(root), 2);
         AddRow(root, _chart, 3);
@@ -285,8 +285,8 @@ internal sealed class BarReplayWindow : Window
         chartType.Items.Add(MenuItem("Area", () => SetChartType(2)));
         var drawing = new MenuFlyout();
         drawing.Items.Add(ChartMenu.Action("Crosshair", ChartMenu.DrawingIcon(
-            ChartDrawingTool.Crosshair), () => DrawingTool(ChartDrawingTool.Crosshair), true));
-        ChartDrawingMenus.Populate(drawing.Items, DrawingTool);
+            ChartDrawingTool.Crosshair), () => SelectDrawingTool(ChartDrawingTool.Crosshair), true));
+        ChartDrawingMenus.Populate(drawing.Items, SelectDrawingTool);
         drawing.Items.Add(MenuItem("Remove drawings", _chart.ClearDrawings));
         var indicators = new MenuFlyout();
         foreach (var schema in IndicatorCatalog.Load().Schemas.Where(item => item.Id != "script"))
@@ -331,7 +331,7 @@ internal sealed class BarReplayWindow : Window
     private void SetChartType(int type) =>
         _chart.ChangeChart(engine => ChartEngineInterop.mfx_engine_set_chart_type(engine, type));
 
-    private void DrawingTool(ChartDrawingTool tool)
+    private void SelectDrawingTool(ChartDrawingTool tool)
     {
         _pickCandle = false;
         _chart.SetDrawingTool(tool, null);

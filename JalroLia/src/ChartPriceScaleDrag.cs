@@ -24,7 +24,7 @@ internal sealed class ChartPriceScaleDrag
         });
     }
 
-    internal static bool IsOnAxis(double panelWidth, double x) => panelWidth > 64 && x > panelWidth - 64;
+    internal static bool IsOnAxis(double panelWidth, double x) => panelWidth > ChartCrosshairOverlay.PriceAxisWidth && x > panelWidth - ChartCrosshairOverlay.PriceAxisWidth;
 
     internal void Move(double y)
     {

@@ -196,18 +196,18 @@ public sealed class ChartQuickTradePanel : Canvas
     private Button PriceButton(string side, QuickTradeCard card, out TextBlock value)
     {
         var sell = side == "SELL";
-        var triangle = sell ? HorizontalAlignment.Left : HorizontalAlignment.Right;
+        var outerAlignment = sell ? HorizontalAlignment.Left : HorizontalAlignment.Right;
         value = new TextBlock
         {
             FontFamily = new FontFamily("Segoe UI Variable Text"), // sans: Cascadia's keycap 2/3 glyphs read as a box after the decimal point
             FontWeight = FontWeights.SemiBold, Foreground = Brush("MxPrimaryText"),
-            HorizontalAlignment = triangle, LineHeight = 18,
+            HorizontalAlignment = outerAlignment, LineHeight = 18,
         };
-        var stack = new StackPanel { HorizontalAlignment = triangle };
+        var stack = new StackPanel { HorizontalAlignment = outerAlignment };
         stack.Children.Add(new TextBlock
         {
             Text = side, FontSize = 10, FontWeight = FontWeights.Bold, CharacterSpacing = 40,
-            Foreground = Brush(sell ? "MxLoss" : "MxProfit"), HorizontalAlignment = triangle,
+            Foreground = Brush(sell ? "MxLoss" : "MxProfit"), HorizontalAlignment = outerAlignment,
         });
         stack.Children.Add(value);
         var button = new Button { Content = stack };
@@ -217,7 +217,7 @@ public sealed class ChartQuickTradePanel : Canvas
         button.BorderThickness = new Thickness(0);
         button.Background = new SolidColorBrush(Colors.Transparent);
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
-        button.HorizontalContentAlignment = triangle;
+        button.HorizontalContentAlignment = outerAlignment;
         // Flat like the volume steppers, with each side's existing hover and pressed tints.
         var flat = new SolidColorBrush(Colors.Transparent);
         button.Resources["ButtonBackground"] = flat;

@@ -60,7 +60,7 @@ internal sealed class ChartScriptStreams
                 _sent.Remove(request);
         }
         _parameters.Clear();
-        foreach ((ulong engine, JsonObject? parameters) in applied) _parameters.Add(engine, parameters);
+        foreach ((ulong engineId, JsonObject? parameters) in applied) _parameters.Add(engineId, parameters);
         if (applied.Count == 0)
         {
             if (invalid.Count > 0) changed();

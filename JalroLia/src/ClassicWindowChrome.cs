@@ -66,7 +66,7 @@ internal sealed class ClassicWindowChrome
         this.Root.RowDefinitions.Add(new RowDefinition());                              // ← our body
         this.Root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });   // status strip
 
-        var titleBar = new TitleBar
+        this.TitleBar = new TitleBar
         {
             Background = ClassicUi.Brush("MxPanel"),
             Title = "Sylerex · " + name,
@@ -74,7 +74,7 @@ internal sealed class ClassicWindowChrome
             Content = this.Tabs,
             RightHeader = this.Actions,
         };
-        this.TitleBar = titleBar;
+
         // Keep the tab strip at the left of the title bar's content region.
         this.TitleBar.Resources["TitleBarContentHorizontalAlignment"] =
             HorizontalAlignment.Left;
@@ -91,7 +91,7 @@ internal sealed class ClassicWindowChrome
         Grid.SetRow(this.Body, 1);
         this.Root.Children.Add(this.Body);
 
-        var snapin = new Grid
+        var statusStrip = new Grid
         {
             Height = 24,
             Padding = new Thickness(12, 0, 12, 0),
@@ -100,9 +100,9 @@ internal sealed class ClassicWindowChrome
             BorderBrush = ClassicUi.Brush("MxDivider"),
             BorderThickness = new Thickness(0, 1, 0, 0),
         };
-        snapin.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });  // dot
-        snapin.ColumnDefinitions.Add(new ColumnDefinition());                           // text
-        snapin.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); // right
+        statusStrip.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });  // dot
+        statusStrip.ColumnDefinitions.Add(new ColumnDefinition());                           // text
+        statusStrip.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); // right
         StatusDot.Fill = ClassicUi.Brush("MxTertiaryText");
         // Starts collapsed because Status starts empty and the callback above runs only when the
         // text changes.
@@ -118,13 +118,13 @@ internal sealed class ClassicWindowChrome
         Status.TextTrimming = TextTrimming.CharacterEllipsis;
         Status.TextWrapping = TextWrapping.NoWrap;
         // With no column set, the dot sits in column 0.
-        snapin.Children.Add(StatusDot);
+        statusStrip.Children.Add(StatusDot);
         Grid.SetColumn(Status, 1);
-        snapin.Children.Add(Status);
+        statusStrip.Children.Add(Status);
         Grid.SetColumn(StatusRight, 2);
-        snapin.Children.Add(StatusRight);
-        Grid.SetRow(snapin, 2);
-        this.Root.Children.Add(snapin);
+        statusStrip.Children.Add(StatusRight);
+        Grid.SetRow(statusStrip, 2);
+        this.Root.Children.Add(statusStrip);
 
         window.Title = "Sylerex · " + name;
         window.Content = this.Root;

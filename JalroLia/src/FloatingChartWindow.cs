@@ -84,7 +84,7 @@ internal sealed class FloatingChartWindow : Window
         // assigned before any menu can invoke them.
         Grid? root = null;
         Microsoft.UI.Xaml.Controls.Primitives.ToggleButton? crosshair = null;
-        void SetCrosshair() => crosshair!.IsChecked = !crosshair.IsChecked.GetValueOrDefault();
+        void ToggleCrosshair() => crosshair!.IsChecked = !crosshair.IsChecked.GetValueOrDefault();
         void SetDrawingMode(ChartDrawingTool tool)
         {
             // The crosshair and drawing tools are exclusive, so picking a tool unchecks the
@@ -97,8 +97,8 @@ internal sealed class FloatingChartWindow : Window
         var title = AlgoHubWindow.Text(ChartLabel, 14, true);
         title.VerticalAlignment = VerticalAlignment.Center;
         _bar.Children.Add(title);
-        var basic = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 1, VerticalAlignment = VerticalAlignment.Center };
-        _drawingPalette.Children.Add(basic);
+        var drawingStrip = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 1, VerticalAlignment = VerticalAlignment.Center };
+        _drawingPalette.Children.Add(drawingStrip);
         _bar.Children.Add(_drawingPalette);
         var indicators = new MenuFlyout();
         foreach (var (groupId, groupName) in IndicatorManager.Catalog.Categories)
@@ -138,8 +138,8 @@ internal sealed class FloatingChartWindow : Window
         _bar.Children.Add(crosshair);
         var drawings = new MenuFlyout();
         drawings.Items.Add(ChartMenu.Action("Pointer / Pan", "pointer", Pane.SetPointerMode, true));
-        drawings.Items.Add(ChartMenu.Action("Crosshair", ChartMenu.DrawingIcon(ChartDrawingTool.Crosshair), SetCrosshair, true));
-        ChartDrawingMenus.PopulateStrip(basic, SetDrawingMode);
+        drawings.Items.Add(ChartMenu.Action("Crosshair", ChartMenu.DrawingIcon(ChartDrawingTool.Crosshair), ToggleCrosshair, true));
+        ChartDrawingMenus.PopulateStrip(drawingStrip, SetDrawingMode);
         ChartDrawingMenus.Populate(drawings.Items, SetDrawingMode);
         _bar.Children.Add(new DropDownButton { Content = "Draw", Flyout = drawings });
         _bar.Children.Add(AlgoHubWindow.ButtonFor("Dock Chart", () => terminal.DockChartWindow(this)));
@@ -193,10 +193,10 @@ internal sealed class FloatingChartWindow : Window
         var escShortcut = new KeyboardAccelerator { Key = VirtualKey.Escape };
         escShortcut.Invoked += (sender, args) =>
         {
-            var drawingTool = Pane.DrawingsOverlay;
             // Esc first cancels an active drawing tool and only then leaves full screen. If
             // neither applies, the key stays unhandled.
-            if (drawingTool is { Tool: not ChartDrawingTool.Crosshair })
+            if (Pane.DrawingsOverlay is { Tool: not ChartDrawingTool.Crosshair })
+
             {
                 Pane.SetPointerMode();
                 args.Handled = true;

@@ -31,7 +31,7 @@ internal sealed class IndicatorManager
     internal string Label(AppliedIndicator instance)
     {
         if (instance.Type == "script" && instance.Params["source"] is JsonValue source &&
-            source.TryGetValue<string>(out string? expr)) return ChartScripts.NameFor(expr);
+            source.TryGetValue<string>(out string? scriptSource)) return ChartScripts.NameFor(scriptSource);
         string name = Catalog.Schema(instance.Type)?.Name ?? instance.Type;
         return instance.Params["period"]?.ToString() is { } period ? $"{name} {period}" : name;
     }

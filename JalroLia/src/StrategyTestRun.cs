@@ -113,7 +113,7 @@ sealed class StrategyTestRun : IDisposable
                 RequestWindow();
                 break;
             case Expected.Window:
-                var (bar, json) = engine.Run(frame);
+                var (bar, intents) = engine.Run(frame);
                 // Progress is reported every 100 bars and shown 1-based: bar 200 reads "201 / N".
                 if (bar % 100 == 0) Status?.Invoke($"Simulating · {bar + 1} / {_bars} candles");
                 // The state is set before Send, because a failed Send calls Fail and resets it to
@@ -123,7 +123,7 @@ sealed class StrategyTestRun : IDisposable
                 {
                     Action = BacktestCommand.Types.Action.Commit,
                     Bar = bar,
-                    IntentsJson = json,
+                    IntentsJson = intents,
                 });
                 break;
             case Expected.Commit:

@@ -192,19 +192,19 @@ sealed record TerminalAlert(string Title, string Body, InfoBarSeverity Severity)
     {
         // Only Success gets a drawn icon. This method owns it and destroys it after the dialog
         // returns.
-        var custom = Severity == InfoBarSeverity.Success ? MakeSuccessIcon() : 0;
+        var successIcon = Severity == InfoBarSeverity.Success ? MakeSuccessIcon() : 0;
         var configuration = new Config
         {
             Size = (uint)Marshal.SizeOf<Config>(),
             Owner = owner,
             Flags = Flags.AllowCancel | Flags.CenterOnOwner
-                | (custom == 0 ? 0 : Flags.UseIconHandle),
+                | (successIcon == 0 ? 0 : Flags.UseIconHandle),
             CommonButtons = 1,
             Caption = "JalroLia",
             Heading = Title,
             Body = Body,
             Callback = OnDialogMessage,
-            Icon = custom != 0 ? custom : Severity switch
+            Icon = successIcon != 0 ? successIcon : Severity switch
             {
                 InfoBarSeverity.Error => ErrorIcon,
                 InfoBarSeverity.Warning => WarningIcon,
@@ -220,7 +220,7 @@ sealed record TerminalAlert(string Title, string Body, InfoBarSeverity Severity)
         finally
         {
             // The icon is destroyed even when the dialog fails.
-            if (custom != 0) DestroyIcon(custom);
+            if (successIcon != 0) DestroyIcon(successIcon);
         }
     }
 

@@ -82,9 +82,9 @@ static void put(buf *b, const void *data, size_t n)
 
 static void put_varint(buf *b, uint64_t v)
 {
-    uint8_t tmp[10]; size_t n = 0;
-    do { tmp[n++] = (uint8_t)((v & 0x7f) | (v > 0x7f ? 0x80 : 0)); v >>= 7; } while (v);
-    put(b, tmp, n);
+    uint8_t encoded[10]; size_t n = 0;
+    do { encoded[n++] = (uint8_t)((v & 0x7f) | (v > 0x7f ? 0x80 : 0)); v >>= 7; } while (v);
+    put(b, encoded, n);
 }
 
 static void put_bytes_field(buf *b, int field, const void *data, size_t n)
