@@ -116,7 +116,7 @@ sealed class AlgoHubWindow : Window
         // The connector is refreshed only when the deployment is already in the loaded list and is
         // a TradingView deployment. Otherwise the id is kept, but no connector is shown until a
         // later render finds a matching row.
-        if (_state.AlgoDeployments.FirstOrDefault(item => item.Id == id) is { } bot && _state.IsTradingViewDeployment(bot))
+        if (_state.AlgoDeployments.FirstOrDefault(item => item.Id == id) is { } deployment && _state.IsTradingViewDeployment(deployment))
             _state.RefreshTradingView(id);
         Render();
     }
@@ -418,7 +418,7 @@ sealed class AlgoHubWindow : Window
         foreach (var group in _state.AlgoDeployments.GroupBy(item => item.Status == "STOPPED").OrderBy(group => group.Key))
         {
             rows.Children.Add(GroupLabel(group.Key ? "Stopped" : "Running", group.Count()));
-            foreach (var bot in group) rows.Children.Add(DeploymentRow(bot));
+            foreach (var deployment in group) rows.Children.Add(DeploymentRow(deployment));
         }
 
         var scroll = ClassicUi.Scroll(rows);
@@ -427,49 +427,49 @@ sealed class AlgoHubWindow : Window
         return grid;
     }
 
-    FrameworkElement DeploymentRow(AlgoDeploymentView bot)
+    FrameworkElement DeploymentRow(AlgoDeploymentView deployment)
     {
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, HorizontalAlignment = HorizontalAlignment.Right };
         foreach (var (verb, label) in new[] { ("PAUSE", "Pause"), ("RESUME", "Resume"), ("STOP", "Stop") })
         {
             // Only verbs that the state allows for this deployment's current status get a button.
-            if (!TerminalState.CanChangeAlgoDeployment(bot, verb)) continue;
+            if (!TerminalState.CanChangeAlgoDeployment(deployment, verb)) continue;
             var button = ClassicUi.RowAction(label, null, verb == "STOP" ? "MxLoss" : null);
-            button.IsEnabled = _state.CanLoadContent && !_state.AlgoDeploymentWorking(bot.Id);
+            button.IsEnabled = _state.CanLoadContent && !_state.AlgoDeploymentWorking(deployment.Id);
             button.Click += async (_, _) =>
             {
                 // Only STOP asks for confirmation; pause and resume apply at once.
-                if (verb != "STOP" || await Confirm("Stop " + TerminalState.DisplayAlgoDeployment(bot), StopCopy, "Stop bot"))
-                    _state.ChangeAlgoDeployment(bot.Id, verb);
+                if (verb != "STOP" || await Confirm("Stop " + TerminalState.DisplayAlgoDeployment(deployment), StopCopy, "Stop deployment"))
+                    _state.ChangeAlgoDeployment(deployment.Id, verb);
             };
             actions.Children.Add(button);
         }
-        if (_state.IsTradingViewDeployment(bot))
-            actions.Children.Add(ClassicUi.RowAction(_deploymentId == bot.Id ? "Hide alerts" : "TradingView", () =>
+        if (_state.IsTradingViewDeployment(deployment))
+            actions.Children.Add(ClassicUi.RowAction(_deploymentId == deployment.Id ? "Hide alerts" : "TradingView", () =>
             {
                 // Only one deployment can be expanded at a time, because a single id is kept.
                 // Opening a deployment goes through OpenDeployment so that its connector is
                 // refreshed.
-                if (_deploymentId == bot.Id) { _deploymentId = null; Render(); }
-                else OpenDeployment(bot.Id);
+                if (_deploymentId == deployment.Id) { _deploymentId = null; Render(); }
+                else OpenDeployment(deployment.Id);
             }));
 
         var row = ClassicUi.TableRow(DeploymentColumns,
-            ClassicUi.Text(TerminalState.DisplayAlgoDeployment(bot), 12, true),
-            ClassicUi.Text(bot.BotName, 12, false, "MxSecondaryText"),
-            ClassicUi.Text(ExecutionLabel(bot.ExecutionKind), 12, false, "MxSecondaryText"),
-            ClassicUi.StatusPill(StatusLabel(bot.Status), StatusTone(bot.Status)),
+            ClassicUi.Text(TerminalState.DisplayAlgoDeployment(deployment), 12, true),
+            ClassicUi.Text(deployment.BotName, 12, false, "MxSecondaryText"),
+            ClassicUi.Text(ExecutionLabel(deployment.ExecutionKind), 12, false, "MxSecondaryText"),
+            ClassicUi.StatusPill(StatusLabel(deployment.Status), StatusTone(deployment.Status)),
             actions);
-        if (_state.AlgoDeploymentWorking(bot.Id)) ToolTipService.SetToolTip(row, "Waiting for the server…");
+        if (_state.AlgoDeploymentWorking(deployment.Id)) ToolTipService.SetToolTip(row, "Waiting for the server…");
         // The connector appears only under the expanded TradingView row; every other row is
         // returned bare.
-        if (_deploymentId != bot.Id || !_state.IsTradingViewDeployment(bot)) return row;
+        if (_deploymentId != deployment.Id || !_state.IsTradingViewDeployment(deployment)) return row;
 
         var wrapper = new StackPanel();
         wrapper.Children.Add(row);
         wrapper.Children.Add(new Border
         {
-            Child = Connector(bot),
+            Child = Connector(deployment),
             Padding = new Thickness(24, 10, 16, 12),
             Background = ClassicUi.Brush("MxPanel"),
             BorderBrush = ClassicUi.Brush("MxDivider"),
@@ -478,16 +478,16 @@ sealed class AlgoHubWindow : Window
         return wrapper;
     }
 
-    FrameworkElement Connector(AlgoDeploymentView bot)
+    FrameworkElement Connector(AlgoDeploymentView deployment)
     {
-        var status = _state.TradingViewFor(bot.Id);
+        var status = _state.TradingViewFor(deployment.Id);
         var panel = new StackPanel { Spacing = 8 };
 
         var top = new Grid();
         top.ColumnDefinitions.Add(new ColumnDefinition());
         top.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         top.Children.Add(ClassicUi.Text("TradingView alerts", 12, true));
-        var refresh = ClassicUi.ToolButton("refresh", "Refresh", () => _state.RefreshTradingView(bot.Id));
+        var refresh = ClassicUi.ToolButton("refresh", "Refresh", () => _state.RefreshTradingView(deployment.Id));
         Grid.SetColumn(refresh, 1);
         top.Children.Add(refresh);
         panel.Children.Add(top);
@@ -505,12 +505,12 @@ sealed class AlgoHubWindow : Window
             panel.Children.Add(ClassicUi.Body("The URL was shown exactly once and cannot be recovered. If it is lost, rotate to get a new one."));
             var rotate = ClassicUi.PlainButton("Rotate URL…", null);
             // Rotating and enabling are allowed only while the deployment is ACTIVE.
-            rotate.IsEnabled = _state.CanLoadContent && bot.Status == "ACTIVE";
+            rotate.IsEnabled = _state.CanLoadContent && deployment.Status == "ACTIVE";
             rotate.HorizontalAlignment = HorizontalAlignment.Left;
             rotate.Click += async (_, _) =>
             {
                 if (await Confirm("Rotate TradingView URL", "The previous URL stops working immediately. Update every alert that uses it.", "Rotate URL"))
-                    _state.ChangeTradingView(bot.Id, true);
+                    _state.ChangeTradingView(deployment.Id, true);
             };
             panel.Children.Add(rotate);
         }
@@ -518,12 +518,12 @@ sealed class AlgoHubWindow : Window
         {
             panel.Children.Add(ClassicUi.Body("Sylerex hosts this webhook. TradingView alerts submitted to it can place orders on this account."));
             var enable = ClassicUi.AccentButton(status.NeedsSetup ? "Finish TradingView setup" : "Enable TradingView", null);
-            enable.IsEnabled = _state.CanLoadContent && bot.Status == "ACTIVE";
+            enable.IsEnabled = _state.CanLoadContent && deployment.Status == "ACTIVE";
             enable.HorizontalAlignment = HorizontalAlignment.Left;
             enable.Click += async (_, _) =>
             {
                 if (await Confirm("Enable TradingView", "The webhook URL is displayed once. Have TradingView ready to paste it into.", "Enable"))
-                    _state.ChangeTradingView(bot.Id, false);
+                    _state.ChangeTradingView(deployment.Id, false);
             };
             panel.Children.Add(enable);
         }

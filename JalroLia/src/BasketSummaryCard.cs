@@ -120,12 +120,12 @@ internal sealed class BasketSummaryCard
             _breakeven,
             hedged ? "Hedged" : BasketDisplay.Price(breakeven, digits),
             hedged ? "The net volume is zero." : null);
-        // The status chip shows the basket title whenever a basket exists, even while the figures
+        // The status chip shows the basket status label whenever a basket exists, even while the figures
         // come from the exposure.
         Set(
             _status,
             basket is not null
-                ? BasketWindow.BasketTitle(basket.Status)
+                ? BasketWindow.BasketStatusLabel(basket.Status)
                 : exposure is not null
                     ? $"{exposure.PositionCount} positions"
                     : "Exposure");

@@ -44,8 +44,8 @@ internal sealed class BasketWindow : Window
         content.RowDefinitions.Add(new() { Height = GridLength.Auto });
         content.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) });
         Grid paneHeader = ClassicUi.PaneHeader("Baskets and exposures", "");
-        StackPanel headingText = (StackPanel)paneHeader.Children[0];
-        headingText.Children.Add(_count);
+        ((StackPanel)paneHeader.Children[0]).Children.Add(_count);
+
         content.Children.Add(paneHeader);
         _empty = ClassicUi.EmptyState(
             "No baskets yet",
@@ -100,21 +100,21 @@ internal sealed class BasketWindow : Window
         // ToDictionary throws when two exposures share a SymbolId, so SymbolExposures must hold at
         // most one entry per symbol.
         Dictionary<string, SymbolExposure> exposures = _state.SymbolExposures.ToDictionary(exposure => exposure.SymbolId, StringComparer.Ordinal);
-        BasketState[] activeBaskets = _state.Baskets
+        BasketState[] listedBaskets = _state.Baskets
             .Where(basket => basket.Rule is not null)
             .ToArray();
         // Symbols that have a basket which is neither CLOSED nor DELETED. Their exposure is shown
         // inside the basket card, so they get no separate exposure-only card.
-        HashSet<string> active = activeBaskets
+        HashSet<string> liveBasketSymbols = listedBaskets
             .Where(basket => basket.Status is not "CLOSED" and not "DELETED")
             .Select(basket => basket.Rule.SymbolId)
             .ToHashSet(StringComparer.Ordinal);
         // Closed or deleted baskets stay listed but carry no exposure. The symbol's live exposure
         // then gets its own card with no basket. Ordering puts the preferred symbol first (false
         // sorts before true), then sorts by symbol, then puts live baskets ahead of finished ones.
-        CardModel[] items = activeBaskets
+        CardModel[] items = listedBaskets
             .Select(basket => new CardModel(basket.Rule.SymbolId, basket, basket.Status is "CLOSED" or "DELETED" ? null : exposures.GetValueOrDefault(basket.Rule.SymbolId)))
-            .Concat(exposures.Values.Where(exposure => !active.Contains(exposure.SymbolId)).Select(exposure => new CardModel(exposure.SymbolId, null, exposure)))
+            .Concat(exposures.Values.Where(exposure => !liveBasketSymbols.Contains(exposure.SymbolId)).Select(exposure => new CardModel(exposure.SymbolId, null, exposure)))
             .OrderBy(item => item.Symbol != _preferredSymbol)
             .ThenBy(item => item.Symbol)
             .ThenBy(item => item.Basket?.Status is "CLOSED" or "DELETED")
@@ -210,7 +210,7 @@ internal sealed class BasketWindow : Window
 
     private FrameworkElement BuildCardDetails(CardModel item, int? digits, bool canChange)
     {
-        StackPanel card = new()
+        StackPanel details = new()
         {
             Spacing = 8,
             Padding = new(12, 9, 12, 10),
@@ -228,12 +228,12 @@ internal sealed class BasketWindow : Window
             createBasket.Click += async (_, _) => await EditBasket(null, item.Symbol);
             Grid.SetColumn(createBasket, 1);
             noBasket.Children.Add(createBasket);
-            card.Children.Add(noBasket);
-            return card;
+            details.Children.Add(noBasket);
+            return details;
         }
         BasketState basket = item.Basket;
         if (basket.LastError.Length > 0)
-            card.Children.Add(new Border { Padding = new(9, 5, 9, 6), CornerRadius = new(4), Background = ClassicUi.Tint("MxLoss", 28), Child = ClassicUi.Text(basket.LastError, 12, false, "MxPrimaryText", true) });
+            details.Children.Add(new Border { Padding = new(9, 5, 9, 6), CornerRadius = new(4), Background = ClassicUi.Tint("MxLoss", 28), Child = ClassicUi.Text(basket.LastError, 12, false, "MxPrimaryText", true) });
         (string Name, string Value, string Display)[] levels = new (string Name, string Value, string Display)[]
         {
             ("Close above", rule.CloseAbovePrice, BasketDisplay.Price(rule.CloseAbovePrice, digits)),
@@ -286,7 +286,7 @@ internal sealed class BasketWindow : Window
             Grid.SetColumn(actions, 1);
             summary.Children.Add(actions);
         }
-        card.Children.Add(summary);
+        details.Children.Add(summary);
 
         if (basket.Legs.Count > 0)
         {
@@ -311,9 +311,9 @@ internal sealed class BasketWindow : Window
                     ClassicUi.Text(leg.Error.Length > 0 ? leg.Error : fills.Length > 0 ? fills : "—", 12, false, leg.Error.Length > 0 ? "MxLoss" : "MxPrimaryText", false));
                 legs.Children.Add(row);
             }
-            card.Children.Add(ClassicUi.Box(legs, 0));
+            details.Children.Add(ClassicUi.Box(legs, 0));
         }
-        return card;
+        return details;
     }
 
     private async Task EditBasket(BasketState? existing, string? requestedSymbol = null)
@@ -444,7 +444,7 @@ internal sealed class BasketWindow : Window
     /// <summary>
     /// TRIGGERED and CLOSING both read as "Closing". Unknown statuses are shown as received.
     /// </summary>
-    internal static string BasketTitle(string status) => status switch
+    internal static string BasketStatusLabel(string status) => status switch
     {
         "ACTIVE" => "Active",
         "TRIGGERED" or "CLOSING" => "Closing",

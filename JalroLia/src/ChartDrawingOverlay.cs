@@ -165,7 +165,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
     {
         // Only a press accepted by `Begin` sets `_pointerStart`. Without one, there is nothing to
         // commit.
-        if ((_pointerStart ?? (Point?)null) is not { } start || _symbol is null) return false;
+        if (_pointerStart is not { } start || _symbol is null) return false;
         _pointerStart = null;
         var editingBefore = _edit;
         _edit = null;
@@ -268,7 +268,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
                 // partner anchor, or against the press anchor when there is none.
                 if ((partnerAnchor ?? first) is { } partner) anchor = ChartDrawingCoordinates.Straightened(anchor, partner, snap);
                 var edited = false;
-                if (editingBefore is { } editing && first is { } first0)
+                if (editingBefore is { } editing && first is { } startAnchor)
                 {
                     // A pinned drawing moves by the drag distance as a share of the plot. For
                     // example, X 0.5 plus 80 px on an 800 px plot gives 0.6, clamped to 0..1.
@@ -281,7 +281,7 @@ internal sealed class ChartDrawingOverlay : IDisposable
                             Anchors = [anchor]
                         });
                     else
-                        EditDrawing(editing, first0, anchor);
+                        EditDrawing(editing, startAnchor, anchor);
                     edited = true;
                 }
                 else if (editingBefore == null && Tool != ChartDrawingTool.Crosshair)
@@ -943,8 +943,8 @@ internal sealed class ChartDrawingOverlay : IDisposable
         Canvas.SetLeft(visual, bounds.X); Canvas.SetTop(visual, bounds.Y);
         if (_renderedId is { } id)
         {
-            if (!_captionBounds.TryGetValue(id, out var bounds2)) _captionBounds[id] = bounds2 = [];
-            bounds2.Add(bounds);
+            if (!_captionBounds.TryGetValue(id, out var drawingBounds)) _captionBounds[id] = drawingBounds = [];
+            drawingBounds.Add(bounds);
         }
     }
 

@@ -278,14 +278,14 @@ internal sealed class ChartTradingOverlay : IDisposable
     private Lane CreateLane(Spec spec)
     {
         Brush Res(string key) => (Brush)Application.Current.Resources[key];
-        var line = Res(spec.BrushKey);
+        var lineBrush = Res(spec.BrushKey);
         var pendingOrder = spec.PendingOrder is not null;
         var root = new LaneGrid(spec.Draggable) { Height = LaneHeight };
 
         // A transparent background makes the whole lane hit-testable while the rule and tag draw over it.
         var visual = new Grid { Background = new SolidColorBrush(Colors.Transparent) };
         // Dashed rules are drawn slightly translucent.
-        var rule = new Line { X1 = 0, Y1 = 9.5, Y2 = 9.5, Stroke = line, StrokeThickness = 1, Opacity = spec.Dashed ? 0.9 : 1 };
+        var rule = new Line { X1 = 0, Y1 = 9.5, Y2 = 9.5, Stroke = lineBrush, StrokeThickness = 1, Opacity = spec.Dashed ? 0.9 : 1 };
         if (spec.Dashed) rule.StrokeDashArray = [4, 3];
         visual.Children.Add(rule);
         TextBlock? live = null;
@@ -296,19 +296,19 @@ internal sealed class ChartTradingOverlay : IDisposable
         {
             content.Children.Add(new Border
             {
-                Background = line, Child = Part(
+                Background = lineBrush, Child = Part(
                     (position.Direction == "SHORT" ? "Sell" : "Buy") + " " + position.Volume,
                     new SolidColorBrush(Colors.White), true)
             });
             live = Part(position.UnrealizedPnl, Res("MxSecondaryText"), true);
             content.Children.Add(live);
         }
-        else content.Children.Add(Part(spec.Label, pendingOrder ? Res("MxPrimaryText") : line, !pendingOrder));
+        else content.Children.Add(Part(spec.Label, pendingOrder ? Res("MxPrimaryText") : lineBrush, !pendingOrder));
 
         var tag = new Border
         {
             Child = content, Height = LaneHeight, Background = Res("MxPanel"),
-            BorderBrush = pendingOrder ? Res("MxInputBorder") : line, BorderThickness = new Thickness(1),
+            BorderBrush = pendingOrder ? Res("MxInputBorder") : lineBrush, BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(4), HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(TagInset, 0, 0, 0)
         };
@@ -319,14 +319,14 @@ internal sealed class ChartTradingOverlay : IDisposable
         {
             Text = spec.PriceText, FontSize = 11,
             FontWeight = pendingOrder ? Microsoft.UI.Text.FontWeights.Normal : Microsoft.UI.Text.FontWeights.SemiBold,
-            Foreground = isPosition ? new SolidColorBrush(Colors.White) : pendingOrder ? Res("MxPrimaryText") : line,
+            Foreground = isPosition ? new SolidColorBrush(Colors.White) : pendingOrder ? Res("MxPrimaryText") : lineBrush,
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
         };
         // The chip has a fixed width, so the price text does not drive its size.
         var chipWidget = new Border
         {
-            Background = isPosition ? line : Res(pendingOrder ? "MxSurfaceRaised" : "MxPanel"),
-            BorderBrush = isPosition ? null : pendingOrder ? Res("MxInputBorder") : line,
+            Background = isPosition ? lineBrush : Res(pendingOrder ? "MxSurfaceRaised" : "MxPanel"),
+            BorderBrush = isPosition ? null : pendingOrder ? Res("MxInputBorder") : lineBrush,
             BorderThickness = new Thickness(isPosition ? 0 : 1),
             CornerRadius = new CornerRadius(3), Height = LaneHeight, Width = 56,
             HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center,
@@ -551,9 +551,9 @@ internal sealed class ChartTradingOverlay : IDisposable
         const double pad = AxisGutter;
         // The dial is treated as 128 px square; on a 600 px canvas its left edge is clamped to
         // between 0 and 408.
-        Canvas.SetLeft(_dial, Math.Clamp(_dialX - pad, 0, Math.Max(0, _canvas.ActualWidth - AxisGutter - 128)));
+        Canvas.SetLeft(_dial, Math.Clamp(_dialX - pad, 0, Math.Max(0, _canvas.ActualWidth - AxisGutter - ChartTradeDial.Diameter)));
         Canvas.SetTop(_dial, Math.Clamp(Canvas.GetTop(lane.Visual) + LaneHeight / 2 - pad,
-            0, Math.Max(0, _canvas.ActualHeight - 128)));
+            0, Math.Max(0, _canvas.ActualHeight - ChartTradeDial.Diameter)));
     }
 
     private void OnDialAction(Spec spec, TradeDialAction action)
@@ -602,19 +602,19 @@ internal sealed class ChartTradingOverlay : IDisposable
     {
         // While a drag is live the confirmation follows the dragged price, but Set stays disabled
         // until the price is staged.
-        var lineId = _dragLane?.Spec.Id is { } liveId && _dragLane.Spec.Draggable && _draftPrice is { } dragging
-            ? new Staged(liveId, _dragLane.Spec.Kind, dragging, _dragLane.Spec.Row, _dragLane.Spec.PendingOrder) : null;
-        if (lineId is null && _staged is null)
+        var liveDraft = _dragLane?.Spec.Id is { } liveId && _dragLane.Spec.Draggable && _draftPrice is { } dragPrice
+            ? new Staged(liveId, _dragLane.Spec.Kind, dragPrice, _dragLane.Spec.Row, _dragLane.Spec.PendingOrder) : null;
+        if (liveDraft is null && _staged is null)
         {
             if (_confirmation is not null) _confirmation.Visibility = Visibility.Collapsed;
             return;
         }
-        var staged = lineId ?? _staged!;
+        var staged = liveDraft ?? _staged!;
         // A staged line with no lane yet, before its first projection, hides the confirmation.
         if (!_lanes.TryGetValue(staged.LineId, out var lane)) { if (_confirmation is not null) _confirmation.Visibility = Visibility.Collapsed; return; }
         _confirmation ??= BuildProtectionConfirmation();
         _confirmation.Visibility = Visibility.Visible;
-        _setProtection!.IsEnabled = lineId is null;
+        _setProtection!.IsEnabled = liveDraft is null;
         _protectionGap!.Text = lane.Visual.Visibility == Visibility.Visible ? GapText(staged)
             : GapText(staged) + " · Outside view";
         var width = _confirmation.ActualWidth > 0 ? _confirmation.ActualWidth : 250;
@@ -632,14 +632,14 @@ internal sealed class ChartTradingOverlay : IDisposable
             ? _state.WatchRows.FirstOrDefault(row => row.SymbolId == symbol) : null;
         // Long positions and sell pending orders are measured from the bid; short positions and
         // buy pending orders from the ask.
-        var bySide = draft.Row is { } row ? row.Direction == "LONG"
+        var fromBid = draft.Row is { } row ? row.Direction == "LONG"
             : draft.Pending is { } order && !IsBuy(order);
-        var market = bySide ? quote?.Bid : quote?.Ask;
+        var market = fromBid ? quote?.Bid : quote?.Ask;
         // One digit less than the quote precision gives pips: at precision 5 a gap of 0.00123 is
         // 0.00123 × 10^4 = 12.3 pips. An unknown quote precision gives a multiplier of 1.
         var precision = Math.Max(0, (quote?.PricePrecision ?? 1) - 1);
         return market is not null && ChartSeriesMapping.TryParsePrice(market, out var marketPrice)
-            ? $"{target} · {Math.Abs(draft.Price - marketPrice) * Math.Pow(10, precision):0.#} pips from {(bySide ? "bid" : "ask")}" : target;
+            ? $"{target} · {Math.Abs(draft.Price - marketPrice) * Math.Pow(10, precision):0.#} pips from {(fromBid ? "bid" : "ask")}" : target;
     }
     private static bool IsBuy(PendingRow order) => order.Side is "SIDE_BUY" or "BUY";
     private Border BuildProtectionConfirmation()

@@ -57,10 +57,10 @@ internal sealed class DrawingArtwork {
                 // that normal, so c sets only the depth. For example, a=(0,0), b=(10,0) and
                 // c=(13,5) give normal (0,1), skew 5 and corners (10,5),(0,5). The .001 floor
                 // avoids dividing by zero when a equals b.
-                var cornerLength = System.Math.Max(.001, System.Math.Sqrt(System.Math.Pow(b.X - a.X, 2)
+                var sideLength = System.Math.Max(.001, System.Math.Sqrt(System.Math.Pow(b.X - a.X, 2)
                     + System.Math.Pow(b.Y - a.Y, 2)));
-                var normalX = (a.Y - b.Y) / cornerLength;
-                var normalY = (b.X - a.X) / cornerLength;
+                var normalX = (a.Y - b.Y) / sideLength;
+                var normalY = (b.X - a.X) / sideLength;
                 var secondSkew = (c.X - b.X) * normalX + (c.Y - b.Y) * normalY;
                 result.Area(new[] { a, b, new Point(b.X + normalX * secondSkew, b.Y + normalY * secondSkew),
                                     new Point(a.X + normalX * secondSkew, a.Y + normalY * secondSkew) });
@@ -122,11 +122,11 @@ internal sealed class DrawingArtwork {
             case ChartDrawingTool.LongPosition: case ChartDrawingTool.ShortPosition: {
                 // Screen Y grows downward, so a long position's green reward box goes up from the
                 // entry and the coral risk box goes down.
-                var risk = tool == ChartDrawingTool.LongPosition ? -1 : 1;
+                var rewardSign = tool == ChartDrawingTool.LongPosition ? -1 : 1;
                 // When b is vertically aligned with a, the box's right edge comes from c instead.
-                var entry = b.X == a.X ? c.X : b.X;
-                result.Area(Box(a, new Point(entry, a.Y + risk * System.Math.Abs(b.Y - a.Y))), "green");
-                result.Area(Box(a, new Point(entry, a.Y - risk * System.Math.Abs(c.Y - a.Y))), "coral");
+                var rightEdge = b.X == a.X ? c.X : b.X;
+                result.Area(Box(a, new Point(rightEdge, a.Y + rewardSign * System.Math.Abs(b.Y - a.Y))), "green");
+                result.Area(Box(a, new Point(rightEdge, a.Y - rewardSign * System.Math.Abs(c.Y - a.Y))), "coral");
                 if (prices != null && prices[2].Price != prices[0].Price)
                 {
                     // For example, entry 100, target 110 and stop 95 give 2.
@@ -294,9 +294,9 @@ internal sealed class DrawingArtwork {
                 // The direction comes from the target versus the entry price. Only bars after the
                 // entry time and up to the target time count. An up target needs High at or above
                 // it, a down target needs Low at or below it.
-                bool target=anchors[1].Price>=anchors[0].Price;
+                bool targetAbove=anchors[1].Price>=anchors[0].Price;
                 for(var bar=candidate.First;bar<=candidate.Last;bar++) if(!(bars[bar].Time<=anchors[0].Time||bars[bar].Time>anchors[1].Time)
-                    && (target? bars[bar].High>=anchors[1].Price : bars[bar].Low<=anchors[1].Price))
+                    && (targetAbove? bars[bar].High>=anchors[1].Price : bars[bar].Low<=anchors[1].Price))
                     {status="Target reached";break;}
                 // Expired means the loaded data has reached the target time without a hit.
                 if(status=="Pending" && bars[bars.Count-1].Time>=anchors[1].Time) status="Expired";
@@ -349,7 +349,7 @@ internal sealed class DrawingArtwork {
         }
         if(tool==ChartDrawingTool.AnchoredVwap)
         {
-            var bar=new System.Collections.Generic.List<Point>();
+            var vwapLine=new System.Collections.Generic.List<Point>();
             foreach(var sample in ChartDrawingVolume.Vwap(bars,first,last))
             {
                 var pixel=x(sample.Bar);
@@ -358,13 +358,13 @@ internal sealed class DrawingArtwork {
                 // When the point before the last shares this pixel column, the last point is
                 // overwritten instead of appending. This keeps the line from growing with bars
                 // packed into one column.
-                if(bar.Count>1 && System.Math.Floor(bar[^2].X)==System.Math.Floor(pixel)) bar[^1]=point;
-                else bar.Add(point);
+                if(vwapLine.Count>1 && System.Math.Floor(vwapLine[^2].X)==System.Math.Floor(pixel)) vwapLine[^1]=point;
+                else vwapLine.Add(point);
             }
-            if(bar.Count>0)
+            if(vwapLine.Count>0)
             {
-                result.Line(bar.ToArray());
-                result.Label(bar[^1],"VWAP",false);
+                result.Line(vwapLine.ToArray());
+                result.Label(vwapLine[^1],"VWAP",false);
             }
             else if(!bars.Skip(first).Take(last-first+1).Any(b=>b.Volume>0))
                 result.Label(Point(0),"No volume",true);
@@ -383,10 +383,10 @@ internal sealed class DrawingArtwork {
             for(int b=0;b<distribution.Bins.Length;b++) if(distribution.Bins[b]>0)
             {
                 var bottom=distribution.Low+b*step; var top=bottom+step;
-                double ty=y(top),_by=y(bottom); var width2=left+rightLimit*distribution.Bins[b]/maximum;
+                double topY=y(top),bottomY=y(bottom); var binRight=left+rightLimit*distribution.Bins[b]/maximum;
                 // The height is kept to at least 1 px so thin bins stay visible.
-                result.Area(Box(new Point(left,ty),new Point(width2,System.Math.Max(ty+1,_by))),b==poc?"amber":null);
-                if(b==poc)result.Label(new Point(width2+3,(ty+_by)/2),"POC",false);
+                result.Area(Box(new Point(left,topY),new Point(binRight,System.Math.Max(topY+1,bottomY))),b==poc?"amber":null);
+                if(b==poc)result.Label(new Point(binRight+3,(topY+bottomY)/2),"POC",false);
             }
         }
         else result.Label(Point(0),"No volume",true);

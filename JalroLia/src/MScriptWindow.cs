@@ -818,10 +818,10 @@ internal sealed class MScriptWindow : Window
             // must be followed by optional whitespace and "(". Example: Name "sma", Suggestion
             // "ta.sma" turns "x = sma(close, 9)" into "x = ta.sma(close, 9)", and an existing
             // "ta.sma(" is left alone. Every match on the line is replaced.
-            var unsupported = "(?<![\\w.])" + Regex.Escape(fix.Name) + "(?=\\s*\\()";
+            var callPattern = "(?<![\\w.])" + Regex.Escape(fix.Name) + "(?=\\s*\\()";
             // A match evaluator inserts the suggestion literally; as a replacement string, "$" in
             // it would be read as a substitution.
-            lines[fix.Line - 1] = Regex.Replace(lines[fix.Line - 1], unsupported, _ => fix.Suggestion!,
+            lines[fix.Line - 1] = Regex.Replace(lines[fix.Line - 1], callPattern, _ => fix.Suggestion!,
                 RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(200));
         }
         SetSource(string.Join('\n', lines));
@@ -920,14 +920,14 @@ internal sealed class MScriptWindow : Window
     {
         StackPanel page = new() { Spacing = 8, MaxWidth = 760, HorizontalAlignment = HorizontalAlignment.Left };
         // One column layout shared by every table row.
-        var grid = new GridLength[] { new(1, GridUnitType.Star), GridLength.Auto };
+        var columns = new GridLength[] { new(1, GridUnitType.Star), GridLength.Auto };
 
         var examples = ReadExamples();
         page.Children.Add(ClassicUi.SectionTitle("Examples", examples.Length > 0 ? examples.Length.ToString() : ""));
         StackPanel examplesList = new();
         foreach (var example in examples)
         {
-            examplesList.Children.Add(ClassicUi.TableRow(grid, [
+            examplesList.Children.Add(ClassicUi.TableRow(columns, [
                 ClassicUi.Text(example.Name),
                 ClassicUi.RowAction("Open", () => OpenSaved(example))
             ]));
@@ -969,7 +969,7 @@ internal sealed class MScriptWindow : Window
                 }
                 ShowPage();
             }, "MxLoss"));
-            list.Children.Add(ClassicUi.TableRow(grid, [ClassicUi.Text(item.Name, 12, primary: true), actions]));
+            list.Children.Add(ClassicUi.TableRow(columns, [ClassicUi.Text(item.Name, 12, primary: true), actions]));
         }
         if (saved.Length == 0)
         {
@@ -984,7 +984,7 @@ internal sealed class MScriptWindow : Window
             page.Children.Add(ClassicUi.SectionTitle(group.Key, group.Count().ToString()));
             foreach (var study in group)
             {
-                page.Children.Add(ClassicUi.TableRow(grid, [
+                page.Children.Add(ClassicUi.TableRow(columns, [
                     ClassicUi.Text(study.Name), ClassicUi.RowAction("Open", () => OpenSaved(study))
                 ]));
             }
@@ -1073,7 +1073,7 @@ internal sealed class MScriptWindow : Window
             }
             var properties = await file.GetBasicPropertiesAsync();
             // The size is checked before the text is read, so oversized files are never loaded.
-            if (properties.Size > 5_000_000)
+            if (properties.Size > ChartScripts.MaximumSourceBytes)
             {
                 status.Text = "The selected file exceeds the MScript source limit.";
                 return null;

@@ -185,10 +185,9 @@ public sealed class NavigatorPane : UserControl
                 {
                     var current = state.IsCurrentAccount(account);
                     var row = TreeRow(2, Icon("user-circle", current ? "green" : "muted"), account.AccountNumber, detail: account.IsDemo ? "Demo" : null, muted: !current, bold: current);
-                    var captured = account;
                     // The current account row has no click action; only other accounts switch on
                     // click.
-                    var button = AddRow(row, current ? null : () => state.SwitchAccount(captured), current
+                    var button = AddRow(row, current ? null : () => state.SwitchAccount(account), current
                         ? $"{brokerName} {account.AccountNumber}, current account" : $"Switch to {brokerName} {account.AccountNumber}");
                     if (current)
                     {
@@ -196,7 +195,7 @@ public sealed class NavigatorPane : UserControl
                     }
                     // AccountRowsForTests finds rows by this id prefix.
                     AutomationProperties.SetAutomationId(button, "navigator.account." + account.BrokerKey + "." + account.AccountNumber);
-                    button.ContextFlyout = AccountMenu(state, actions, captured, current, canChoose);
+                    button.ContextFlyout = AccountMenu(state, actions, account, current, canChoose);
                 }
             }
         }

@@ -336,7 +336,7 @@ internal sealed class ScriptedRun
         Check(sheet.TileKeys().SequenceEqual(featured.Select(b => b.BrokerKey)),
             "the featured brokers are the sheet's tiles");
         Check(sheet.ChosenKey() == first, "the first featured broker is chosen to begin with");
-        Check(sheet.Logos().Item1 == featured.Count, "every broker tile draws a logo");
+        Check(sheet.Logos().Total == featured.Count, "every broker tile draws a logo");
         // The Featured mark is only required when the registry holds more brokers than the
         // featured tiles.
         Check(!hasMore || featured.All(b => sheet.TileIsStarred(b.BrokerKey)), "featured tiles carry the Featured mark");
@@ -365,7 +365,7 @@ internal sealed class ScriptedRun
             var results = sheet.ResultKeys();
             Check(results.Contains(other.BrokerKey), "searching finds a broker that is not featured");
             // Every tile and every visible search row must each draw one logo.
-            Check(sheet.Logos().Item1 == featured.Count + results.Count, "every search row draws a logo beside the name");
+            Check(sheet.Logos().Total == featured.Count + results.Count, "every search row draws a logo beside the name");
             Check(sheet.PickResult(other.BrokerKey), "a search row can be picked");
             await Task.Delay(500);
             Check(sheet.ChosenKey() == other.BrokerKey
@@ -386,9 +386,9 @@ internal sealed class ScriptedRun
         }
         await Task.Delay(1500);
 
-        var (tiles, rows, readable) = sheet.Logos();
-        _result["brokerLogos"] = $"{readable} of {rows} pictures shown, {tiles} logos drawn";
-        RunLog.Line($"broker logos: {readable} of {rows} pictures shown, {tiles} drawn");
+        var (drawn, withAddress, shown) = sheet.Logos();
+        _result["brokerLogos"] = $"{shown} of {withAddress} pictures shown, {drawn} logos drawn";
+        RunLog.Line($"broker logos: {shown} of {withAddress} pictures shown, {drawn} drawn");
     }
 
     private async Task LiveChecksAsync()
@@ -1031,12 +1031,12 @@ internal sealed class ScriptedRun
         // three must be visible.
         Check(lines >= 3, $"chart overlay projects position/SL/TP/pending lines (got {lines})");
 
-        IReadOnlyList<(string Label, double Top, double Bottom)> tags =
+        IReadOnlyList<(string Id, double Left, double Right)> tags =
             _window.TradeOverlayForTests?.TagSpansForTests ?? Array.Empty<(string, double, double)>();
         double half = _window.ChartPlotWidthForTests / 2.0;
-        Check(tags.Count == lines && tags.All(tag => tag.Top >= 10
-              && tag.Bottom > tag.Top && tag.Bottom < half),
-            $"every level tag sits in the chart's left half (got {string.Join(", ", tags.Select(tag => $"{tag.Label} {tag.Top:0}-{tag.Bottom:0}"))} of {half * 2:0})");
+        Check(tags.Count == lines && tags.All(tag => tag.Left >= 10
+              && tag.Right > tag.Left && tag.Right < half),
+            $"every level tag sits in the chart's left half (got {string.Join(", ", tags.Select(tag => $"{tag.Id} {tag.Left:0}-{tag.Right:0}"))} of {half * 2:0})");
         CaptureWindow(Path.Combine(_options.OutDir, "preview-chart-overlay-1440x900.png"));
 
         // Position line → round trade dial.
@@ -1048,37 +1048,37 @@ internal sealed class ScriptedRun
 
         // A pending entry opens the same dial, and drag-to-stage/confirm/cancel walks the
         // lifecycle.
-        var levels = _window.TradeOverlayForTests;
-        if (levels is not null)
+        var overlay = _window.TradeOverlayForTests;
+        if (overlay is not null)
         {
-            Check(levels.OpenTradeDial("pending-overlay_pord_1", 480),
+            Check(overlay.OpenTradeDial("pending-overlay_pord_1", 480),
                 "a pending limit entry opens the round trade dial");
             await Task.Delay(500);
             CaptureWindow(Path.Combine(_options.OutDir, "preview-pending-limit-dial.png"));
-            levels.DismissTradeDial();
+            overlay.DismissTradeDial();
 
             // A buy limit may not sit above the market: Set refuses it and keeps the order.
-            Check(levels.StageForTests("pending-overlay_pord_1", 4690) && levels.StagedLineForTests == "pending-overlay_pord_1",
+            Check(overlay.StageForTests("pending-overlay_pord_1", 4690) && overlay.StagedLineForTests == "pending-overlay_pord_1",
                 "a dragged pending order stays staged at the drop");
             await Task.Delay(400);
-            Check(levels.ConfirmationShownForTests && levels.ConfirmationTextForTests.StartsWith("4690.00", StringComparison.Ordinal),
-                $"the staged level offers Set and Cancel beside the line (got '{levels.ConfirmationTextForTests}')");
-            string refused = levels.SetStagedForTests();
+            Check(overlay.ConfirmationShownForTests && overlay.ConfirmationTextForTests.StartsWith("4690.00", StringComparison.Ordinal),
+                $"the staged level offers Set and Cancel beside the line (got '{overlay.ConfirmationTextForTests}')");
+            string refused = overlay.SetStagedForTests();
             Check(refused.Contains("must stay below the bid", StringComparison.Ordinal) && state.Pending.Count == 1,
                 $"Set refuses a buy limit above the market and keeps the order (got '{refused}')");
 
             // A valid level starts the cancel-then-replace request; Cancel restores the line.
-            Check(levels.StageForTests("pending-overlay_pord_1", 4660), "the staged pending order can be dragged again");
+            Check(overlay.StageForTests("pending-overlay_pord_1", 4660), "the staged pending order can be dragged again");
             await Task.Delay(500);
             CaptureWindow(Path.Combine(_options.OutDir, "preview-chart-pending-drag-1440x900.png"));
             // With no broker session the replace request fails, and this message is what shows it
             // was attempted.
-            string submitted = levels.SetStagedForTests();
+            string submitted = overlay.SetStagedForTests();
             Check(submitted.Contains("could not be submitted", StringComparison.Ordinal),
                 $"Set on a valid level starts the cancel-then-replace request (got '{submitted}')");
-            levels.CancelStagedForTests();
+            overlay.CancelStagedForTests();
             await Task.Delay(300);
-            Check(levels.StagedLineForTests is null && !levels.ConfirmationShownForTests,
+            Check(overlay.StagedLineForTests is null && !overlay.ConfirmationShownForTests,
                 "Cancel returns the pending order to its delivered level");
         }
         await _window.ShowChartMenuForTestsAsync(new Windows.Foundation.Point(360, 150));

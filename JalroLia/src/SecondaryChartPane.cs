@@ -52,25 +52,25 @@ internal sealed class SecondaryChartPane : Grid, IDisposable
         {
             var header = new Grid { BorderBrush = frame, BorderThickness = new(0, 0, 0, 1) };
             header.ColumnDefinitions.Add(new()); header.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-            var sym = new Button { Content = $"{cell.Symbol} · {cell.Timeframe}", Padding = new(5) };
+            var symbolButton = new Button { Content = $"{cell.Symbol} · {cell.Timeframe}", Padding = new(5) };
             var headerActions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
-            sym.HorizontalAlignment = HorizontalAlignment.Stretch;
-            sym.HorizontalContentAlignment = HorizontalAlignment.Left;
-            MainWindow.EnableChartDrag(sym, () => cell.Id);
+            symbolButton.HorizontalAlignment = HorizontalAlignment.Stretch;
+            symbolButton.HorizontalContentAlignment = HorizontalAlignment.Left;
+            MainWindow.EnableChartDrag(symbolButton, () => cell.Id);
             var detach = new Button { Content = new Ico { Kind = "external-link", FontSize = 14 }, Padding = new(5) };
             var close = new Button { Content = new Ico { Kind = "x", FontSize = 13 }, Padding = new(5), MinWidth = 28 };
-            ToolTipService.SetToolTip(sym, "Click to activate or drag onto another chart to reorder");
+            ToolTipService.SetToolTip(symbolButton, "Click to activate or drag onto another chart to reorder");
             ToolTipService.SetToolTip(detach, "Detach chart");
             AutomationProperties.SetName(detach, $"Detach chart {cell.Symbol}");
             ToolTipService.SetToolTip(close, "Close chart");
             AutomationProperties.SetName(close, $"Close chart {cell.Symbol}");
             AutomationProperties.SetAutomationId(close, "chart.close.inactive");
-            sym.Click += (_, _) => ActivateRequested?.Invoke();
+            symbolButton.Click += (_, _) => ActivateRequested?.Invoke();
             detach.Click += (_, _) => DetachRequested?.Invoke();
             close.Click += (_, _) => CloseRequested?.Invoke();
             headerActions.Children.Add(detach); headerActions.Children.Add(close);
             Grid.SetColumn(headerActions, 1);
-            header.Children.Add(sym); header.Children.Add(headerActions);
+            header.Children.Add(symbolButton); header.Children.Add(headerActions);
             Children.Add(header);
         }
 

@@ -180,10 +180,10 @@ internal static class SignInDialog
         // account. A prefill without the test parameter is a plain sign-in; onboarding
         // has neither.
         var prefill = state.SignInPrefill;
-        var adding = besideForTests ?? state.CurrentAccount;
+        var besideAccount = besideForTests ?? state.CurrentAccount;
         // It is true when the test parameter is given. Without it, it is true for a current
         // account with no prefill. It is false with no account at all.
-        var besideCurrent = adding is not null && (besideForTests is not null || prefill is null);
+        var besideCurrent = besideAccount is not null && (besideForTests is not null || prefill is null);
         // The title says what the sheet does: onboarding signs you in, the switcher's
         // forms ADD an account beside the current one.
         var signInTitle = besideCurrent ? "Add an account" : "Sign in to your broker";
@@ -262,7 +262,7 @@ internal static class SignInDialog
         {
             var query = brokerSearch.Text.Trim();
             // Featured brokers are marked only when the registry also has others.
-            var mine = state.Brokers.Count > state.FeaturedBrokers.Count;
+            var markFeatured = state.Brokers.Count > state.FeaturedBrokers.Count;
             tileBrokers = BrokerPicker.Tiles(state.FeaturedBrokers, state.Brokers, kept);
             tiles.Clear();
             logos.Clear();
@@ -285,7 +285,7 @@ internal static class SignInDialog
                     tileGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 // broker is declared inside the loop body, so each tile's lambda chooses its own
                 // broker. Tiles are compact whenever there are two columns.
-                var tile = new BrokerTile(broker, mine && broker.IsFeatured, columns > 1, () => chooseBroker(broker));
+                var tile = new BrokerTile(broker, markFeatured && broker.IsFeatured, columns > 1, () => chooseBroker(broker));
                 Grid.SetColumn(tile.Root, index % columns);
                 Grid.SetRow(tile.Root, index / columns);
                 tileGrid.Children.Add(tile.Root);
@@ -329,7 +329,7 @@ internal static class SignInDialog
             {
                 BrokerRegistryChanged.Types.Source.Cache => "Broker list from the last successful fetch (registry unreachable).",
                 BrokerRegistryChanged.Types.Source.Unavailable => "The broker registry is unavailable and no cached list exists.",
-                _ => query.Length == 0 && mine ? "Featured brokers shown. Search to see every broker." : "",
+                _ => query.Length == 0 && markFeatured ? "Featured brokers shown. Search to see every broker." : "",
             };
             registryNote.Visibility = registryNote.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
             retryButton.Visibility = unavailable ? Visibility.Visible : Visibility.Collapsed;
@@ -436,12 +436,12 @@ internal static class SignInDialog
         ClassicUi.EqualTabs(tabs);
 
         var body = new StackPanel { Spacing = 10, MinWidth = 380 };
-        // adding is non-null here because besideCurrent requires it.
+        // besideAccount is non-null here because besideCurrent requires it.
         if (besideCurrent)
             body.Children.Add(new TextBlock
             {
                 Text = "Signing in switches the terminal to the new account. "
-                    + $"{adding!.BrokerName} · {adding.AccountNumber} stays saved under Accounts, and the terminal returns to it "
+                    + $"{besideAccount!.BrokerName} · {besideAccount.AccountNumber} stays saved under Accounts, and the terminal returns to it "
                     + "if this sign-in does not go through.",
                 FontSize = 12,
                 MaxWidth = 380,

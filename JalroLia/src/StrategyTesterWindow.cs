@@ -302,7 +302,7 @@ internal sealed partial class StrategyTesterWindow : Window {
         try {
             // The file size is checked before reading, using the same 5,000,000-byte figure that
             // Start applies to the UTF-8 text.
-            if (new FileInfo(path).Length > 5_000_000) {
+            if (new FileInfo(path).Length > ChartScripts.MaximumSourceBytes) {
                 SetStatus("The script exceeds the 5 MB source limit."); return;
             }
             _source.Text = await File.ReadAllTextAsync(path);
@@ -376,7 +376,7 @@ internal sealed partial class StrategyTesterWindow : Window {
             SetStatus("Connect to the broker and choose a strategy."); return;
         }
         // The limit counts UTF-8 bytes, not characters, so non-ASCII text reaches it sooner.
-        if (Encoding.UTF8.GetByteCount(_source.Text) > 5_000_000) {
+        if (Encoding.UTF8.GetByteCount(_source.Text) > ChartScripts.MaximumSourceBytes) {
             SetStatus("The script exceeds the 5 MB source limit."); return;
         }
         // Epoch milliseconds: the start is inclusive and the end is the last millisecond of
@@ -704,8 +704,8 @@ internal sealed partial class StrategyTesterWindow : Window {
         }
 
         // The report's own currency, or the session's when the report names none.
-        string reportCurrency = report.SettingsUsed?.AccountCurrency is { Length: > 0 } senders
-            ? senders : _state.AccountCurrency;
+        string reportCurrency = report.SettingsUsed?.AccountCurrency is { Length: > 0 } settingsCurrency
+            ? settingsCurrency : _state.AccountCurrency;
         _kpis.Children.Clear();
         _kpis.ColumnDefinitions.Clear();
         (string Label, string Value, bool Accent)[] kpi = [

@@ -368,7 +368,7 @@ internal static class TradeDialogs
         // row must still be in the positions list, and the row must have no action in flight or
         // reconciliation under way. It is checked again on click because the state can change
         // between refresh and press.
-        bool CanTrail() => state.IsConnectedForTrading
+        bool CanActOnRow() => state.IsConnectedForTrading
             && state.Positions.Contains(row)
             && !state.RowActionInFlight(row.PositionId)
             && !state.RowIsReconciling(row.PositionId);
@@ -386,10 +386,10 @@ internal static class TradeDialogs
             // Typing validates the trailing distance live: a below-minimum distance greys
             // the button before anyone presses it.
             var trailNotice = TrailingStopValidation.Validate(trailingBox.Text, row.MinimumStopDistance);
-            // Both tabs require CanTrail. The close tab additionally needs a volume that maps to a
+            // Both tabs require CanActOnRow. The close tab additionally needs a volume that maps to a
             // wire value. The protection tab needs only the trailing distance to pass, because
             // stop and take levels are validated on click, against the quote at that moment.
-            dialog.IsPrimaryButtonEnabled = CanTrail() && (modifying ? trailNotice == null : target != null);
+            dialog.IsPrimaryButtonEnabled = CanActOnRow() && (modifying ? trailNotice == null : target != null);
 
             // States in plain language: grey alone is not a confirmation.
             trailingStatus.Text = trailNotice
@@ -436,7 +436,7 @@ internal static class TradeDialogs
             }
             // A null outcome means the result is not yet known, so it is a warning telling the
             // trader not to resubmit. A non-null refusal is an error. RefreshActions runs
-            // afterwards because CanTrail also checks reconciliation, so the button can stay grey
+            // afterwards because CanActOnRow also checks reconciliation, so the button can stay grey
             // while the row is being checked.
             ShowOutcome(
                 outcome?.Copy ?? "Order status is being checked against the broker — do not resubmit. The positions and pending lists will update when reconciliation completes.",
@@ -492,7 +492,7 @@ internal static class TradeDialogs
             // ContentDialog would dismiss before the broker answered, and the outcome would have
             // nowhere to appear.
             args.Cancel = true;
-            if (!CanTrail()) return;
+            if (!CanActOnRow()) return;
             // The row's action order id is used when it carries one; otherwise the position id.
             var instructionId = row.ActionOrderId.Length > 0 ? row.ActionOrderId : row.PositionId;
             if (tabs.SelectedIndex == 1)
