@@ -520,6 +520,6 @@ public sealed partial class TerminalState : INotifyPropertyChanged
     /// <summary>
     /// The watchlist is capped at 15 rows.
     /// </summary>
-    public bool CanAddWatchlistSymbol => !IsPreview && WatchRows.Count < 15 &&
+    public bool CanAddWatchlistSymbol => !IsPreview && WatchRows.Count < WatchlistSelectionPolicy.MaximumCount &&
         AvailableWatchlistSymbols.Count > 0;
 }

@@ -30,9 +30,9 @@ namespace JalroLia
 {
     public sealed partial class MainWindow : Window
     {
-        private sealed partial class cl
+        private sealed partial class ClosePositionsDialog
         {
-            public MainWindow apb;
+            public MainWindow owner;
             public ulong generation;
             public Microsoft.UI.Xaml.Controls.ComboBox filter;
             public Microsoft.UI.Xaml.Controls.ContentDialog dialog;
@@ -57,7 +57,7 @@ namespace JalroLia
                 // If the chart session has moved on since this dialog's generation was stored, the
                 // count is forced to 0. That shows the "no matching positions" text and disables
                 // the primary button instead of offering positions from another session.
-                var matches = generation == apb.State.ChartSessionGeneration ? apb.State.PositionsToClose(SelectedFilter()).Count() : 0;
+                var matches = generation == owner.State.ChartSessionGeneration ? owner.State.PositionsToClose(SelectedFilter()).Count() : 0;
                 summary.Text = matches == 0 ? "No matching positions are available to close." : $"Submit a full close for {matches} matching {(matches == 1 ? "position" : "positions")}?";
                 dialog.IsPrimaryButtonEnabled = matches > 0;
             }
@@ -93,10 +93,10 @@ namespace JalroLia
                 click.Cancel = true;
                 // Guards against a second submission and against submitting after the session
                 // generation changed.
-                if (started || generation != apb.State.ChartSessionGeneration) {
+                if (started || generation != owner.State.ChartSessionGeneration) {
                     return;
                 }
-                var batch = apb.State.ClosePositions(SelectedFilter());
+                var batch = owner.State.ClosePositions(SelectedFilter());
                 // An empty batch means nothing matched by the time of the click, so the summary is
                 // recomputed and nothing is marked as started.
                 if (batch.Count == 0) {
@@ -649,7 +649,7 @@ namespace JalroLia
             }
         }
 
-        private sealed partial class fe
+        private sealed partial class ChartCellDropTarget
         {
             public Func<Guid> cell;
             public MainWindow owner;

@@ -86,7 +86,7 @@ namespace JalroLia
         /// </summary>
         private async Task PromptNewChartAsync(bool inWindow = false)
         {
-            if (inWindow ? _chartWindows.Count >= 6 : _chartCells.Count >= ChartGridLayouts.Capacity(ChartGridLayout.TwoByTwo)) return;
+            if (inWindow ? _chartWindows.Count >= MaxChartWindows : _chartCells.Count >= ChartGridLayouts.Capacity(ChartGridLayout.TwoByTwo)) return;
             var symbols = State.QuickTradeSymbols.ToArray();
             if (symbols.Length == 0) return;
             var picker = new ComboBox { Header = "Symbol", ItemsSource = symbols,
@@ -106,7 +106,7 @@ namespace JalroLia
                 {
                     // The window cap is checked again because windows can open while the dialog is
                     // showing.
-                    if (_chartWindows.Count < 6)
+                    if (_chartWindows.Count < MaxChartWindows)
                         OpenChartWindow(new ChartGridCell(Guid.NewGuid(), id, wire), null, false);
                     return;
                 }

@@ -93,8 +93,7 @@ public sealed partial class MainWindow : Window
         try
         {
             args.Handled = true;
-            string formatId = (isIndicator ? "application/x-sylerex-indicator" : "Sylerex.AlgoBot");
-            string text = await args.DataView.GetDataAsync(formatId) as string;
+            string text = await args.DataView.GetDataAsync(isIndicator ? "application/x-sylerex-indicator" : "Sylerex.AlgoBot") as string;
             if (text != null && generation == _chartViewGeneration)
             {
                 if (isIndicator)
@@ -220,10 +219,9 @@ public sealed partial class MainWindow : Window
             PrimaryButtonText = "Place Original",
             CloseButtonText = "Cancel"
         };
-        ContentDialogResult result = await contentDialog.ShowAsync();
         // The notice is compared by reference after the dialog closes. If it was replaced or
         // cleared while the dialog was open, nothing is submitted.
-        if (result == ContentDialogResult.Primary && State.PendingOrderEditNotice == notice)
+        if (await contentDialog.ShowAsync() == ContentDialogResult.Primary && State.PendingOrderEditNotice == notice)
         {
             State.RestoreOriginalPendingOrder();
         }
@@ -231,8 +229,8 @@ public sealed partial class MainWindow : Window
 
     private async void CloseBy_Click(object sender, RoutedEventArgs e)
     {
-        object dataContext = (sender as FrameworkElement)?.DataContext;
-        JalroLia.State.PositionRow row = dataContext as JalroLia.State.PositionRow;
+        JalroLia.State.PositionRow row = (sender as FrameworkElement)?.DataContext as JalroLia.State.PositionRow;
+
         // With no candidates the dialog is never built.
         if (row == null || State.CloseByCandidates(row.PositionId).Count == 0)
         {

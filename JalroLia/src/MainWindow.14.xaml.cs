@@ -94,7 +94,7 @@ public sealed partial class MainWindow
         // rightmost 64 pixels of the anchor. Otherwise the level stays null and the quick pending
         // actions are skipped.
         string? level = State.IsConnectedForTrading && symbol is not null &&
-                        point.X < anchor.ActualWidth - 64
+                        point.X < anchor.ActualWidth - ChartCrosshairOverlay.PriceAxisWidth
             ? await ReadChartLevelAsync(host, point.Y, (float)anchor.ActualHeight, digits)
             : null;
         // The menu's actions run through ChartContextMenu, which checks again on each click that
@@ -117,7 +117,6 @@ public sealed partial class MainWindow
         var quote = symbol is null ? null : State.ChartQuote(symbol);
         if (canTrade && level is not null)
         {
-            string target = level;
             // Pending types are offered only when both bid and ask are strictly positive. The
             // comparison is done on decimal strings.
             if (quote is not null && DecimalStringOrder.Compare(quote.Bid, "0") is > 0 &&
@@ -127,7 +126,8 @@ public sealed partial class MainWindow
                     ChartMenu.Action(option.label, option.icon,
                         new PendingDraftMenuEntry { menu = menu, action = (option.label, option.label, option.icon) }.ShowDraft, true);
 
-                var options = ChartPendingOrderPlacement.Options(target, quote.Bid, quote.Ask)
+                var options = ChartPendingOrderPlacement.Options(level, quote.Bid, quote.Ask)
+
                     .Select(type =>
                     {
                         // Any type other than the three listed maps to sell-stop.

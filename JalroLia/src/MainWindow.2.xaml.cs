@@ -188,7 +188,7 @@ public sealed partial class MainWindow : Window
                 else if (pane is null && State.SelectedSymbolId == symbol && _drawingOverlay is { } overlay)
                     foreach (var drawing in overlay.Drawings.ToArray()) overlay.DeleteDrawing(drawing.Id);
             });
-        ((MenuFlyoutItem)remove).DataContext = pane is null
+        remove.DataContext = pane is null
             ? null
             : DrawingPaneKey(pane);
         flyout.Items.Add(remove);
@@ -443,13 +443,13 @@ public sealed partial class MainWindow : Window
                 TerminalState.DisplayAlgoDeployment(view), 12));
             // ACTIVE and PAUSED get friendly labels; any other status shows as raw text in the
             // loss colour.
-            var state = ClassicUi.StatusPill(
+            var statusPill = ClassicUi.StatusPill(
                 view.Status == "ACTIVE" ? "Running" :
                     view.Status == "PAUSED" ? "Paused" : view.Status,
                 view.Status == "ACTIVE" ? "MxDemoGreen" :
                     view.Status == "PAUSED" ? "MxPendingAmber" : "MxLoss");
-            Grid.SetColumn(state, 1);
-            grid.Children.Add(state);
+            Grid.SetColumn(statusPill, 1);
+            grid.Children.Add(statusPill);
             var row = ClassicUi.ListRow(grid,
                 () => OpenAlgoHub().OpenDeployment(view.Id),
                 "Open in Algo Hub");

@@ -201,9 +201,9 @@ namespace JalroLia
             // saved grid.
             try
             {
-                var raw = Path.Combine(_stateDir, "chart-grid.json");
-                if (File.Exists(raw))
-                    _savedChartGrid = JsonSerializer.Deserialize<ChartGridSnapshot>(File.ReadAllText(raw));
+                var path = Path.Combine(_stateDir, "chart-grid.json");
+                if (File.Exists(path))
+                    _savedChartGrid = JsonSerializer.Deserialize<ChartGridSnapshot>(File.ReadAllText(path));
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
             {
@@ -312,11 +312,11 @@ namespace JalroLia
                 _gridViewports[_activeChartCell] = parked;
             // Captured before UpdateChartGrid runs, because the incoming cell becomes active and
             // UpdateChartGrid then removes its secondary pane along with that pane's indicators.
-            var previousIndicatorsJson = _gridPanes.GetValueOrDefault(cell.Id) is { Host: not null } slot
+            var incomingIndicatorsJson = _gridPanes.GetValueOrDefault(cell.Id) is { Host: not null } slot
                 ? slot.Indicators.StoredJson()
                 : null;
             var previousCell = _activeChartCell;
-            var previousIndicatorsJson2 = _indicators?.StoredJson();
+            var outgoingIndicatorsJson = _indicators?.StoredJson();
             // The incoming pane's viewport is stored under its cell id so the restore at the end
             // of this method puts the primary chart where that pane was.
             if (_gridPanes.GetValueOrDefault(cell.Id) is { Viewport: { } current })
@@ -340,10 +340,10 @@ namespace JalroLia
             UpdateChartGrid();
             // The displaced primary scope keeps its indicators on its new pane, and the incoming
             // scope's overlays are restored from the pane it came from.
-            if (previousIndicatorsJson2 is not null && _gridPanes.TryGetValue(previousCell, out var previous))
-                RestorePaneIndicators(previous, previousIndicatorsJson2);
-            if (previousIndicatorsJson is not null)
-                _indicators?.ApplyStored(previousIndicatorsJson);
+            if (outgoingIndicatorsJson is not null && _gridPanes.TryGetValue(previousCell, out var previous))
+                RestorePaneIndicators(previous, outgoingIndicatorsJson);
+            if (incomingIndicatorsJson is not null)
+                _indicators?.ApplyStored(incomingIndicatorsJson);
             // Data is loaded before the parked viewport is restored, so the viewport applies to
             // the new scope's candles.
             LoadActiveChartData();

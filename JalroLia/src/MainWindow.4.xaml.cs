@@ -248,9 +248,9 @@ public sealed partial class MainWindow : Window
     {
         // The account line is not accounting — these are presentation values.
         var metrics = State.Metrics;
-        var currency = State.AccountCurrency;
         // TrimEnd removes the trailing space when AccountCurrency is empty.
-        AccountLineBalance.Text = (MoneyDisplay.DisplayMoney2(metrics.Balance) + " " + currency).TrimEnd();
+        AccountLineBalance.Text = (MoneyDisplay.DisplayMoney2(metrics.Balance) + " " + State.AccountCurrency).TrimEnd();
+
         AccountLineEquity.Text = MoneyDisplay.DisplayMoney2(metrics.Equity);
         AccountLineMargin.Text = MoneyDisplay.DisplayMoney2(metrics.MarginUsed);
         AccountLineFreeMargin.Text = MoneyDisplay.DisplayMoney2(metrics.FreeMargin);
@@ -353,7 +353,7 @@ public sealed partial class MainWindow : Window
         {
             ShowAlert(
                 "Market Watch",
-                $"Market Watch is full ({15}). Remove a symbol to add {match}."
+                $"Market Watch is full ({WatchlistSelectionPolicy.MaximumCount}). Remove a symbol to add {match}."
             );
             return;
         }
@@ -522,7 +522,7 @@ public sealed partial class MainWindow : Window
         if (State.CloseByCandidates(row.PositionId).FirstOrDefault() is not { } opposite
             || State.SelectCloseByPair(row.PositionId, opposite.PositionId) is not { } pair)
             return;
-        var picker = new ContentDialog
+        var dialog = new ContentDialog
         {
             XamlRoot = Content.XamlRoot,
             Title = "Close By",
@@ -561,7 +561,7 @@ public sealed partial class MainWindow : Window
         // The broker's matched-volume preview is requested while the dialog shows; the close-by is
         // sent only once that preview is available.
         State.RequestCloseByPreview(pair);
-        var result = await picker.ShowAsync();
+        var result = await dialog.ShowAsync();
         await Task.Delay(120);
         if (result != ContentDialogResult.Primary || !State.SubmitCloseBy(pair))
             State.ClearCloseByPreview();
@@ -577,11 +577,11 @@ public sealed partial class MainWindow : Window
         if (!State.IsConnectedForTrading || State.Positions.Count == 0)
             return;
 
-        // The bulk close dialog (cl): a filter over the open positions, the matching count, and one
+        // The bulk close dialog: a filter over the open positions, the matching count, and one
         // status line per submitted close. Its generation ties it to the current chart session.
-        var close = new cl
+        var close = new ClosePositionsDialog
         {
-            apb = this,
+            owner = this,
             generation = State.ChartSessionGeneration,
             filter = new ComboBox { Header = "Positions", ItemsSource = Enum.GetNames<PositionCloseFilter>(), SelectedIndex = 0 },
             summary = new TextBlock { TextWrapping = TextWrapping.Wrap },

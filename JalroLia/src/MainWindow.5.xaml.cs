@@ -377,8 +377,8 @@ public sealed partial class MainWindow : Window
 
     private void OnPendingRowDoubleTapped(object sender, DoubleTappedRoutedEventArgs args)
     {
-        if (sender is not Panel { Tag: PendingRow fallback } || OnRowButton(args.OriginalSource, sender) ||
-            State.Pending.FirstOrDefault(value => value.PendingOrderId == fallback.PendingOrderId) is not { } row)
+        if (sender is not Panel { Tag: PendingRow tapped } || OnRowButton(args.OriginalSource, sender) ||
+            State.Pending.FirstOrDefault(value => value.PendingOrderId == tapped.PendingOrderId) is not { } row)
             return;
         ShowPendingEditFromChart(row, TradeDialAction.Modify);
     }
@@ -414,15 +414,15 @@ public sealed partial class MainWindow : Window
     {
         TextBox Field(string header, string value)
         {
-            var field = new TextBox
+            return new TextBox
             {
                 Header = header,
                 Text = value == "—" || DecimalStringOrder.Compare(value, "0") == 0 ? "" : value,
                 FontFamily = new FontFamily("Segoe UI Variable Text"),
             };
-            return field;
         }
         var volume = Field("Volume", row.Volume);
+
         var trigger = Field("Trigger price", row.TriggerPrice);
         var stop = Field("Stop Loss", row.StopLoss);
         var take = Field("Take Profit", row.TakeProfit);
@@ -608,8 +608,8 @@ public sealed partial class MainWindow : Window
                 ? _indicators
                 : _gridPanes.GetValueOrDefault(target)?.Indicators;
         }
-        var indicator = manager is not null && await manager.AddScriptAsync(script.Source, inputs) is not null;
-        if (!indicator)
+        var attached = manager is not null && await manager.AddScriptAsync(script.Source, inputs) is not null;
+        if (!attached)
             ShowAlert(
                 script.Name,
                 "Could not attach the script to " + scope.Symbol + ".",
@@ -627,7 +627,7 @@ public sealed partial class MainWindow : Window
                 // Other exceptions propagate. Stored text is trimmed.
                 return File.Exists(ScriptTimeZonePath) ? File.ReadAllText(ScriptTimeZonePath).Trim() : "America/New_York";
             }
-            catch (Exception localState) when (localState is IOException or UnauthorizedAccessException)
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
             {
                 return "America/New_York";
             }

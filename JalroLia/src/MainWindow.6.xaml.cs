@@ -95,10 +95,10 @@ namespace JalroLia
             if (!ScriptScopes().Contains(scope))
                 return;
             _scriptBars[scope] = bars;
-            var primary = _chart is { } chart && _primaryScriptStreams.Apply(chart, bars);
+            var applied = _chart is { } chart && _primaryScriptStreams.Apply(chart, bars);
             foreach (var pane in ScriptPanes)
-                if (pane.Host is { } host) primary |= pane.ScriptStreams.Apply(host, bars);
-            if (primary) RefreshScriptStatus();
+                if (pane.Host is { } host) applied |= pane.ScriptStreams.Apply(host, bars);
+            if (applied) RefreshScriptStatus();
         }
         void RefreshScriptStatus() {
             RefreshScriptDock();
@@ -221,11 +221,11 @@ namespace JalroLia
             var file = await picker.PickSaveFileAsync();
             if (file == null) return;
             try {
-                var header = State.StatementRows.Select(row => row.Ledger).ToList();
+                var ledgerRows = State.StatementRows.Select(row => row.Ledger).ToList();
                 // RowCount must equal the length of Rows.
-                Sylerex.Interop.mfx_statement_v1 octopus = new() { Version = Sylerex.Interop.MFX_ABI_VERSION, Rows = header.ToArray(), RowCount = (ulong)header.Count };
+                Sylerex.Interop.mfx_statement_v1 statement = new() { Version = Sylerex.Interop.MFX_ABI_VERSION, Rows = ledgerRows.ToArray(), RowCount = (ulong)ledgerRows.Count };
                 // The format byte is 1 for a .pdf extension, in any case, and 0 for anything else.
-                var text = ChartScripts.ReadString(JalroLiaInterop.mfx_statement_document(octopus, Path.GetExtension(file.Path).ToLowerInvariant() == ".pdf" ? (byte)1 : (byte)0));
+                var text = ChartScripts.ReadString(JalroLiaInterop.mfx_statement_document(statement, Path.GetExtension(file.Path).ToLowerInvariant() == ".pdf" ? (byte)1 : (byte)0));
                 if (text == null) throw new InvalidOperationException("the native statement formatter failed");
                 File.WriteAllText(file.Path, text);
                 ShowAlert("Statement", $"Saved {State.StatementRows.Count()} entries.", InfoBarSeverity.Success);

@@ -20,8 +20,6 @@ using Windows.Graphics;
 using Windows.Storage;
 using Windows.UI;
 using WinRT.Interop;
-using WPoint = Windows.Foundation.Point;
-using WNotificationItem = Sylerex.Desktop.V1.NotificationItem;
 
 namespace JalroLia;
 
@@ -49,7 +47,7 @@ public sealed partial class MainWindow : Window
     private readonly HashSet<string> _calendarCurrencies = [];
     // MScript running scripts.
     private readonly Dictionary<Guid, MScriptWindow> _scriptWindows = new();
-    private readonly List<WNotificationItem> _scriptAlerts = new();
+    private readonly List<NotificationItem> _scriptAlerts = new();
     private readonly ChartScriptStreams _primaryScriptStreams = new();
     // Script hosts: bars are kept `(symbol, timeframe)`-keyed.
     private readonly Dictionary<(string SymbolId, string Wire), BarSeriesChanged> _scriptBars = new();
@@ -468,17 +466,17 @@ public sealed partial class MainWindow : Window
 
     private void RefreshMetrics()
     {
-        var m = State.Metrics;
-        MetricBalance.SetValue(MoneyDisplay.DisplayMoney2(m.Balance), "Awaiting account data from the session.");
-        MetricEquity.SetValue(MoneyDisplay.DisplayMoney2(m.Equity), "Awaiting account data from the session.");
-        MetricCredit.SetValue(MoneyDisplay.DisplayMoney2(m.Credit), "Awaiting account data from the session.");
-        MetricBonus.SetValue(MoneyDisplay.DisplayMoney2(m.Bonus), "Awaiting account data from the session.");
-        MetricMarginUsed.SetValue(MoneyDisplay.DisplayMoney2(m.MarginUsed), "Awaiting account data from the session.");
-        MetricFreeMargin.SetValue(MoneyDisplay.DisplayMoney2(m.FreeMargin), "Awaiting account data from the session.");
+        var metrics = State.Metrics;
+        MetricBalance.SetValue(MoneyDisplay.DisplayMoney2(metrics.Balance), "Awaiting account data from the session.");
+        MetricEquity.SetValue(MoneyDisplay.DisplayMoney2(metrics.Equity), "Awaiting account data from the session.");
+        MetricCredit.SetValue(MoneyDisplay.DisplayMoney2(metrics.Credit), "Awaiting account data from the session.");
+        MetricBonus.SetValue(MoneyDisplay.DisplayMoney2(metrics.Bonus), "Awaiting account data from the session.");
+        MetricMarginUsed.SetValue(MoneyDisplay.DisplayMoney2(metrics.MarginUsed), "Awaiting account data from the session.");
+        MetricFreeMargin.SetValue(MoneyDisplay.DisplayMoney2(metrics.FreeMargin), "Awaiting account data from the session.");
         // Margin level and unrealized P&L are passed through as supplied, without DisplayMoney2
         // formatting.
-        MetricMarginLevel.SetValue(m.MarginLevel, "Not supplied by the account stream; the shell never derives it.");
-        MetricUnrealized.SetValue(m.UnrealizedPnl, "Not supplied by the account stream; the shell never derives it.");
+        MetricMarginLevel.SetValue(metrics.MarginLevel, "Not supplied by the account stream; the shell never derives it.");
+        MetricUnrealized.SetValue(metrics.UnrealizedPnl, "Not supplied by the account stream; the shell never derives it.");
         UpdatePositionsSummary();
     }
 

@@ -114,7 +114,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Clamped at zero, so a 300-wide panel gives 236 and a 50-wide panel gives 0.
     /// </summary>
-    internal double ChartPlotWidthForTests => Math.Max(0, ChartPanel.ActualWidth - 64);
+    internal double ChartPlotWidthForTests => Math.Max(0, ChartPanel.ActualWidth - ChartCrosshairOverlay.PriceAxisWidth);
     internal ChartDrawingOverlay WorkspaceDrawings => _drawingOverlay!;
     internal IndicatorManager IndicatorsForTests => _indicators!;
     internal ContentDialog? OpenSignInDialog => _signInDialog;

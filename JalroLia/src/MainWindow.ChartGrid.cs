@@ -50,11 +50,11 @@ public sealed partial class MainWindow
 
     internal FloatingChartWindow? DetachChartCell(ChartGridCell cell)
     {
-        if (_chartWindows.Count >= 6 || !_gridPanes.TryGetValue(cell.Id, out var pane)) return null;
-        var viewport = pane.Viewport;
+        if (_chartWindows.Count >= MaxChartWindows || !_gridPanes.TryGetValue(cell.Id, out var pane)) return null;
         // The window is opened while the cell's grid pane still exists, because OpenChartWindow
         // copies its indicators from _gridPanes.
-        var window = OpenChartWindow(cell, viewport, dockOnClose: true);
+        var window = OpenChartWindow(cell, pane.Viewport, dockOnClose: true);
+
         _chartCells.Remove(cell);
         UpdateChartGrid();
         return window;
@@ -72,7 +72,7 @@ public sealed partial class MainWindow
             existing.Activate();
             return existing;
         }
-        if (_chartWindows.Count >= 6) return null;
+        if (_chartWindows.Count >= MaxChartWindows) return null;
         // A lone cell stays in the grid. A full-screen window is opened for the selected symbol
         // instead and remembered as _singleDetached.
         if (_chartCells.Count == 1)
@@ -184,7 +184,7 @@ public sealed partial class MainWindow
     private void RefreshChartWindowMenus()
     {
         var haveSymbol = State.SelectedSymbolId != null;
-        var canOpen = _chartWindows.Count < 6;
+        var canOpen = _chartWindows.Count < MaxChartWindows;
         MenuAddChart.IsEnabled = State.QuickTradeSymbols.Any() && _chartCells.Count < ChartGridLayouts.Capacity(ChartGridLayout.TwoByTwo);
         MenuCloseChart.IsEnabled = _chartCells.Count > 1;
         NewChartWindowButton.IsEnabled = MenuNewChartWindow.IsEnabled = State.QuickTradeSymbols.Any() && canOpen;
@@ -322,7 +322,7 @@ public sealed partial class MainWindow
             existing.Activate();
             return existing;
         }
-        return _chartWindows.Count < 6
+        return _chartWindows.Count < MaxChartWindows
             ? OpenChartWindow(new ChartGridCell(Guid.NewGuid(), symbol, timeframe), _chart?.Viewport, dockOnClose: false)
             : null;
     }
@@ -375,7 +375,7 @@ public sealed partial class MainWindow
         var scale = PanelPixelSize().sx;
         // Width in physical pixels, clamped at zero. The bars and width are captured here on the
         // UI thread before the engine callback runs.
-        var viewportWidth = Math.Max(0, ChartPanel.ActualWidth - 64) * scale;
+        var viewportWidth = Math.Max(0, ChartPanel.ActualWidth - ChartCrosshairOverlay.PriceAxisWidth) * scale;
         _chart?.Enqueue(engine => SecondaryChartPane.SetLinkedCrosshair(engine, bars, viewportWidth, time));
     }
 

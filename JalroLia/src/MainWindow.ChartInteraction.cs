@@ -46,7 +46,7 @@ public sealed partial class MainWindow
             {
                 WatchlistAddResults.Children.Add(new TextBlock
                 {
-                    Text = $"Market Watch is full ({15}). Remove a symbol to add another.",
+                    Text = $"Market Watch is full ({WatchlistSelectionPolicy.MaximumCount}). Remove a symbol to add another.",
                     FontSize = 11,
                     TextWrapping = TextWrapping.Wrap,
                     Foreground = Brush("MxTertiaryText"),
@@ -489,8 +489,8 @@ public sealed partial class MainWindow
         // With an empty catalog, a single disabled item is shown under the category submenus.
         if (IndicatorManager.Catalog.Schemas.Count == 0)
         {
-            var empty = new MenuFlyoutItem { Text = "No indicators in this engine build", IsEnabled = false };
-            flyout.Items.Add(empty);
+            flyout.Items.Add(new MenuFlyoutItem { Text = "No indicators in this engine build", IsEnabled = false });
+
         }
     }
 

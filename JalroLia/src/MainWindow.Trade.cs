@@ -167,12 +167,12 @@ public sealed partial class MainWindow
         // gesture ends only when it is up.
         if (point.Properties.IsLeftButtonPressed) return;
         _chartGesturePointer = null;
-        var remaining = point.Position;
-        if (_drawingOverlay?.End(remaining) == true) e.Handled = true;
+        var releasePoint = point.Position;
+        if (_drawingOverlay?.End(releasePoint) == true) e.Handled = true;
         // The final position is applied to the axis drag before it is cleared.
-        _priceScaleDrag?.Move(remaining.Y);
+        _priceScaleDrag?.Move(releasePoint.Y);
         if (_dragging || _priceScaleDrag is not null)
-            _crosshairOverlay?.Suspend(remaining);
+            _crosshairOverlay?.Suspend(releasePoint);
         _dragging = false;
         _priceScaleDrag = null;
         ChartPanel.ReleasePointerCapture(e.Pointer);
@@ -311,7 +311,7 @@ public sealed partial class MainWindow
 
     private void SyncOneTouchSwitches()
     {
-        // The flag stops OnToggleOneTouch from treating these programmatic IsOn changes as user
+        // The flag stops OnOneTouchChanged from treating these programmatic IsOn changes as user
         // requests.
         _syncingOneTouch = true;
         ToolbarOneTouchSwitch.IsOn = TicketOneTouchSwitch.IsOn = State.OneTouchTradingEnabled;
@@ -322,8 +322,8 @@ public sealed partial class MainWindow
     private void OnToggleOneTouch(object sender, RoutedEventArgs e)
     {
         if (_syncingOneTouch) return;
-        var requested = sender is ToggleSwitch { IsOn: true };
-        State.SetOneTouchTrading(requested);
+        State.SetOneTouchTrading(sender is ToggleSwitch { IsOn: true });
+
         // Both switches are put back to the state's current value.
         SyncOneTouchSwitches();
     }

@@ -20,7 +20,7 @@ public sealed partial class MainWindow : Window
     {
         _newsCategoryPicker = new ComboBox
         {
-            ItemsSource = NewsCategories.Select(category => category.Item1),
+            ItemsSource = NewsCategories.Select(category => category.Label),
             SelectedIndex = 0
         };
         AutomationProperties.SetName(_newsCategoryPicker, "News category");
@@ -68,7 +68,7 @@ public sealed partial class MainWindow : Window
     /// category.
     /// </summary>
     private string CurrentNewsCategory =>
-        NewsCategories[Math.Max(0, _newsCategoryPicker?.SelectedIndex ?? 0)].Item2;
+        NewsCategories[Math.Max(0, _newsCategoryPicker?.SelectedIndex ?? 0)].Category;
 
     private void UpdateContentConnection()
     {
@@ -376,7 +376,7 @@ public sealed partial class MainWindow : Window
 
         if (control && !shift && timeframe >= 0 && timeframe < Timeframes.Length)
         {
-            OnTimeframeButton(Timeframes[timeframe].Item2);
+            OnTimeframeButton(Timeframes[timeframe].Wire);
             args.Handled = true;
         }
         else if (control && shift && args.Key == VirtualKey.V)

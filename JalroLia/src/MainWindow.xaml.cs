@@ -19,8 +19,6 @@ using Windows.Foundation;
 using Windows.Graphics;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using WindowsFilePicker = Windows.Storage.Pickers.FileSavePicker;
-using WinRTData = Windows.ApplicationModel.DataTransfer;
 
 namespace JalroLia;
 
