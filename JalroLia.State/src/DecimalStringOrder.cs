@@ -12,17 +12,17 @@ public static class DecimalStringOrder
     public static int? Compare(string left, string right)
     {
         if (Split(left) is not { } a || Split(right) is not { } b) return null;
-        var zero = a.Int.Length == 0 && a.Frac.Length == 0;
+        var leftZero = a.Int.Length == 0 && a.Frac.Length == 0;
         var rightZero = b.Int.Length == 0 && b.Frac.Length == 0;
         // Zero ignores its sign, so "-0.00" equals "0".
-        var negative = a.Negative && !zero;
+        var leftNegative = a.Negative && !leftZero;
         var rightNegative = b.Negative && !rightZero;
-        if (negative != rightNegative)
+        if (leftNegative != rightNegative)
         {
-            return negative ? -1 : 1;
+            return leftNegative ? -1 : 1;
         }
         var comparison = CompareMagnitude(a, b);
-        return negative ? -comparison : comparison;
+        return leftNegative ? -comparison : comparison;
     }
 
     private static Parts? Split(string value)

@@ -41,7 +41,7 @@ public sealed record HistoryDisplayRow(
     /// </summary>
     public static HistoryDisplayRow From(HistoryRow row) => new(
         OrderId: row.OrderId,
-        PositionId: D(row.PositionId),
+        PositionId: Dash(row.PositionId),
         Symbol: row.SymbolId,
         Side: row.Side,
         TypeLabel: MapOrderType(row.OrderType),
@@ -89,5 +89,5 @@ public sealed record HistoryDisplayRow(
     /// <summary>
     /// Both null and empty position ids show "—".
     /// </summary>
-    private static string D(string value) => string.IsNullOrEmpty(value) ? "—" : value;
+    private static string Dash(string value) => string.IsNullOrEmpty(value) ? "—" : value;
 }

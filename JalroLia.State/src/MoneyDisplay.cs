@@ -4,7 +4,7 @@ namespace JalroLia.State;
 
 /// <summary>
 /// Converts core exact decimal text into display text only. Values are never parsed into floating
-/// point and phase-3 money never becomes a binary floating value.
+/// point and money never becomes a binary floating value.
 /// </summary>
 public static class MoneyDisplay
 {
@@ -86,8 +86,8 @@ public static class MoneyDisplay
         if (!DateTimeOffset.TryParse(raw, CultureInfo.InvariantCulture,
                 DateTimeStyles.AssumeUniversal, out DateTimeOffset instant))
             return raw;
-        DateTimeOffset local = instant.ToLocalTime();
-        return local.ToString(precise ? "dd MMM HH:mm:ss.fff" : "dd MMM HH:mm",
+        return instant.ToLocalTime().ToString(precise
+ ? "dd MMM HH:mm:ss.fff" : "dd MMM HH:mm",
             CultureInfo.InvariantCulture);
     }
 

@@ -74,13 +74,13 @@ public sealed class PendingRow : INotifyPropertyChanged
         State = order.State;
         // Pending values are shown as the core sent them, without normalising, with a dash for
         // null or empty.
-        Volume = D(order.Volume);
-        TriggerPrice = D(order.TriggerPrice);
-        StopLoss = D(order.StopLoss);
-        TakeProfit = D(order.TakeProfit);
+        Volume = Dash(order.Volume);
+        TriggerPrice = Dash(order.TriggerPrice);
+        StopLoss = Dash(order.StopLoss);
+        TakeProfit = Dash(order.TakeProfit);
         // Not precise, so the time shows only to the minute, in local time.
         CreatedAt = MoneyDisplay.DisplayTimestamp(order.CreatedAt);
     }
 
-    private static string D(string value) => string.IsNullOrEmpty(value) ? "—" : value;
+    private static string Dash(string value) => string.IsNullOrEmpty(value) ? "—" : value;
 }

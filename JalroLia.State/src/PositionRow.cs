@@ -190,7 +190,7 @@ public sealed class PositionRow : INotifyPropertyChanged
         Volume = MoneyDisplay.DisplayDecimal(position.OpenVolume);
         AveragePrice = MoneyDisplay.DisplayDecimal(position.AveragePrice);
         // The mark price is shown verbatim, without normalising, or as a dash when empty.
-        MarkPrice = D(position.MarkPrice);
+        MarkPrice = Dash(position.MarkPrice);
         UnrealizedPnl = MoneyDisplay.MapPnl(position.UnrealizedPnl).Text;
         PnlUnavailableReason = position.PnlErrorCode;
         StopLoss = MoneyDisplay.DisplayDecimal(position.StopLoss);
@@ -207,5 +207,5 @@ public sealed class PositionRow : INotifyPropertyChanged
     /// <summary>
     /// Null and empty both show as a dash.
     /// </summary>
-    private static string D(string value) => string.IsNullOrEmpty(value) ? "—" : value;
+    private static string Dash(string value) => string.IsNullOrEmpty(value) ? "—" : value;
 }

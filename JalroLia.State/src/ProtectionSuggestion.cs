@@ -17,17 +17,17 @@ public static class ProtectionSuggestion
     /// pairs are swapped.</summary>
     public static (string StopLoss, string TakeProfit)? Make(string bid, string ask, int precision, bool isBuy)
     {
-        if (!decimal.TryParse(bid, NumberStyles.Number, CultureInfo.InvariantCulture, out var low) ||
-            !decimal.TryParse(ask, NumberStyles.Number, CultureInfo.InvariantCulture, out var high) ||
-            low <= 0 || high <= 0 || high < low) return null;
+        if (!decimal.TryParse(bid, NumberStyles.Number, CultureInfo.InvariantCulture, out var bidPrice) ||
+            !decimal.TryParse(ask, NumberStyles.Number, CultureInfo.InvariantCulture, out var askPrice) ||
+            bidPrice <= 0 || askPrice <= 0 || askPrice < bidPrice) return null;
         // Example at precision 5, bid 1.10000 ask 1.10020: mid 1.10010, offset 0.0022002, stop
         // 1.09790, target 1.10230.
-        var mid = low + (high - low) / 2;
+        var mid = bidPrice + (askPrice - bidPrice) / 2;
         var offset = mid * Fraction;
         var digits = Math.Clamp(precision, 0, 12);
         var tick = new decimal(1, 0, 0, false, (byte)digits);
         // Buys are judged against the bid and sells against the ask.
-        var reference = isBuy ? low : high;
+        var reference = isBuy ? bidPrice : askPrice;
         // Guards the later additions against decimal overflow.
         if (mid > decimal.MaxValue - offset || reference > decimal.MaxValue - tick) return null;
         var stop = Math.Round(mid - offset, digits, MidpointRounding.AwayFromZero);
@@ -58,12 +58,12 @@ public static class ProtectionSuggestion
     /// <summary>The stop-to-market distance in pips (0.1 pip per price tick, FX-style display).</summary>
     public static string? PipsBetween(string level, string price, int precision)
     {
-        if (!decimal.TryParse(level, NumberStyles.Number, CultureInfo.InvariantCulture, out var level0) ||
-            !decimal.TryParse(price, NumberStyles.Number, CultureInfo.InvariantCulture, out var price0) ||
-            level0 <= 0 || price0 <= 0) return null;
+        if (!decimal.TryParse(level, NumberStyles.Number, CultureInfo.InvariantCulture, out var levelValue) ||
+            !decimal.TryParse(price, NumberStyles.Number, CultureInfo.InvariantCulture, out var priceValue) ||
+            levelValue <= 0 || priceValue <= 0) return null;
         var digits = Math.Max(0, Math.Min(12, precision));
         // Example at precision 5: a 0.00123 gap is 12.3 pips.
-        var pips = Math.Abs(level0 - price0) * (decimal)Math.Pow(10, Math.Max(0, digits - 1));
+        var pips = Math.Abs(levelValue - priceValue) * (decimal)Math.Pow(10, Math.Max(0, digits - 1));
         return pips.ToString("0.#", CultureInfo.InvariantCulture);
     }
 

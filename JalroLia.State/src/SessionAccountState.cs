@@ -42,12 +42,12 @@ public sealed class AccountMetricsRow : INotifyPropertyChanged
     /// </summary>
     public void Apply(AccountMetricsChanged metrics)
     {
-        Balance = D(metrics.Balance);
-        Equity = D(metrics.Equity);
-        Credit = D(metrics.Credit);
-        MarginUsed = D(metrics.MarginUsed);
-        FreeMargin = D(metrics.FreeMargin);
-        Bonus = D(metrics.Bonus);
+        Balance = Dash(metrics.Balance);
+        Equity = Dash(metrics.Equity);
+        Credit = Dash(metrics.Credit);
+        MarginUsed = Dash(metrics.MarginUsed);
+        FreeMargin = Dash(metrics.FreeMargin);
+        Bonus = Dash(metrics.Bonus);
         RaiseAll();
     }
 
@@ -72,5 +72,5 @@ public sealed class AccountMetricsRow : INotifyPropertyChanged
         RaiseAll();
     }
 
-    private static string D(string value) => string.IsNullOrEmpty(value) ? "—" : value;
+    private static string Dash(string value) => string.IsNullOrEmpty(value) ? "—" : value;
 }

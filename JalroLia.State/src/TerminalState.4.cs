@@ -41,15 +41,15 @@ public sealed partial class TerminalState : INotifyPropertyChanged
         return true;
     }
 
-    private string? WatchlistPath() => _markerDir is null
+    private string? WatchlistPath() => _persistDir is null
         ? null
-        : Path.Combine(_markerDir, WatchlistSelectionPolicy.StorageFileName(ActiveScope));
+        : Path.Combine(_persistDir, WatchlistSelectionPolicy.StorageFileName(ActiveScope));
 
     private List<string>? LoadWatchlistIds()
     {
         var path = WatchlistPath();
-        // Without a marker directory the list lives only in memory.
-        if (path is null) return _watchlistIdsForTests;
+        // Without a persist directory the list lives only in memory.
+        if (path is null) return _watchlistIdsInMemory;
         if (!File.Exists(path)) return null;
         try
         {
@@ -65,10 +65,10 @@ public sealed partial class TerminalState : INotifyPropertyChanged
     private void PersistWatchlistIds(List<string> ids)
     {
         // The in-memory copy is updated even when a file path exists.
-        _watchlistIdsForTests = ids;
+        _watchlistIdsInMemory = ids;
         var path = WatchlistPath();
         if (path is null) return;
-        Directory.CreateDirectory(_markerDir!);
+        Directory.CreateDirectory(_persistDir!);
         File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(ids));
     }
 
@@ -199,7 +199,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
     {
         AssistantMessages.Clear();
         AssistantErrorText = null;
-        AssistantTranscriptStore.Save(_markerDir, AssistantMessages.ToList());
+        AssistantTranscriptStore.Save(_persistDir, AssistantMessages.ToList());
     }
 
     /// <summary>
@@ -225,7 +225,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
         // The user turn is saved before the send, so it stays in the transcript even when the send
         // fails.
         AssistantMessages.Add(new AssistantChatMessage { Role = AssistantRole.User, Text = trimmed });
-        AssistantTranscriptStore.Save(_markerDir, AssistantMessages.ToList());
+        AssistantTranscriptStore.Save(_persistDir, AssistantMessages.ToList());
         var command = new AssistantChat { Locale = "en" };
         // Only the newest turns are resent. With 55 messages, 15 are skipped and the last 40 go
         // out.
@@ -264,7 +264,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
                     ToolCaptions = payload.ToolCaptions.ToList(),
                     Card = payload.Cards.FirstOrDefault() is { } card ? AssistantOrderCard.From(card) : null,
                 });
-                AssistantTranscriptStore.Save(_markerDir, AssistantMessages.ToList());
+                AssistantTranscriptStore.Save(_persistDir, AssistantMessages.ToList());
                 break;
             case AssistantReplyDelivered.Types.Failure.Unavailable:
                 AssistantErrorText = "The assistant is unavailable right now. Please try again later.";
@@ -370,7 +370,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
         card.Placement = placement;
         card.PlacementReason = reason;
         card.PlacementTicket = ticket;
-        AssistantTranscriptStore.Save(_markerDir, AssistantMessages.ToList());
+        AssistantTranscriptStore.Save(_persistDir, AssistantMessages.ToList());
     }
 
     /// <summary>Resolve a TradeCommandResult against the card awaiting that command id; false if none.</summary>
@@ -458,7 +458,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
     }
 
     // ---- Account registry paths ----
-    private string? MarkerPath() => _markerDir is null ? null : Path.Combine(_markerDir, "last-session.json");
+    private string? AccountsPath() => _persistDir is null ? null : Path.Combine(_persistDir, "last-session.json");
 
     private void RememberAccount(SavedAccount account)
     {
@@ -477,7 +477,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
 
     private SavedAccounts LoadAccounts()
     {
-        try { return SavedAccounts.Load(MarkerPath()); }
+        try { return SavedAccounts.Load(AccountsPath()); }
         catch (Exception exception) when (exception is System.Text.Json.JsonException or IOException or UnauthorizedAccessException)
         {
             // Bindings hide the numbered file behind typed token-store errors, while corruption still
@@ -489,7 +489,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
     private void PersistAccounts()
     {
         // Preview never writes the account list.
-        if (IsPreview || MarkerPath() is not { } path) return;
+        if (IsPreview || AccountsPath() is not { } path) return;
         try { _accounts.Save(path); }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
@@ -521,7 +521,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
         _accounts = new SavedAccounts(accounts.ToList(), null);
         // The preview account is chosen by its account number. It stays null when no seeded
         // account matches.
-        _previewAccountId = _accounts.Accounts.Find(account => account.AccountNumber == "100234")?.Id;
+        _previewAccountId = _accounts.Accounts.Find(account => account.AccountNumber == MockTradingData.AccountNumber)?.Id;
     }
 
     // ---- Bar replay and backtest ----

@@ -33,8 +33,8 @@ public sealed partial class TerminalState : INotifyPropertyChanged
             {
                 SymbolId = row.Symbol, Side = side, OrderType = kind,
                 Volume = row.Volume, TriggerPrice = row.TriggerPrice,
-                StopLoss = OptionalPendingPrice(row.StopLoss),
-                TakeProfit = OptionalPendingPrice(row.TakeProfit),
+                StopLoss = OptionalPrice(row.StopLoss),
+                TakeProfit = OptionalPrice(row.TakeProfit),
             }
             : null;
     }
@@ -42,7 +42,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
     /// <summary>
     /// The "—" placeholder and a zero price both mean no price and become an empty string.
     /// </summary>
-    private static string OptionalPendingPrice(string price) =>
+    private static string OptionalPrice(string price) =>
         price != "—" && DecimalStringOrder.Compare(price, "0") != 0 ? price : "";
 
     /// <summary>

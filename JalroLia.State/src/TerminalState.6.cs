@@ -10,9 +10,9 @@ public sealed partial class TerminalState : INotifyPropertyChanged
     private sealed partial record ChartSettings
     {
         /// <summary>
-        /// Reads and init both go through kr, so this property is only a view of that field.
+        /// Reads and init both go through _quickTradeVolume, so this property is only a view of that field.
         /// </summary>
-        public string QuickTradeVolume { get => kr; init => kr = value; }
+        public string QuickTradeVolume { get => _quickTradeVolume; init => _quickTradeVolume = value; }
     }
 
     /// <summary>The result of a trade-account request. While the request is

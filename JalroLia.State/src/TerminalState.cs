@@ -23,7 +23,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
     public const string Unavailable = "—";
     private readonly ISessionTokenStore _tokenStore;
     private readonly ICoreCommander _commander;
-    private readonly string _markerDir;
+    private readonly string _persistDir;
     private SavedAccounts _accounts = new([], null);
     private SavedAccount? _activeAccount;
     private SavedAccount? _pendingRestore;
@@ -44,7 +44,7 @@ public sealed partial class TerminalState : INotifyPropertyChanged
     private ulong _historyCommandId;
     private bool _historyReplaceOnArrival;
     private SymbolCatalogChanged? _catalog;
-    private List<string>? _watchlistIdsForTests;
+    private List<string>? _watchlistIdsInMemory;
     private RegisterOutcome? _registerOutcome;
     private ulong _registerCommandId;
     private bool _assistantThinking;

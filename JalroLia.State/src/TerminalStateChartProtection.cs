@@ -21,8 +21,8 @@ public sealed partial class TerminalState {
     }
     public void PlaceChartProtection(PositionRow row, bool stopLoss) {
         if (!Positions.Contains(row) || !CanActOnRow(row.PositionId) || PositionBookReconciling) return;
-        var stop = OptionalPendingPrice(row.StopLoss);
-        var take = OptionalPendingPrice(row.TakeProfit);
+        var stop = OptionalPrice(row.StopLoss);
+        var take = OptionalPrice(row.TakeProfit);
         // Only a missing SL or TP is placed. An existing one is moved by dragging its line.
         if (AlreadyPlaced(stopLoss, stop, take)) return;
         if (SuggestedProtection(row) is not var (suggestedStop, suggestedTake) || ChartQuote(row.Symbol) is not { } quote) {
@@ -45,8 +45,8 @@ public sealed partial class TerminalState {
     }
     public void PlaceChartProtection(PendingRow row, bool stopLoss) {
         if (!CanEditPendingOrder(row)) return;
-        var stop = OptionalPendingPrice(row.StopLoss);
-        var take = OptionalPendingPrice(row.TakeProfit);
+        var stop = OptionalPrice(row.StopLoss);
+        var take = OptionalPrice(row.TakeProfit);
         if (AlreadyPlaced(stopLoss, stop, take)) return;
         if (SuggestedPendingProtection(row.Symbol, row.TriggerPrice, row.Side) is not var (suggestedStop, suggestedTake)) {
             UpdateNotice("A valid trigger price is needed before setting protection."); return;
@@ -64,6 +64,6 @@ public sealed partial class TerminalState {
         // Entries are dropped when the position is gone or its book shows the price on the
         // requested side.
         foreach (var (positionId, stopLoss) in _chartProtectionAwaitingBook.ToArray()) if (Positions.FirstOrDefault(position => position.PositionId == positionId) is not { } live ||
-            OptionalPendingPrice(stopLoss ? live.StopLoss : live.TakeProfit).Length > 0) _chartProtectionAwaitingBook.Remove(positionId);
+            OptionalPrice(stopLoss ? live.StopLoss : live.TakeProfit).Length > 0) _chartProtectionAwaitingBook.Remove(positionId);
     }
 }

@@ -169,7 +169,7 @@ public sealed record TradeAnnouncement(
     {
         var noun = Noun(action.Kind);
         // An empty subject adds nothing to the title.
-        var exposed = subject.Length > 0 ? $" · {subject}" : "";
+        var subjectSuffix = subject.Length > 0 ? $" · {subject}" : "";
 
         // A null outcome means no response arrived. It is reported as ambiguous, neither accepted
         // nor rejected, and carries the hold copy.
@@ -177,7 +177,7 @@ public sealed record TradeAnnouncement(
         {
             return new(
                 action.Kind,
-                $"{noun}{exposed} — status being checked",
+                $"{noun}{subjectSuffix} — status being checked",
                 ReconcilingHold.Copy,
                 Accepted: false,
                 Ambiguous: true);
@@ -187,7 +187,7 @@ public sealed record TradeAnnouncement(
         {
             return new(
                 action.Kind,
-                $"{noun} rejected{exposed}",
+                $"{noun} rejected{subjectSuffix}",
                 outcome.Copy,
                 Accepted: false,
                 Ambiguous: false);
@@ -195,7 +195,7 @@ public sealed record TradeAnnouncement(
 
         return new(
             action.Kind,
-            $"{noun} accepted{exposed}",
+            $"{noun} accepted{subjectSuffix}",
             outcome.Copy,
             Accepted: true,
             Ambiguous: false);
