@@ -8,7 +8,7 @@ namespace JalroLia;
 
 /// <summary>
 /// What the XAML markup compiler would generate for MainWindow.xaml, written by hand because the
-/// compiler does not run in this build: the named elements that Connect (MainWindow.9) fills,
+/// compiler does not run in this build: the named elements that Connect (MainWindow.Connect.cs) fills,
 /// InitializeComponent loading the markup, and GetBindingConnector.
 /// </summary>
 public sealed partial class MainWindow
