@@ -960,12 +960,9 @@ internal sealed class MScriptWindow : Window
             {
                 // The file is read again so the delete acts on its current contents. Every entry
                 // with exactly this name is removed, then the page is rebuilt.
-                var unreadable = false;
-                var remaining = ReadLibrary(_libraryPath, message => { _status.Text = message; unreadable = true; })
-                    .Where(entry => entry.Name != item.Name).ToArray();
-                if (!unreadable)
+                if (ReadLibraryToChange() is { } library)
                 {
-                    WriteLibrary(remaining);
+                    WriteLibrary(library.Where(entry => entry.Name != item.Name).ToArray());
                 }
                 ShowPage();
             }, "MxLoss"));
@@ -1044,13 +1041,11 @@ internal sealed class MScriptWindow : Window
             return;
         }
         // A save replaces any entry whose name matches ignoring case; the new entry goes last.
-        var unreadable = false;
-        var library = ReadLibrary(_libraryPath, message => { _status.Text = message; unreadable = true; })
-            .Where(item => !item.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList();
-        if (unreadable)
+        if (ReadLibraryToChange() is not { } saved)
         {
             return;
         }
+        var library = saved.Where(item => !item.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList();
         library.Add(new SavedScript(name, source, (JsonObject)_values.DeepClone()));
         WriteLibrary(library);
     }
@@ -1166,6 +1161,15 @@ internal sealed class MScriptWindow : Window
     }
 
     private SavedScript[] ReadLibrary() => ReadLibrary(_libraryPath, message => _status.Text = message);
+
+    /// Null when the library file exists but can't be read, so a save or delete leaves it as it is
+    /// instead of writing over the scripts it holds.
+    private SavedScript[]? ReadLibraryToChange()
+    {
+        var unreadable = false;
+        var library = ReadLibrary(_libraryPath, message => { _status.Text = message; unreadable = true; });
+        return unreadable ? null : library;
+    }
 
     /// Bundled studies, one folder per category: Smart Money Concepts first,
     /// then the other categories and names alphabetically.
