@@ -100,7 +100,7 @@ internal sealed class DrawingArtwork {
             case ChartDrawingTool.ArrowLeft: case ChartDrawingTool.ArrowRight:
                 var origin = tool switch { ChartDrawingTool.ArrowUp => new Point(a.X, a.Y + 18),
                     ChartDrawingTool.ArrowDown => new Point(a.X, a.Y - 18),
-                    ChartDrawingTool.ArrowRight => new Point(a.X + 18, a.Y), _ => new Point(a.X - 18, a.Y) };
+                    ChartDrawingTool.ArrowRight => new Point(a.X - 18, a.Y), _ => new Point(a.X + 18, a.Y) };
                 result.Line(origin, a); result.ArrowHead(origin, a); break;
             case ChartDrawingTool.PriceRange:
             case ChartDrawingTool.DateRange:

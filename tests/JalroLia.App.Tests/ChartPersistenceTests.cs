@@ -94,6 +94,17 @@ public class ChartPersistenceTests
         Assert.Equal(kept.Select(drawing => drawing.Id), new ChartDrawingStore(dir.Path).BySymbol["EURUSD"].Select(drawing => drawing.Id));
     }
 
+    [Theory]
+    [InlineData(ChartDrawingTool.ArrowUp, 0, -1)]
+    [InlineData(ChartDrawingTool.ArrowDown, 0, 1)]
+    [InlineData(ChartDrawingTool.ArrowLeft, -1, 0)]
+    [InlineData(ChartDrawingTool.ArrowRight, 1, 0)]
+    public void AnArrowMarkPointsTheWayItIsNamed(ChartDrawingTool tool, int x, int y)
+    {
+        var shaft = DrawingArtwork.Make(tool, [new Windows.Foundation.Point(100, 100)], 800, 600).Strokes[0].Points;
+        Assert.Equal((x, y), (Math.Sign(shaft[1].X - shaft[0].X), Math.Sign(shaft[1].Y - shaft[0].Y)));
+    }
+
     [Fact]
     public void AnUnreadableDrawingFileStartsEmptyIsNeverWrittenOverAndAStoreWithoutAFolderWritesNothing()
     {
