@@ -84,10 +84,11 @@ internal sealed class ChartDrawingOverlay : IDisposable
         _projected = [];
         _pointer = null;
         _held = null;
+        _selected = null; _edit = null; _pointerStart = null;
         // Clears the canvas at once so the previous symbol's drawings don't linger until the next
         // projection arrives.
         _canvas.Children.Clear();
-        // A placement in progress never carries over to a fresh symbol.
+        // A placement or drag in progress never carries over to a fresh symbol.
         SetTool(ChartDrawingTool.Crosshair);
     }
 
