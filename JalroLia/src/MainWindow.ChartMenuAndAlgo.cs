@@ -108,17 +108,12 @@ public sealed partial class MainWindow : Window
                 StringComparison.Ordinal);
             flyout.Items.Add(item);
         }
-        // Shifts Y by the height difference between ChartPanel and the anchor. With ChartPanel
-        // 600, anchor 200 and Y 50, Y becomes 450. For the primary chart the anchor is ChartPanel,
-        // so Y is unchanged. The shifted point is used for both the drawing lookup and the flyout
-        // position.
-        point = point with
-        {
-            Y = point.Y + ChartPanel.ActualHeight - anchor.ActualHeight,
-        };
+        // The point is relative to the anchor, the surface that was clicked, so the drawing lookup
+        // and the flyout position use it as it is, and the lookup asks that surface's overlay.
+        var overlay = pane is null ? _drawingOverlay : pane.DrawingsOverlay;
         // Destroy overlapped drawings by selected handle, never by stale DOM
         // hit testing. Other overlapping drawings remain independently editable.
-        if (_drawingOverlay?.DrawingAt(point) is { } clicked)
+        if (overlay?.DrawingAt(point) is { } clicked)
         {
             // These actions are bound to the drawing found at open time, not to whatever sits
             // under the cursor when one is clicked.
@@ -126,7 +121,7 @@ public sealed partial class MainWindow : Window
             flyout.Items.Add(ChartMenu.Action(
                 "Delete Overlapped Drawing",
                 ChartMenu.Icon("x", "coral"),
-                () => _drawingOverlay.DeleteDrawing(clicked)));
+                () => overlay.DeleteDrawing(clicked)));
         }
         // During primary/secondary drag-drop, keep the menu available with
         // reorder-only actions even if chart data could not query a timeframe.
